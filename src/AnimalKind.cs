@@ -1,0 +1,8 @@
+/// <summary>
+/// Values are implicit from zero, so Sheep is the default.
+/// </summary>
+public enum AnimalKind
+{
+	Sheep,
+	Cow
+}
