@@ -139,7 +139,7 @@ public class Building : MonoBehaviour
                 var u = Game.I.SpawnUnit(k, p, team);
                 if (k == UnitKind.Villager)
                 {
-                    Game.I.NearestNode(u.transform.position, Res.Wood, 50f);
+                    var wood = Game.I.NearestNode(u.transform.position, Res.Wood, 50f); if (wood) u.CmdGather(wood);
                     // Only villagers follow the rally point.
                     if (rally.HasValue) u.CmdMove(rally.Value);
                 }

@@ -38,7 +38,7 @@ public class Campaign : MonoBehaviour
     // The two worlds stay separate: Speyer (chapter 1) and Worms (chapter 2).
     // Saves: one entry per chapter in the Town's Sefer.
     public static int Chapter = 1;
-    public enum StartMode { New, Continue, Free }
+    public enum StartMode { New, Continue, Free, Cinematic }
 
     public static bool Active { get { return I != null; } }
     public static string TaskInfo {
@@ -141,7 +141,7 @@ public class Campaign : MonoBehaviour
         Chapter = ch;
         // Free play starts the tutorial and creates no campaign object.
         if (m == StartMode.Free) { Tutorial.TryStart(); return; }
-        if (m == StartMode.New) {
+        if (m == StartMode.New || m == StartMode.Cinematic) {
             // A new chapter wipes its task, done flag, counters, town file and first-raid flag.
             // Worms also loses its learning key.
             PlayerPrefs.SetInt(K(ch, "task"), 0); PlayerPrefs.SetInt(K(ch, "done"), 0);
@@ -213,8 +213,8 @@ public class Campaign : MonoBehaviour
             if (m1Seek) M01Letter.OfferOrResume(false);
             yield break;
         }
-        // The -nocine argument skips the opening cinematic.
-        if (mode == StartMode.New && Array.IndexOf(Environment.GetCommandLineArgs(), "-nocine") < 0)
+        // The -nocine argument skips the opening cinematic of a New start; Cinematic always plays it.
+        if (mode == StartMode.Cinematic || (mode == StartMode.New && Array.IndexOf(Environment.GetCommandLineArgs(), "-nocine") < 0))
             Cinematic.Play(() => StartTasks(), Chapter);
         else StartTasks();
         if (resumed) g.Toast("Your town is as you left it.");

@@ -422,7 +422,7 @@ public class CodexUI : MonoBehaviour
 
     List<CodexData.Entry> open = new List<CodexData.Entry>();
 
-    public void Open(string id)
+    public void Open(string id = null)
     {
         var have = CodexData.Unlocked();
         // A snapshot in the order of CodexData.All, not the stored order. Pages unlocked while the

@@ -51,7 +51,7 @@ public class Gate : MonoBehaviour
                     if (d2 < 16f * 16f) anyone = true;
                     if (inWall) deadin = true;
                 }
-                else if (u.team == Team.Protag)
+                else if (u.team == Team.Player)
                 {
                     if (d2 < 7f * 7f) our = true;
                     if (d2 < 11.56f) innoInWall = true;

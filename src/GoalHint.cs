@@ -66,7 +66,7 @@ public class GoalHint : MonoBehaviour
     }
 
     /// <summary>key = "cN_tM"; sig changes when the goal moves.</summary>
-    public void Tick(string key, int sig, object target)
+    public void Tick(string key, int sig, object target = null)
     {
         if (key != lastKey)
         {
@@ -155,8 +155,8 @@ public class GoalHint : MonoBehaviour
         var mid = new Vector2(Screen.width * .5f, Screen.height * .5f);
         // Idle villagers first, then the one nearest the screen centre. Villagers behind the
         // camera sort last but can still be returned.
-        return G.units.Where(u => u.team == Team.Protag && u.kind == UnitKind.Villager && !u.dead && !u.inside)
-                      .OrderBy(u => u.state == UnitState.Idle ? 0 : 1)
+        return G.units.Where(u => u.team == Team.Player && u.kind == UnitKind.Villager && !u.dead && !u.inside)
+                      .OrderBy(u => u.state == Unit.State.Idle ? 0 : 1)
                       .ThenBy(u => { var v = cam.WorldToScreenPoint(u.transform.position); return v.z <= 0 ? 1e9f : ((Vector2)v - mid).sqrMagnitude; })
                       .FirstOrDefault();
     }
@@ -180,7 +180,7 @@ public class GoalHint : MonoBehaviour
         if (sel && sel.kind == at && sel.complete) return HUD.I.FindButton(button);
         var cam = Camera.main;
         // Without a camera every distance is 0, so list order decides.
-        return G.buildings.Where(x => x.team == Team.Protag && x.kind == at && x.complete && !x.dead)
+        return G.buildings.Where(x => x.team == Team.Player && x.kind == at && x.complete && !x.dead)
             .OrderBy(x => cam ? (x.transform.position - cam.transform.position).sqrMagnitude : 0f)
             .FirstOrDefault();
     }

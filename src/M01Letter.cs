@@ -23,9 +23,23 @@ public class M01Letter : MonoBehaviour
     const float BoardR = 5.5f;
     const float RoadExitZ = 86f;
     public const float BoatExitZ = 84f;
-    public static readonly Vector3 RobberSide;
-    public static readonly Vector3[] TowpathOut;
-    public static readonly Vector3[] QuietTrack;
+    // Road robbers come out of the same trees west of the towpath as the escort's ambush.
+    public static readonly Vector3 RobberSide = Campaign.RobberSide;
+    // Campaign's EscortPath walked the other way: hall door, through town, the east gap (46,8),
+    // then the towpath up the bank to the landing.
+    public static readonly Vector3[] TowpathOut =
+    {
+        new Vector3(18f, 0, 26f), new Vector3(22f, 0, 16f), new Vector3(30f, 0, 4f), new Vector3(46f, 0, 8f),
+        new Vector3(52f, 0, 16f), new Vector3(54f, 0, 28f), new Vector3(54f, 0, 42f)
+    };
+    // Leaves town by the towpath's gap, then forks into the trees between the wall and the open
+    // towpath (x under 45.5 while z is 18..39, so no robbers), well west of the landing, and
+    // meets the road north of it. The strip is drawn from the gap ([3]) on.
+    public static readonly Vector3[] QuietTrack = TowpathOut.Take(4).Concat(new[]
+    {
+        new Vector3(46.5f, 0, 12f), new Vector3(43f, 0, 21f), new Vector3(42f, 0, 28f),
+        new Vector3(42f, 0, 36f), new Vector3(45f, 0, 46f), new Vector3(50f, 0, 56f)
+    }).ToArray();
     public static Phase State { get; private set; } = Phase.None;
 
     public Unit Shamash;
@@ -50,7 +64,24 @@ public class M01Letter : MonoBehaviour
     float graceT;
     public static int RobbersSpawnedTotal;
     public static int RobbersFledTotal;
-    public static readonly List<string> AllLines;
+    // Every line the mission shows: cards, quest card, toasts, labels and buttons, and the M01
+    // intro/outro caption and subtitles as Cinematic.cs writes them.
+    public static readonly List<string> AllLines = new List<string>
+    {
+        "The Letter to Mainz", "The Shamash will carry a letter to Mainz before Shabbos.", "Accept",
+        FailCardText, "The stores of the kehillah are unchanged.", "Retry",
+        SuccessText, "Trust +8  ·  80 Gold  ·  40 Food  ·  40 Wood",
+        "A new page in the Sefer: Letters of the Rhine.", "Continue",
+        "STORY  ·  THE LETTER TO MAINZ", "Bring the letter to Mainz", ClockLine,
+        "The town is at rest.", "Board", "Mainz",
+        "The sun is high. Shabbos is coming.", "Yekusiel sets out.", "Mid-river is safer than the bank.",
+        "The current carries him north.", "Reb Chaim's skiff is loaned for the day.",
+        "Men in the trees. Not this way.", "The Shamash slips past on the water.",
+        "THE LETTER TO MAINZ\n<size=40>Worms, about 1065</size>", "Skip",
+        "The Rov of Worms has written to the Jews of Mainz.", "The Shamash will carry it.",
+        "Mainz lies a long day north, down the Rhine.", "The letter must reach Mainz before Shabbos.",
+        "By evening he stood at the gate of Mainz.", "Worms and Mainz would settle the matter together."
+    };
     RectTransform card;
     RectTransform offer;
     RectTransform fail;

@@ -319,6 +319,7 @@ public static class MapHorizon
         Inner = 110.4f, Outer = 340f;                                // the ring's two half-widths
     private const int Segs = 40;                                     // segments per side
     private static UnityEngine.Texture2D skirtTex;
+    private static GameObject skirt;                                 // goes with its scene
 
     /// <summary>True when the -flickerbefore command-line switch is given.</summary>
     public static bool LegacyRequested
@@ -387,6 +388,18 @@ public static class MapHorizon
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = HorizonClear;
         }
+    }
+
+    /// <summary>Builds the skirt around the active terrain, once per scene; without a terrain it does nothing.</summary>
+    public static void Ensure()
+    {
+        Terrain t = Terrain.activeTerrain;
+        // A skirt from an earlier scene was destroyed with it, so the test is per scene.
+        if (skirt || !t) return;
+        skirt = new GameObject("MapHorizon");
+        // Build gives world coordinates, so the object stays at the origin.
+        skirt.AddComponent<MeshFilter>().sharedMesh = Build(t);
+        skirt.AddComponent<MeshRenderer>().sharedMaterial = MakeMat();
     }
 
     private static Material MakeMat()

@@ -423,7 +423,7 @@ public class TrailerCapture : MonoBehaviour
         // file.
         recording = false;
         AudioManager.OnSound -= Event; events.Close();
-        Debug.Log($"[Trailer] DONE {frame} frames at 30 fps ({frame/30f}s) -> {output}");
+        Debug.Log($"[Trailer] DONE {frame} frames at {FPS} fps ({frame/(float)FPS}s) -> {output}");
         Active = false;
     }
 }

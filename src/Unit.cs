@@ -373,7 +373,7 @@ public class Unit : MonoBehaviour
         // Speed is not restored; the unit is destroyed when it gets out.
         agent.speed = def.speed * 1.3f;
         Go(fleeTo);
-        if (anim) anim.SetTool(UnitAnim.Tool.None);
+        if (anim) anim.SetTool(UnitAnim.Tool.None, false);
         if (toast != null) Game.I.Toast(toast);
         Debug.Log($"[Raid1] robber flees at hp {hp:F0}/{maxHp:F0}");
     }
@@ -723,7 +723,7 @@ public class Unit : MonoBehaviour
 
     // ---- Damage -------------------------------------------------------
 
-    public void Damage(float dmg, Unit from)
+    public void Damage(float dmg, Unit from = null)
     {
         if (dead || inside || hurt || fleeing) return;
         // A lethal hit under GentleRaid leaves 1 hp and knocks the unit down. Scholars are
@@ -846,7 +846,7 @@ public class Unit : MonoBehaviour
         {
             if (state == State.Gather)
             {
-                var m = carryType == Res.Wood ? UnitAnim.A.GatherWood : carryType == Res.Stone ? UnitAnim.A.GatherStone : UnitAnim.A.GatherGrain;
+                var m = carryType == Res.Wood ? UnitAnim.A.Chop : carryType == Res.Stone ? UnitAnim.A.Mine : UnitAnim.A.Farm;
                 anim.Play(m);
             }
             else if (state == State.Build) anim.Play(UnitAnim.A.Build);
@@ -860,13 +860,13 @@ public class Unit : MonoBehaviour
         if (kind == UnitKind.Villager)
         {
             var tool = UnitAnim.Tool.None;
-            if (state == State.Gather) tool = carryType == Res.Wood ? UnitAnim.Tool.Axe : carryType == Res.Stone ? UnitAnim.Tool.Pick : UnitAnim.Tool.Sickle;
+            if (state == State.Gather) tool = carryType == Res.Wood ? UnitAnim.Tool.Axe : carryType == Res.Stone ? UnitAnim.Tool.Pickaxe : UnitAnim.Tool.Hoe;
             // The node's type decides the tool, because carryType changes only once work starts,
             // so on the walk to a new node it may still name the old resource.
-            if (state == State.Gather && gatherNode) tool = gatherNode.type == Res.Wood ? UnitAnim.Tool.Axe : gatherNode.type == Res.Stone ? UnitAnim.Tool.Pick : UnitAnim.Tool.Sickle;
+            if (state == State.Gather && gatherNode) tool = gatherNode.type == Res.Wood ? UnitAnim.Tool.Axe : gatherNode.type == Res.Stone ? UnitAnim.Tool.Pickaxe : UnitAnim.Tool.Hoe;
             if (state == State.Build) tool = UnitAnim.Tool.Hammer;
             if (state == State.Attack) tool = UnitAnim.Tool.Axe;
-            anim.SetTool(tool);
+            anim.SetTool(tool, false);
         }
     }
 }

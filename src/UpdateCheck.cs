@@ -25,7 +25,8 @@ public class UpdateCheck : MonoBehaviour {
   /// Compared with versionCode: the live build counts as newer only when its code is higher, e.g.
   /// 41 against 40. An equal code is up to date.
   /// </summary>
-  const int BuildNumber = 40;
+  const int BuildNumber = GameVersion.Build;
+  public const int BUILD = GameVersion.Build;
 
   public const string DefaultUrl = "https://updates.example/version.json";
   public const string PlayUrl = "https://play.google.com/store/apps/details?id=com.example.game";

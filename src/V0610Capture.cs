@@ -324,7 +324,7 @@ public static class V0610Capture
 
         // The rescuer must be a live player unit that is not the Shamash, a scholar, a boat, the
         // Rov or inside a building.
-        var rescuer = Game.I.units.FirstOrDefault(u => u && !u.dead && (int)u.team == (int)Team.You
+        var rescuer = Game.I.units.FirstOrDefault(u => u && !u.dead && (int)u.team == (int)Team.Player
                       && !u.shamash && !u.scholar && u.kind != UnitKind.FishingBoat && u.kind != UnitKind.Rov && !u.inside);
         int fled0 = Unit.FledCount;
         if (rescuer)
@@ -339,7 +339,7 @@ public static class V0610Capture
             foreach (var rb in m.Robbers.Where(r => r && !r.dead && !r.fleeing).ToList())
             {
                 // This fallback is looser and only excludes the Shamash.
-                var r1 = Game.I.units.FirstOrDefault(u => u && !u.dead && (int)u.team == (int)Team.You && !u.shamash);
+                var r1 = Game.I.units.FirstOrDefault(u => u && !u.dead && (int)u.team == (int)Team.Player && !u.shamash);
                 if (r1) { r1.WarpTo(rb.transform.position + new Vector3(-2f, 0, -2f)); r1.CmdAttack(rb); }
             }
             yield return Real(() => m.Robbers.All(r => !r || r.dead || r.fleeing), 40);

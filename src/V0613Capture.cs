@@ -8,6 +8,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// v0.6.13 harness: Shamash recruitability + the 30 px rule + M01 smoke.
@@ -472,7 +473,7 @@ public static class V0613Capture
         shul = FindShul();
         if (!shul)
         {
-            Building any = Game.I.buildings.FirstOrDefault(b => b && b.kind == BuildKind.TownHall && !b.dead);
+            Building any = Game.I.buildings.FirstOrDefault(b => b && b.kind == BuildKind.TownCenter && !b.dead);
             // A Shul is placed 14 right and 10 ahead of the town hall, or at (8,0,8) when there is
             // no hall.
             Vector3 site = any ? any.transform.position + new Vector3(14f, 0f, 10f) : new Vector3(8f, 0f, 8f);

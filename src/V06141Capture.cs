@@ -117,7 +117,7 @@ public static class V06141Capture
     static bool Intersects(RectTransform a, RectTransform b, float pad = 2f)
     {
         if (!Visible(a) || !Visible(b) || a == b) return false;
-        var ra = ScreenRect(a), rb = ScreenRect(b);
+        Rect ra = ScreenRect(a), rb = ScreenRect(b);
         // Each rect shrinks by pad on every side, so rects that only touch within 2 px don't
         // count. For example, 100 px wide becomes 96. Width is clamped at 0.
         ra = new Rect(ra.xMin + pad, ra.yMin + pad, Mathf.Max(0, ra.width - 2 * pad), Mathf.Max(0, ra.height - 2 * pad));
@@ -245,7 +245,7 @@ public static class V06141Capture
               Mathf.Abs(Mathf.DeltaAngle(0f, Rig.yaw)) < 0.01f && hud.CompassButton == null);
 
         // --- 1. two-finger twist: yaw changes, compass appears, no snap, no zoom ---
-        var mh = g.buildings.FirstOrDefault(b => b && b.team == Team.Player && b.kind == BuildKind.Manor && !b.dead);
+        var mh = g.buildings.FirstOrDefault(b => b && b.team == Team.Player && b.kind == BuildKind.TownCenter && !b.dead);
         var start = mh ? mh.transform.position : Vector3.zero;
         // Portrait gets a longer distance (58) than landscape (46).
         float shortDist = Screen.height > Screen.width ? 58f : 46f;
@@ -499,7 +499,7 @@ public static class V06141Capture
         TouchController.SimTouchActive = false;
         var panFocus = Rig.focus;
         float yawBeforeRight = Rig.TargetYaw;
-        TC.SimulateRightDrag(press: true, release: false, pos: Center);
+        TC.SimulateRightDrag(began: true, ended: false, p: Center);
         yield return null;
         for (int s = 1; s <= 5; s++)
         { TC.SimulateRightDrag(false, false, Center + new Vector2(Short * 0.04f * s, 0)); yield return null; }
@@ -511,7 +511,7 @@ public static class V06141Capture
         // Left-drag still box-selects and never yaws.
         int boxBefore = Game.BoxCount;
         var boxStart = Center + new Vector2(-Short * 0.15f, -Short * 0.1f);
-        TC.SimulateLeft(press: true, release: false, pos: boxStart, over: false);
+        TC.SimulateLeft(began: true, ended: false, p: boxStart, shift: false);
         yield return null;
         for (int s = 1; s <= 5; s++)
         { TC.SimulateLeft(false, false, boxStart + new Vector2(Short * 0.06f * s, Short * 0.04f * s), false); yield return null; }

@@ -5,6 +5,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Debug = UnityEngine.Debug;
 
 // v0.6.14 verification.
 //
@@ -135,7 +136,7 @@ public static class V0614Capture
         var game = Game.I;
         var shul = Minyan.Shul;
         if (shul && shul.complete) return shul;
-        var homes = game.buildings.FirstOrDefault(b => b && b.kind == BuildKind.Home && b.team == Team.Player);
+        var homes = game.buildings.FirstOrDefault(b => b && b.kind == BuildKind.House && b.team == Team.Player);
         // Places the shul 14 along x and 8 along z from the first player home. With no home it
         // uses the fixed point (8, 0, 8).
         var pos = homes ? homes.transform.position + new Vector3(14, 0, 8) : new Vector3(8, 0, 8);
@@ -506,7 +507,7 @@ public static class V0614Capture
         // Stop the men who are not inside, so they stand idle outside before the call.
         foreach (var u in Minyan.Men().Where(u => !u.shamash && !u.inside).Take(8).ToList()) u.CmdStop();
         yield return Frames(2);
-        int idleBefore = Minyan.Men().Count(u => u.state == UnitState.Idle && !Minyan.Counts(u));
+        int idleBefore = Minyan.Men().Count(u => u.state == Unit.State.Idle && !Minyan.Counts(u));
         Minyan.ForceWindow(Minyan.Kind.Maariv, -1f);
         yield return Frames(6);
         Check($"if a Shamash lives, the approved Minyen! Minyen! clip plays once (bark={Minyan.LastBark}, once={Minyan.BarkPlayedThisWindow})",

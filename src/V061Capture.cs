@@ -83,7 +83,7 @@ public static class V061Capture
         // ---- quiet the work card, stand the usual ground camp, start the raid timer ----
         Kehillah.Quiet = true;
         if (Kehillah.Current != null) Kehillah.ChooseA();
-        Building tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildingKind.TownCenter && !b.dead);
+        Building tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter && !b.dead);
         Unit rov = g.SpawnUnit(UnitKind.Rov, tc.transform.position + tc.transform.forward * 12f, Team.Player);
         while (c.Index < 2) { c.DebugComplete(); yield return Frames(3); }
 
@@ -183,10 +183,10 @@ public static class V061Capture
                         .OrderBy(u => (u.transform.position - m.transform.position).sqrMagnitude).FirstOrDefault();
                     if (t && m.state != Unit.State.Attack)
                     {
-                        float d = (t.transform.position - m.transform.position).magnitude;
+                        float dist = (t.transform.position - m.transform.position).magnitude;
                         // A man more than 22 units away is moved to a point 6 units short of the
                         // robber on his own side: from 30 away he walks 24. Within 22 he attacks.
-                        if (d > 22f) m.CmdMove(t.transform.position + (m.transform.position - t.transform.position).normalized * 6f);
+                        if (dist > 22f) m.CmdMove(t.transform.position + (m.transform.position - t.transform.position).normalized * 6f);
                         else m.CmdAttack(t);
                     }
                 }

@@ -117,7 +117,7 @@ public static class V062Capture
         Kehillah.Quiet = true;
         if (Kehillah.Current != null) Kehillah.ChooseA();
 
-        var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BKind.TownCenter && !b.dead);
+        var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter && !b.dead);
         // The rov is spawned 12 units in front of the town center. The camera finds it there for
         // the rov-checking shot.
         var rov = g.SpawnUnit(UnitKind.Rov, tc.transform.position + tc.transform.forward * 12f, Team.Player);

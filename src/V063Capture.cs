@@ -101,7 +101,7 @@ public static class V063Capture
         {
             // Only a living player castle counts. If there is none, the camera stays put and the
             // shot is still taken.
-            Building castle = Game.I.buildings.FirstOrDefault(b => b.team == Team.Player && b.kind == BuildingKind.Castle && !b.dead);
+            Building castle = Game.I.buildings.FirstOrDefault(b => b.team == Team.Player && b.kind == BuildKind.TownCenter && !b.dead);
             if (castle && CameraRig.I) CameraRig.I.SnapTo(castle.transform.position, 50f);
             yield return Frames(10);
             Shot("gameplay_open");

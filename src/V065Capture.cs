@@ -53,25 +53,25 @@ public static class V065Capture
         // The finger is pressed and never released here; callers follow with Release. With steps 0
         // it only presses, and the loop never divides by zero.
         var tc = TouchController.I;
-        tc.SimulatePointer(down: true, up: false, from);
+        tc.SimulatePointer(began: true, ended: false, from);
         yield return null;
         for (int i = 1; i <= steps; i++)
         {
             // The last step lands exactly on `to`. With 12 steps, step 6 is halfway.
-            tc.SimulatePointer(down: false, up: false, Vector2.Lerp(from, to, (float)i / steps));
+            tc.SimulatePointer(began: false, ended: false, Vector2.Lerp(from, to, (float)i / steps));
             yield return null;
         }
         // The same position is repeated so the controller still sees a finger held down.
         for (int i = 0; i < holdFrames; i++)
         {
-            tc.SimulatePointer(down: false, up: false, to);
+            tc.SimulatePointer(began: false, ended: false, to);
             yield return null;
         }
     }
 
     static IEnumerator Release(Vector2 at)
     {
-        TouchController.I.SimulatePointer(down: false, up: true, at);
+        TouchController.I.SimulatePointer(began: false, ended: true, at);
         yield return null;
     }
 
@@ -132,7 +132,7 @@ public static class V065Capture
         g.res[Res.Wood] += 2000; g.res[Res.Stone] += 600; g.res[Res.Silver] += 300;
         Kehillah.Quiet = true;
         if (Kehillah.Current != null) Kehillah.ChooseA();
-        var keep = g.buildings.FirstOrDefault(b => b.team == Team.Player && b.kind == BuildKind.Keep && !b.dead);
+        var keep = g.buildings.FirstOrDefault(b => b.team == Team.Player && b.kind == BuildKind.TownCenter && !b.dead);
         // The camera is placed 18 m south of the player's keep, or of the origin if there is none.
         cam.SnapTo((keep ? keep.transform.position : Vector3.zero) + new Vector3(0, 0, -18), land ? 60 : 70);
         yield return Frames(10);
@@ -188,15 +188,15 @@ public static class V065Capture
         var c = new Vector2(Screen.width * .5f, Screen.height * .4f);
         // The fingers start 160 px apart and spread 15 px per side each frame, reaching 400 px
         // after 8 frames.
-        TouchController.I.SimulatePinch(c - new Vector2(80, 0), c + new Vector2(80, 0));
+        TouchController.I.SimulatePinch(c - new Vector2(80, 0), c + new Vector2(80, 0), false);
         yield return null;
         for (int i = 1; i <= 8; i++)
         {
             TouchController.I.SimulatePinch(
-                c - new Vector2(80 + i * 15, 0), c + new Vector2(80 + i * 15, 0));
+                c - new Vector2(80 + i * 15, 0), c + new Vector2(80 + i * 15, 0), false);
             yield return null;
         }
-        TouchController.I.SimulatePinch(Vector2.zero, Vector2.zero, up: true);
+        TouchController.I.SimulatePinch(Vector2.zero, Vector2.zero, end: true);
         yield return Frames(20);
         float z1 = cam.distance;
         Check($"pinch zooms ({z0:F1} -> {z1:F1}) and keeps wall mode + line",
@@ -222,7 +222,7 @@ public static class V065Capture
         for (int i = 0; i < 25; i++)
         {
             // keep holding the handle at the edge and watch the camera go on its own
-            TouchController.I.SimulatePointer(down: false, up: false, edge);
+            TouchController.I.SimulatePointer(began: false, ended: false, edge);
             yield return null;
         }
         var fEnd = cam.focus; var bEnd = w.B;
@@ -254,9 +254,9 @@ public static class V065Capture
         var tap = Vector2.Lerp(hA, hB, .5f) + new Vector2(0, Screen.height * .12f);
         Debug.Log($"[V065] tap at {tap} (A {hA}, B {hB}, grab radius {WallTool.GrabPx:F0}, over UI {EventSystem.current && EventSystem.current.IsPointerOverGameObject()})");
         // Down and up on consecutive frames make the tap quick.
-        TouchController.I.SimulatePointer(down: true, up: false, tap);
+        TouchController.I.SimulatePointer(began: true, ended: false, tap);
         yield return null;
-        TouchController.I.SimulatePointer(down: false, up: true, tap);
+        TouchController.I.SimulatePointer(began: false, ended: true, tap);
         yield return Frames(3);
         Check($"quick tap moves the far end ({Flat(w.B - farBefore):F1} m)", Flat(w.B - farBefore) > 1f && WallTool.Active);
 
