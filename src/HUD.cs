@@ -29,10 +29,10 @@ public class HUD : MonoBehaviour
     Canvas canvas;
     CanvasScaler scaler;
     CanvasGroup group;
-    RectTransform rail, toast, minyan, eventCard, choices, settings, settingsGrid, settingsVersion, pauseLayer, tip, compass, needle;
+    RectTransform rail, toast, minyan, eventCard, choices, settings, settingsGrid, pauseLayer, tip, compass, needle;
     GridLayoutGroup actionLayout, gridLayout;
     TMP_Text statusText, trustText, badgeName, badgeSub, toastText, infoTitle, infoDetail, eventTitle, eventBody, tipText;
-    TMP_Text bellLabel, displayLabel, resolutionLabel, uiScaleLabel, checkLabel;
+    TMP_Text bellLabel, versionText, displayLabel, resolutionLabel, uiScaleLabel, checkLabel;
     readonly TMP_Text[] resText = new TMP_Text[5];
     Image pauseIcon;
     Button speedBtn, bellBtn, compassBtn, uiScaleBtn, checkBtn;
@@ -75,7 +75,7 @@ public class HUD : MonoBehaviour
     public bool HoverTipVisible => tip && tip.gameObject.activeSelf;
     public string HoverTipText => tipText ? tipText.text : "";
     public string UpdateButtonText => checkLabel ? checkLabel.text : UpdateCheck.ButtonText;
-    public string VersionLabelText => settingsVersion ? settingsVersion.GetComponentInChildren<TMP_Text>(true).text : "";
+    public string VersionLabelText => versionText ? versionText.text : "";
     public string DisplayButtonText => displayLabel ? displayLabel.text : "";
     public string ResolutionButtonText => resolutionLabel ? resolutionLabel.text : "";
     public string UiScaleButtonText => uiScaleLabel ? uiScaleLabel.text : "";
@@ -209,9 +209,9 @@ public class HUD : MonoBehaviour
         InfoPlate = NewRt("InfoPlate", SafeRoot);
         Plate(InfoPlate, true);
         infoTitle = MakeTextF(InfoPlate, "", 36, F.Title, TextAnchor.UpperLeft, Gold);
-        Band(infoTitle.rectTransform, Vector2.up, Vector2.one, 20, 0);
+        StretchRt(infoTitle.rectTransform, 20, 0, 20, 10);
+        infoTitle.rectTransform.anchorMin = Vector2.up;
         infoTitle.rectTransform.offsetMin = new Vector2(20, -60);
-        infoTitle.rectTransform.offsetMax = new Vector2(-20, -10);
         infoDetail = MakeTextF(InfoPlate, "", 30, F.Reg, TextAnchor.UpperLeft, Cream);
         StretchRt(infoDetail.rectTransform, 20, 10, 20, 62);
         InfoPlate.gameObject.SetActive(false);
@@ -273,11 +273,10 @@ public class HUD : MonoBehaviour
         Setting("Report a problem", BugReport.Open, null);
         if (DesktopQuit.Available) Setting("Quit", DesktopQuit.Ask, null);
         Setting("Close", CloseSettings, null);
-        settingsVersion = NewRt("Version", settings);
-        settingsVersion.anchorMin = Vector2.zero; settingsVersion.anchorMax = Vector2.right;
-        settingsVersion.pivot = new Vector2(0.5f, 0);
-        settingsVersion.sizeDelta = new Vector2(-64, 56); settingsVersion.anchoredPosition = new Vector2(0, 20);
-        MakeTextF(settingsVersion, UpdateCheck.Label, 30, F.Semi, TextAnchor.MiddleCenter, Cream);
+        versionText = MakeTextF(settings, UpdateCheck.Label, 30, F.Semi, TextAnchor.MiddleCenter, Cream);
+        versionText.rectTransform.anchorMax = Vector2.right;
+        versionText.rectTransform.offsetMin = new Vector2(32, 20);
+        versionText.rectTransform.offsetMax = new Vector2(-32, 76);
         settings.gameObject.SetActive(false);
     }
 

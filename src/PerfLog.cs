@@ -1,9 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Writes one line with the frame rate and memory to the log (Player.log) every 10 s of unscaled
-/// time, so a player's log shows how the game ran. Started before the first scene and kept across
-/// scenes.
+/// Writes one line with the frame rate and memory to the log (Player.log) every 10 s, so a player's
+/// log shows how the game ran. Started before the first scene and kept across scenes.
 /// </summary>
 public static class PerfLog
 {
@@ -30,19 +29,23 @@ public static class PerfLog
     }
 }
 
-/// <summary>Counts frames for PerfLog and hands it a line every 10 s.</summary>
+/// <summary>Counts frames for PerfLog and hands it a line every 10 s. The clock is the real one:
+/// in a player's game unscaled time is the same, but with a capture frame rate (the scripted runs)
+/// unscaled time steps ahead by 1/rate a frame and would report that rate, not how the game ran.</summary>
 public class PerfLogTicker : MonoBehaviour
 {
     int frames;
-    float since, worst;
+    float start = -1f, prev, worst;
 
     void Update()
     {
-        float dt = Time.unscaledDeltaTime;
-        frames++; since += dt;
-        if (dt > worst) worst = dt;
-        if (since < PerfLog.Every) return;
-        PerfLog.Write(frames / since, worst * 1000f);
-        frames = 0; since = 0f; worst = 0f;
+        float now = Time.realtimeSinceStartup;
+        if (start < 0f) { start = prev = now; return; }
+        frames++;
+        worst = Mathf.Max(worst, now - prev);
+        prev = now;
+        if (now - start < PerfLog.Every) return;
+        PerfLog.Write(frames / (now - start), worst * 1000f);
+        frames = 0; start = now; worst = 0f;
     }
 }

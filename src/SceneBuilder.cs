@@ -173,32 +173,32 @@ public static class SceneBuilder
         Part(PrimitiveType.Cube, Empty("Model", boat.transform, Vector3.zero), new Vector3(0f, .2f, 0f), new Vector3(1.4f, .5f, 3.6f), wood);
         g.fishingBoatPrefab = boat;
 
-        g.sheepPrefab = Animal(p, "Sheep", new Vector3(.6f, .6f, 1f), Mat(new Color(.9f, .88f, .82f)));
-        g.cowPrefab = Animal(p, "Cow", new Vector3(.9f, 1.1f, 2f), Mat(new Color(.5f, .35f, .24f)));
+        g.sheepPrefab = AnimalPrefab(p, "Sheep", new Vector3(.6f, .6f, 1f), Mat(new Color(.9f, .88f, .82f)));
+        g.cowPrefab = AnimalPrefab(p, "Cow", new Vector3(.9f, 1.1f, 2f), Mat(new Color(.5f, .35f, .24f)));
         var post = Empty("Post", p, Vector3.zero);
         Part(PrimitiveType.Cylinder, post, new Vector3(0f, 1.4f, 0f), new Vector3(.35f, 1.4f, .35f), wood);
         g.postPrefab = post.gameObject;
-        g.shoalPrefab = Shoal(p, Vector3.zero);
+        g.shoalPrefab = Shoal(p);
 
-        Building(g, p, BuildKind.TownCenter, new Vector2(8f, 8f), 6f, stone);
-        Building(g, p, BuildKind.House, new Vector2(5f, 5f), 3.5f, plaster);
-        Building(g, p, BuildKind.StoneHouse, new Vector2(5f, 5f), 4f, stone);
-        Building(g, p, BuildKind.Granary, new Vector2(5f, 5f), 4f, wood);
-        Building(g, p, BuildKind.Mill, new Vector2(5f, 5f), 6f, plaster);
-        Building(g, p, BuildKind.Synagogue, new Vector2(10f, 10f), 7f, stone);
-        Building(g, p, BuildKind.Tower, new Vector2(4f, 4f), 10f, stone);
-        Building(g, p, BuildKind.Market, new Vector2(4f, 4f), 3f, roof);
-        Building(g, p, BuildKind.Mikveh, new Vector2(7f, 7f), 3.5f, stone);
+        BuildingPrefab(g, p, BuildKind.TownCenter, new Vector2(8f, 8f), 6f, stone);
+        BuildingPrefab(g, p, BuildKind.House, new Vector2(5f, 5f), 3.5f, plaster);
+        BuildingPrefab(g, p, BuildKind.StoneHouse, new Vector2(5f, 5f), 4f, stone);
+        BuildingPrefab(g, p, BuildKind.Granary, new Vector2(5f, 5f), 4f, wood);
+        BuildingPrefab(g, p, BuildKind.Mill, new Vector2(5f, 5f), 6f, plaster);
+        BuildingPrefab(g, p, BuildKind.Synagogue, new Vector2(10f, 10f), 7f, stone);
+        BuildingPrefab(g, p, BuildKind.Tower, new Vector2(4f, 4f), 10f, stone);
+        BuildingPrefab(g, p, BuildKind.Market, new Vector2(4f, 4f), 3f, roof);
+        BuildingPrefab(g, p, BuildKind.Mikveh, new Vector2(7f, 7f), 3.5f, stone);
         // The pen is open ground for its flock, and the quay stands over the water.
-        Building(g, p, BuildKind.Farm, new Vector2(10f, 9f), .4f, wood, false);
-        Building(g, p, BuildKind.Dock, new Vector2(6f, 8f), .4f, wood, false);
+        BuildingPrefab(g, p, BuildKind.Farm, new Vector2(10f, 9f), .4f, wood, false);
+        BuildingPrefab(g, p, BuildKind.Dock, new Vector2(6f, 8f), .4f, wood, false);
 
         // A wall piece is WallTool.SegLen long and stretched along its x.
-        Building(g, p, BuildKind.Palisade, new Vector2(WallTool.SegLen, .8f), 3f, wood);
+        BuildingPrefab(g, p, BuildKind.Palisade, new Vector2(WallTool.SegLen, .8f), 3f, wood);
 
         // The gate: one collider over the whole gateway for taps, two posts, two leaves on hinges,
         // and the door obstacle that Gate switches off while it stands open.
-        var gate = Building(g, p, BuildKind.Gate, new Vector2(9.2f, 1f), 0f, wood, false);
+        var gate = BuildingPrefab(g, p, BuildKind.Gate, new Vector2(9.2f, 1f), 0f, wood, false);
         var gm = gate.model;
         var tap = gate.gameObject.AddComponent<BoxCollider>();
         tap.center = new Vector3(0f, 1.75f, 0f); tap.size = new Vector3(9.2f, 3.5f, 1f);
@@ -210,7 +210,7 @@ public static class SceneBuilder
         Part(PrimitiveType.Cube, gc.hingeL, new Vector3(2f, 1.5f, 0f), new Vector3(4f, 3f, .2f), wood);
         Part(PrimitiveType.Cube, gc.hingeR, new Vector3(-2f, 1.5f, 0f), new Vector3(4f, 3f, .2f), wood);
         gc.door = Block(Empty("Door", gate.transform, Vector3.zero).gameObject, new Vector3(9.2f, 3f, .8f));
-        return Animal(p, "Chicken", new Vector3(.3f, .3f, .4f), plaster);
+        return AnimalPrefab(p, "Chicken", new Vector3(.3f, .3f, .4f), plaster);
     }
 
     /// A figure with a Unit (and its NavMeshAgent) and UnitAnim on the root. The offices carry
@@ -255,7 +255,7 @@ public static class SceneBuilder
 
     /// Sheep, cow and chicken: a body under the root (Chicken bobs its first child); Game adds
     /// Animal and ProceduralBob to the animals.
-    static GameObject Animal(Transform holder, string name, Vector3 size, Material m)
+    static GameObject AnimalPrefab(Transform holder, string name, Vector3 size, Material m)
     {
         var root = Empty(name, holder, Vector3.zero);
         Part(PrimitiveType.Cube, root, new Vector3(0f, size.y * .5f + .2f, 0f), size, m).name = "Body";
@@ -265,7 +265,7 @@ public static class SceneBuilder
     /// A building prefab: Building on the root, its "Model" (which Building grows while it is
     /// built) with one box whose collider takes taps and blocks placement (none at height 0), and a
     /// carving obstacle.
-    static Building Building(Game g, Transform holder, BuildKind k, Vector2 foot, float height, Material m, bool block = true)
+    static Building BuildingPrefab(Game g, Transform holder, BuildKind k, Vector2 foot, float height, Material m, bool block = true)
     {
         var root = Empty(k.ToString(), holder, Vector3.zero).gameObject;
         var b = root.AddComponent<Building>();
@@ -355,9 +355,9 @@ public static class SceneBuilder
 
     /// A fishing shoal: a node that refills, a collider for taps, and the ripple rings
     /// ShoalRipples animates.
-    static GameObject Shoal(Transform parent, Vector3 at)
+    static GameObject Shoal(Transform parent)
     {
-        var go = Empty("Shoal", parent, at).gameObject;
+        var go = Empty("Shoal", parent, Vector3.zero).gameObject;
         var n = go.AddComponent<ResourceNode>();
         n.type = Res.Grain; n.isShoal = true; n.radius = 1.5f;
         go.AddComponent<SphereCollider>().radius = 2f;

@@ -5,8 +5,8 @@ using UnityEngine.AI;
 
 /// <summary>
 /// Makes sure the town has stone to quarry: at least three stone nodes within 40 m of the Town
-/// Center. Where the scene holds fewer, the missing ones are placed on free, walkable ground 20 to
-/// 38 m out (inside the palisade), away from roads, the river and other nodes, starting on the side
+/// Center. Where the scene holds fewer, the missing ones are placed on free, walkable ground 26 to
+/// 38 m out (past the first houses, inside the palisade), away from roads, the river and other nodes, starting on the side
 /// away from the river; failing that, on explored ground just outside the palisade (50 to 64 m). A
 /// new stone copies a stone of the scene (model, collider, amount) or is a plain grey rock. The
 /// spots depend only on the scene, so a saved town finds its stones again. Runs at every town's
@@ -36,7 +36,7 @@ public static class StoneFinder
         var template = stones.FirstOrDefault();
         // Spots go round from the side facing away from the river, 15° at a time to either hand.
         float away = town.x < Roads.RiverX(town.z) ? 180f : 0f;
-        foreach (var band in new[] { new Vector2(20f, 38f), new Vector2(50f, 64f) })
+        foreach (var band in new[] { new Vector2(26f, 38f), new Vector2(50f, 64f) })
             for (float r = band.x; r <= band.y && have + Placed < Want; r += 3f)
                 for (int s = 0; s < 24 && have + Placed < Want; s++)
                 {

@@ -97,7 +97,12 @@ namespace UnityEngine
         {
             get
             {
-                if (DrivingCanvas) return new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+                if (DrivingCanvas)
+                {
+                    // a screen canvas sits at the screen centre whatever object holds it
+                    var centre = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+                    return parentRaw == null ? centre : parentRaw.InverseTransformPoint(centre);
+                }
                 var p = AnchorReference() + anchoredPos;
                 return new Vector3(p.x, p.y, localPos.z);
             }
@@ -111,7 +116,14 @@ namespace UnityEngine
 
         internal override Vector3 LocalScaleValue
         {
-            get { var c = DrivingCanvas; if (c) { float f = c.scaleFactor; return new Vector3(f, f, f); } return localScl; }
+            get
+            {
+                var c = DrivingCanvas;
+                if (!c) return localScl;
+                float f = c.scaleFactor;
+                var ps = parentRaw != null ? parentRaw.lossyScale : Vector3.one;
+                return new Vector3(f / ps.x, f / ps.y, f / ps.z);
+            }
         }
 
         /// <summary>Corners in world space: bottom-left, top-left, top-right, bottom-right.</summary>

@@ -166,6 +166,8 @@ namespace UnityEngine
             else Engine.ReplaceRoot(old, this);
             foreach (var c in old.children) { c.parentRaw = this; children.Add(c); }
             old.children.Clear();
+            // a RectTransform keeps x and y as an anchored position, worked out from the parent's rect
+            localPosition = old.localPos;
             old.destroyed = true;
         }
     }

@@ -1,7 +1,8 @@
 // Stand-in for TextMeshPro (a Unity package): the text components keep their text and style, and
-// measure the text with a plain estimate instead of font data: a glyph is 0.55 of the font size wide
-// (0.6 bold), a space 0.25, a line 1.2 high. Rich-text tags are left out of the measure (<size> and
-// <b> change it), words wrap at the rect's width, and auto-sizing picks the largest size that fits.
+// measure the text with a plain estimate instead of font data: a glyph is 0.5 of the font size wide
+// (0.55 bold) and a space 0.25, about what a proportional font gives for mixed text; a line is 1.2
+// high. Rich-text tags are left out of the measure (<size> and <b> change it), words wrap at the
+// rect's width, and auto-sizing picks the largest size that fits.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -235,7 +236,7 @@ namespace TMPro
         float Advance(Glyph g, float baseSize)
         {
             float size = g.Size(baseSize);
-            return (g.C == ' ' || g.C == '\t' ? 0.25f : g.Bold ? 0.6f : 0.55f) * size + m_characterSpacing * 0.01f * size;
+            return (g.C == ' ' || g.C == '\t' ? 0.25f : g.Bold ? 0.55f : 0.5f) * size + m_characterSpacing * 0.01f * size;
         }
 
         /// <summary>Lines broken at newlines and, when a width is given, between words (a word longer
