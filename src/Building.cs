@@ -139,7 +139,9 @@ public class Building : MonoBehaviour
                 var u = Game.I.SpawnUnit(k, p, team);
                 if (k == UnitKind.Villager)
                 {
-                    var wood = Game.I.NearestNode(u.transform.position, Res.Wood, 50f); if (wood) u.CmdGather(wood);
+                    // A new villager goes to the nearest wood.
+                    var wood = Game.I.NearestNode(u.transform.position, Res.Wood, 50f);
+                    if (wood) u.CmdGather(wood);
                     // Only villagers follow the rally point.
                     if (rally.HasValue) u.CmdMove(rally.Value);
                 }

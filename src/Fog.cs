@@ -59,8 +59,8 @@ public class Fog : MonoBehaviour
     /// <paramref name="anchor"/> (of <paramref name="from"/> when the anchor is default; reach 0 is
     /// the whole map) and widens to the whole map when that area holds none, so false means the
     /// land is explored. Cells by the river are skipped, as Unit.Go refuses them, and so are cells
-    /// on the far bank. With an anchor (a stuck or riverside explorer) the anchor's own
-    /// spot is skipped too, so a reroute picks another frontier.
+    /// on the far bank. With an anchor (a stuck or riverside explorer) the anchor's own spot is
+    /// skipped too, so a reroute picks another frontier.
     /// </summary>
     public bool FindFrontier(Vector3 from, out Vector3 goal, Vector3 anchor, float reach)
     {

@@ -1403,7 +1403,7 @@ public class M01Letter : MonoBehaviour
 
     public void FrameShamashAndPath()
     {
-        if (Shamash == null) return;
+        if (Shamash == null || Boarded) return;
         if (Game.I != null) Game.I.Select(new[] { Shamash }, false);
         if (CameraRig.I == null) return;
         Vector3 at = Shamash.transform.position;

@@ -6,11 +6,12 @@ using UnityEngine.AI;
 /// <summary>
 /// Makes sure the town has stone to quarry: at least three stone nodes within 40 m of the Town
 /// Center. Where the scene holds fewer, the missing ones are placed on free, walkable ground 26 to
-/// 38 m out (past the first houses, inside the palisade), away from roads, the river and other nodes, starting on the side
-/// away from the river; failing that, on explored ground just outside the palisade (50 to 64 m). A
-/// new stone copies a stone of the scene (model, collider, amount) or is a plain grey rock. The
-/// spots depend only on the scene, so a saved town finds its stones again. Runs at every town's
-/// start (Bootstrap); Placed and NearTown count what the last run placed.
+/// 38 m out (past the first houses, inside the palisade), away from roads, the river and other
+/// nodes, starting on the side away from the river; failing that, on explored ground just outside
+/// the palisade (50 to 64 m). A new stone copies a stone of the scene (model, collider, amount) or
+/// is a plain grey rock. The spots depend only on the scene, so a saved town finds its stones
+/// again. Runs at every town's start (Bootstrap); Placed and NearTown count what the last run
+/// placed.
 /// </summary>
 public static class StoneFinder
 {

@@ -14,16 +14,63 @@ public static class GameHost
 {
     public static readonly List<string> Log = new List<string>();
 
-    public static void Boot()
+    /// <summary>A fresh start of the program; with sameProfile the saves of the run before stay.</summary>
+    public static void Boot(bool sameProfile = false)
     {
         Engine.Shutdown();
+        FreshStatics();
         Engine.PrintLog = false;
+        Engine.FastFrames = true;
         Engine.Version = Player.Version;
-        Engine.DataPath = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+        if (!sameProfile) Engine.DataPath = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
         Log.Clear();
         Engine.Boot(Player.Scenes);
         Application.logMessageReceived += (c, s, t) => Log.Add(t == LogType.Exception ? "EXCEPTION " + c + "\n" + s : c);
         Time.captureFramerate = 30;
+    }
+
+    static List<(System.Reflection.FieldInfo f, object v, object[] items)> statics;
+    /// <summary>A new process starts the game's static state afresh: every static field of the game's own
+    /// classes gets back the value it had before the first boot (collections their first contents).</summary>
+    public static void FreshStatics()
+    {
+        const System.Reflection.BindingFlags F = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public
+            | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+        if (statics == null)
+        {
+            statics = new List<(System.Reflection.FieldInfo, object, object[])>();
+            foreach (var t in typeof(Game).Assembly.GetTypes())
+            {
+                if (t.IsGenericTypeDefinition) continue;
+                foreach (var f in t.GetFields(F))
+                {
+                    if (f.IsLiteral || f.IsInitOnly) continue;
+                    var v = f.GetValue(null);
+                    object[] items = null;
+                    if (v is System.Collections.IDictionary d)
+                    {
+                        var l = new List<object>();
+                        var en = d.GetEnumerator();
+                        while (en.MoveNext()) l.Add(en.Entry);
+                        items = l.ToArray();
+                    }
+                    else if (v is System.Collections.IEnumerable e && !(v is string) && v.GetType().GetMethod("Clear", Type.EmptyTypes) != null)
+                        items = e.Cast<object>().ToArray();
+                    statics.Add((f, v, items));
+                }
+            }
+            return;
+        }
+        foreach (var (f, v, items) in statics)
+        {
+            if (items == null || v == null) { f.SetValue(null, v); continue; }
+            f.SetValue(null, v);
+            if (v is System.Collections.IDictionary d) { d.Clear(); foreach (System.Collections.DictionaryEntry e in items) d.Add(e.Key, e.Value); continue; }
+            var t = v.GetType();
+            t.GetMethod("Clear", Type.EmptyTypes).Invoke(v, null);
+            var add = t.GetMethods().FirstOrDefault(m => m.Name == "Add" && m.GetParameters().Length == 1);
+            if (add != null) foreach (var i in items) add.Invoke(v, new[] { i });
+        }
     }
 
     /// <summary>Steps frames until the condition holds; fails the test after the given game seconds.</summary>

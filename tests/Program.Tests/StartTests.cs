@@ -32,11 +32,12 @@ public class StartTests
         GameHost.Click("Build");
         GameHost.Click("House");
         Assert.Equal(BuildKind.House, g.placing);
-        var spot = tc.transform.position + new Vector3(-14f, 0f, -10f);
+        var spot = g.FindBuildSpot(BuildKind.House, tc.transform.position + new Vector3(-14f, 0f, -10f));
         Input2.Look(spot);
         Input2.Tap(Input2.Screen(spot));
-        var house = g.buildings.FirstOrDefault(b => b.kind == BuildKind.House && b.team == Team.Player);
+        var house = g.buildings.FirstOrDefault(b => b && b.kind == BuildKind.House && b.team == Team.Player);
         Assert.NotNull(house);
+        Assert.False(house.complete);
         GameHost.Until(() => house.complete, 120f, "the house built");
         GameHost.NoExceptions();
     }

@@ -92,6 +92,8 @@ namespace UnityEngine
         {
             if (!Booted || QuitRequested) return false;
             var frameStart = clock.Elapsed.TotalSeconds;
+            // what the host did between frames counts as the end of the frame before
+            FlushDestroy();
             Time.Advance();
             PastEndOfFrame = false;
             Fire(EarlyUpdate);
@@ -150,9 +152,13 @@ namespace UnityEngine
             PlayerPrefs.Save();
         }
 
+        /// <summary>A player waits for the display between frames (60 Hz, or the game's target frame rate), also
+        /// when captureFramerate fixes the time step; with FastFrames, frames run back to back (tests).</summary>
+        public static bool FastFrames;
+
         static void Pace(double frameStart)
         {
-            if (Time.captureFramerate > 0) return;
+            if (FastFrames) return;
             int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
             double wait = frameStart + 1.0 / fps - clock.Elapsed.TotalSeconds;
             if (wait > 0.001) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
