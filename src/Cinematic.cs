@@ -612,7 +612,6 @@ public class Cinematic : MonoBehaviour
         t += (kind == Kind.M01Intro || kind == Kind.M01Outro)
             ? Mathf.Min(Time.unscaledDeltaTime, 0.25f) // real seconds, capped so a hitch cannot skip a beat
             : Time.unscaledDeltaTime;
-        if (Time.frameCount % 30 == 0) Debug.Log("TMPDBG cine " + GetInstanceID() + " kind=" + kind + " t=" + t + " playing=" + Playing + " f=" + Time.frameCount);
         if (t >= Length) { Finish(); return; }
 
         if (kind == Kind.M01Intro || kind == Kind.M01Outro) CheckVo();

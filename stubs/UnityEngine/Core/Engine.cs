@@ -152,14 +152,18 @@ namespace UnityEngine
             PlayerPrefs.Save();
         }
 
-        /// <summary>A player waits for the display between frames (60 Hz, or the game's target frame rate), also
-        /// when captureFramerate fixes the time step; with FastFrames, frames run back to back (tests).</summary>
+        /// <summary>With FastFrames, frames run back to back (tests).</summary>
         public static bool FastFrames;
+        /// <summary>Frames per second of real time while captureFramerate fixes the time step. A player draws
+        /// every frame, which bounds its pace; there is no renderer here, so the pace is set: the scripted runs'
+        /// real-time waits were written for a drawing player (between about 90 and 300 frames a second).</summary>
+        public static int CaptureFramesPerSecond = 120;
 
         static void Pace(double frameStart)
         {
             if (FastFrames) return;
-            int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+            int fps = Time.captureFramerate > 0 ? CaptureFramesPerSecond
+                    : Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
             double wait = frameStart + 1.0 / fps - clock.Elapsed.TotalSeconds;
             if (wait > 0.001) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
         }
