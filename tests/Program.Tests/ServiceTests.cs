@@ -48,7 +48,7 @@ public class ServiceTests
             Assert.Equal(BugReport.VersionCode, p.versionCode);
             Assert.Equal("1920x1080", p.screen);
             Assert.Equal("landscape", p.orientation);
-            Assert.Equal(SceneManagerName(), p.scene);
+            Assert.Equal("Speyer1084", p.scene);
             Assert.Equal(wood, p.stats.wood);
             Assert.Equal(units, p.stats.units);
             Assert.Equal(0, p.stats.raid);
@@ -126,8 +126,6 @@ public class ServiceTests
             GameHost.NoExceptions();
         }
     }
-
-    static string SceneManagerName() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
 
     // ---------------------------------------------------------------- 2.22 the update check
 
