@@ -63,7 +63,10 @@ public static class SceneBuilder
         if (Roads.Worms) { Put(g, BuildKind.Synagogue, -2f, 30f); Put(g, BuildKind.Mikveh, 14f, -14f); }
         Nodes(g);
 
-        new GameObject("RaidDirector").AddComponent<RaidDirector>();
+        // The river landing comes ashore on the town's bank: its default point lies in the water,
+        // beyond the 8 m a spawn looks for ground, or on the far bank across the river from the town.
+        var raids = new GameObject("RaidDirector").AddComponent<RaidDirector>();
+        raids.spawnPoints[3] = new Vector3(Roads.RiverX(95f) - 12f, 0f, 95f);
         new GameObject("TouchController").AddComponent<TouchController>();
         // HUD starts before Bootstrap, whose Start opens the menu or the campaign through it.
         new GameObject("HUD").AddComponent<HUD>();
