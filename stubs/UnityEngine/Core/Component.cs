@@ -34,6 +34,17 @@ namespace UnityEngine
         public void SendMessage(string methodName, object value) => gameObjectRaw.SendMessage(methodName, value);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => gameObjectRaw.SendMessage(methodName, value, options);
 
+        /// <summary>The enabled switch of Behaviour, Renderer, Collider and LODGroup: turning it on in an active
+        /// object wakes the component, turning it off disables it.</summary>
+        internal void SwitchEnabled(ref bool flag, bool value)
+        {
+            if (flag == value) return;
+            flag = value;
+            if (gameObjectRaw == null || destroyed) return;
+            if (value) Engine.WakeComponent(this);
+            else Engine.DisableComponent(this);
+        }
+
         /// <summary>Whether the component counts as enabled (Behaviour, Renderer and Collider have a switch).</summary>
         internal virtual bool EnabledFlag => true;
 
@@ -55,18 +66,7 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         [SerializeField] internal bool enabledRaw = true;
-        public bool enabled
-        {
-            get => enabledRaw;
-            set
-            {
-                if (enabledRaw == value) return;
-                enabledRaw = value;
-                if (gameObjectRaw == null || destroyed) return;
-                if (value) Engine.WakeComponent(this);
-                else Engine.DisableComponent(this);
-            }
-        }
+        public bool enabled { get => enabledRaw; set => SwitchEnabled(ref enabledRaw, value); }
         internal override bool EnabledFlag => enabledRaw;
         public bool isActiveAndEnabled => enabledRaw && gameObjectRaw != null && gameObjectRaw.activeInHierarchy;
     }

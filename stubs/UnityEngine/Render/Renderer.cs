@@ -15,18 +15,7 @@ namespace UnityEngine
         [NonSerialized] HashSet<Material> instances;
         [NonSerialized] MaterialPropertyBlock block;
 
-        public bool enabled
-        {
-            get => enabledSelf;
-            set
-            {
-                if (enabledSelf == value) return;
-                enabledSelf = value;
-                if (gameObjectRaw == null || destroyed) return;
-                if (value) Engine.WakeComponent(this);
-                else Engine.DisableComponent(this);
-            }
-        }
+        public bool enabled { get => enabledSelf; set => SwitchEnabled(ref enabledSelf, value); }
         internal override bool EnabledFlag => enabledSelf;
 
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -164,18 +153,7 @@ namespace UnityEngine
         [SerializeField] float[] fades = new float[0];
         [SerializeField] Renderer[][] lodRenderers = new Renderer[0][];
 
-        public bool enabled
-        {
-            get => enabledSelf;
-            set
-            {
-                if (enabledSelf == value) return;
-                enabledSelf = value;
-                if (gameObjectRaw == null || destroyed) return;
-                if (value) Engine.WakeComponent(this);
-                else Engine.DisableComponent(this);
-            }
-        }
+        public bool enabled { get => enabledSelf; set => SwitchEnabled(ref enabledSelf, value); }
         internal override bool EnabledFlag => enabledSelf;
 
         public int lodCount => heights.Length;

@@ -27,18 +27,7 @@ namespace UnityEngine
         [SerializeField] internal bool enabledRaw = true;
         public bool isTrigger { get; set; }
 
-        public bool enabled
-        {
-            get => enabledRaw;
-            set
-            {
-                if (enabledRaw == value) return;
-                enabledRaw = value;
-                if (gameObjectRaw == null || destroyed) return;
-                if (value) Engine.WakeComponent(this);
-                else Engine.DisableComponent(this);
-            }
-        }
+        public bool enabled { get => enabledRaw; set => SwitchEnabled(ref enabledRaw, value); }
         internal override bool EnabledFlag => enabledRaw;
 
         internal override void OnEngineEnable() { if (!WorldState.colliders.Contains(this)) WorldState.colliders.Add(this); }
