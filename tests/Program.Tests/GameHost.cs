@@ -91,6 +91,21 @@ public static class GameHost
         Until(() => MainMenu.Showing, 20f, "the title screen");
     }
 
+    /// <summary>Every toast since FreePlay, in order.</summary>
+    public static readonly List<string> Toasts = new List<string>();
+
+    /// <summary>Boots to the title and picks Free Play with the tutorial done; toasts are gathered from here on.</summary>
+    public static Game FreePlay()
+    {
+        BootToTitle();
+        PlayerPrefs.SetInt("shum_tut_done", 1);
+        Click("Free Play");
+        Until(() => !MainMenu.Showing && Time.timeScale > 0f, 10f, "free play");
+        Toasts.Clear();
+        Game.I.onToast += Toasts.Add;
+        return Game.I;
+    }
+
     /// <summary>The active button whose label or object name is the given text.</summary>
     public static Button FindButton(string label)
         => UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)

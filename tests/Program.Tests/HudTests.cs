@@ -12,7 +12,7 @@ public class HudTests
     [Fact]
     public void Pause_StopsTime_AndResumeStartsIt()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Pause");
         Assert.True(GameSpeed.Paused);
         Assert.Equal(0f, Time.timeScale);
@@ -24,7 +24,7 @@ public class HudTests
     [Fact]
     public void Speed_TogglesTwiceAsFast()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Speed");
         Assert.Equal(2, GameSpeed.Speed);
         Assert.Equal(2f, Time.timeScale);
@@ -35,7 +35,7 @@ public class HudTests
     [Fact]
     public void Idle_SelectsTheIdleVillagers()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         var men = g.units.Where(u => u.team == Team.Player && u.kind == UnitKind.Villager).ToList();
         men[0].CmdExplore();                     // one busy man stays out of it
         Hud.Tap("Idle");
@@ -45,7 +45,7 @@ public class HudTests
     [Fact]
     public void Alarm_SendsMenToShelter_AndAllClearBringsThemOut()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         Hud.Tap("Alarm");
         Assert.True(g.alarm);
         Assert.Contains(g.units, u => u.team == Team.Player && u.state == Unit.State.Garrison);
@@ -58,7 +58,7 @@ public class HudTests
     [Fact]
     public void Menu_OpensTheSettings_AndCloseShutsThem()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Menu");
         Assert.True(HUD.I.SettingsOpen);
         Hud.Tap("Close");
@@ -68,7 +68,7 @@ public class HudTests
     [Fact]
     public void Compass_ShowsOffNorth_AndSnapsTheViewNorth()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Assert.Null(Hud.Find("Round_compass"));
         CameraRig.I.TwistBy(90f);
         GameHost.Seconds(1f);
@@ -81,7 +81,7 @@ public class HudTests
     [Fact]
     public void Sefer_OpensTheBook()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Sefer");
         Assert.True(CodexUI.I.IsOpen);
     }
@@ -89,7 +89,7 @@ public class HudTests
     [Fact]
     public void Build_House_RotateTurnCancel_PlaceTheGhost()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         g.Select(g.units.Where(u => u.kind == UnitKind.Villager && u.team == Team.Player));
         g.res[Res.Wood] = 0;
         Hud.Tap("Build");
@@ -113,7 +113,7 @@ public class HudTests
     [Fact]
     public void Build_Wall_ConfirmLaysSections_AndGateCancelEndsTheTool()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter);
         Hud.Rich(g);
         Input2.Look(tc.transform.position + new Vector3(-30f, 0f, -20f));
@@ -137,7 +137,7 @@ public class HudTests
     [Fact]
     public void Explore_SendsTheUnitOut_AndStopHaltsIt()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         var scout = g.units.First(u => u.team == Team.Player && u.kind == UnitKind.Scout);
         g.Select(new[] { scout });
         Hud.Tap("Explore");
@@ -149,7 +149,7 @@ public class HudTests
     [Fact]
     public void Train_VillagerScoutAndBoat_JoinTheQueues()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         Hud.Rich(g);
         var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter);
         g.SelectBuilding(tc);
@@ -165,7 +165,7 @@ public class HudTests
     [Fact]
     public void Appoint_ShochetRovAndDayan_StandUp()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         Hud.Rich(g);
         foreach (var (k, label, unit) in new[] {
             (BuildKind.ShochetHouse, "Appoint", UnitKind.Shochet), (BuildKind.Synagogue, "Appoint rov", UnitKind.Rov),
@@ -180,7 +180,7 @@ public class HudTests
     [Fact]
     public void HireAShamash_AtTheShul()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         Hud.Rich(g);
         g.SelectBuilding(Hud.Place(g, BuildKind.Synagogue));
         Hud.Tap("Hire a Shamash");
@@ -191,7 +191,7 @@ public class HudTests
     [Fact]
     public void BeisMedrash_LearnSendsMenIn_AndUpgradeAddsSeats()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         var hall = Hud.Place(g, BuildKind.BeisMedrash);
         g.SelectBuilding(hall);
         Hud.Tap("Learn");
@@ -204,7 +204,7 @@ public class HudTests
     [Fact]
     public void Farm_BuySheepAndCow_ComeToThePen()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         Hud.Rich(g);
         var farm = Hud.Place(g, BuildKind.Farm);
         g.SelectBuilding(farm);
@@ -219,7 +219,7 @@ public class HudTests
     [Fact]
     public void BringToTheShochet_FromTheAnimal_AndFromHisHouse()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         Hud.Rich(g);
         var house = Hud.Place(g, BuildKind.ShochetHouse);
         g.Appoint(UnitKind.Shochet, house);
@@ -238,7 +238,7 @@ public class HudTests
     [Fact]
     public void GatherTheMinyan_WalksIdleMenToTheShul()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         var shul = Hud.Place(g, BuildKind.Synagogue);
         g.SelectBuilding(shul);
         Minyan.ForceWindow(Minyan.Kind.Mincha, 60f);
@@ -251,7 +251,7 @@ public class HudTests
     [Fact]
     public void KehillahCard_ChoicesRuleAndCloseTheCard()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         int trust = Kehillah.Trust;
         float silver = g.res[Res.Silver];
         Kehillah.DebugRuling(0);
@@ -269,7 +269,7 @@ public class HudTests
     [Fact]
     public void Settings_VolumesAndMute_StepAndAreSaved()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Menu");
         Hud.Tap("Master");                       // full wraps to silent
         Hud.Tap("Music");                        // 60% steps to 80%
@@ -293,7 +293,7 @@ public class HudTests
     [Fact]
     public void Settings_DisplayResolutionAndUiSize_Change()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Menu");
         bool fs = DisplaySettings.Fullscreen;
         Hud.Tap("Display");
@@ -312,7 +312,7 @@ public class HudTests
     [Fact]
     public void CheckForUpdate_FindsANewerBuild_ThenOpensTheStore()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         // The boot's own check goes to the published address, which is not served here.
         Hud.UntilRealTime(() => UpdateCheck.Status == UpdateCheck.State.Failed, "the boot's check");
         var json = Path.Combine(Application.persistentDataPath, "version.json");     // this boot's own folder
@@ -328,7 +328,7 @@ public class HudTests
     [Fact]
     public void ReportAProblem_OpensTheReport()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Menu");
         Hud.Tap("Report a problem");
         GameHost.Until(() => GameHost.FindButton("Cancel") != null, 5f, "the report panel");
@@ -342,7 +342,7 @@ public class HudTests
     [Fact]
     public void Quit_SavesAndAsks()
     {
-        Hud.FreePlay();
+        GameHost.FreePlay();
         Hud.Tap("Menu");
         Hud.Tap("Quit");
         Assert.True(DesktopQuit.ConfirmOpen);
@@ -355,7 +355,7 @@ public class HudTests
     [Fact]
     public void Toast_ShowsTheLine_ForAFewSeconds()
     {
-        var g = Hud.FreePlay();
+        var g = GameHost.FreePlay();
         g.Toast("A line for the town");
         GameHost.Frames(1);
         var text = HUD.I.ToastRect.GetComponentInChildren<TMPro.TMP_Text>();
@@ -370,16 +370,6 @@ public class HudTests
 /// hidden or disabled button does nothing.</summary>
 static class Hud
 {
-    /// <summary>From the title: Free Play, the tutorial already done.</summary>
-    public static Game FreePlay()
-    {
-        GameHost.BootToTitle();
-        PlayerPrefs.SetInt("shum_tut_done", 1);
-        GameHost.Click("Free Play");
-        GameHost.Until(() => !MainMenu.Showing && Time.timeScale > 0f, 10f, "free play");
-        return Game.I;
-    }
-
     /// <summary>A shown HUD button whose label or object name is the given text, or null.</summary>
     public static Button Find(string label)
         => HUD.I.SafeRoot.GetComponentsInChildren<Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy

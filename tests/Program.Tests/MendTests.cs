@@ -12,7 +12,7 @@ public class MendTests
     [Fact]
     public void Gate_OpensForOurVillager_AndShutsAgainstARaider()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         // A finished gate in the ring's west gap, laid across the road as the wall tool lays it.
         var c = Roads.RingCrossings().First(x => x.p.x < -40f);
         var gp = new Vector3(c.p.x, 0f, c.p.y); gp.y = Game.GroundY(gp);
@@ -55,7 +55,7 @@ public class MendTests
     [Fact]
     public void Tower_ShootsARaiderInRange()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         // The west watchtower; the spot is in its 24 m range and out of the other tower's and the Town Center's.
         var tower = g.buildings.Where(b => b.kind == BuildKind.Tower && b.team == Team.Player).OrderBy(b => b.transform.position.x).First();
         var raider = g.SpawnUnit(UnitKind.Raider, tower.transform.position + new Vector3(0f, 0f, -21f), Team.Enemy);
@@ -84,7 +84,7 @@ public class MendTests
     [Fact]
     public void TrainedVillager_WalksToTheNearestWood()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter);
         var before = g.units.ToList();
         g.SelectBuilding(tc);
@@ -121,19 +121,5 @@ public class MendTests
 /// <summary>Helpers for MendTests and WorldTests.</summary>
 public static class MendTown
 {
-    public static readonly List<string> Toasts = new List<string>();
-
-    /// <summary>Boots to the title and picks Free Play with the tutorial done; toasts are gathered from here on.</summary>
-    public static Game FreePlay()
-    {
-        GameHost.BootToTitle();
-        PlayerPrefs.SetInt("shum_tut_done", 1);
-        GameHost.Click("Free Play");
-        GameHost.Until(() => !MainMenu.Showing && Time.timeScale > 0f, 10f, "free play");
-        Toasts.Clear();
-        Game.I.onToast += Toasts.Add;
-        return Game.I;
-    }
-
     public static Vector3 Flat(Vector3 v) { v.y = 0f; return v; }
 }

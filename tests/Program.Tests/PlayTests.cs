@@ -16,7 +16,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Tap_SelectsOwnUnit_ReplacingTheLast_NeverAnEnemy()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         Town.TapAt(v[0].transform.position + Vector3.up);
         Assert.Equal(new[] { v[0] }, g.selection);
@@ -35,7 +35,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void BoxDrag_SelectsOwnUnitsInside_EmptyBoxClears_TinyBoxIsATap()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         var r = Town.Raider(g, new Vector3(0f, 0f, -10f));
         Input2.Look(new Vector3(0f, 0f, -6f));
@@ -59,7 +59,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void LongPress_SelectsTheSameKindWithin30m_AMiddleHoldDoesNothing()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         var near = g.SpawnUnit(UnitKind.Villager, v[0].transform.position + new Vector3(0f, 0f, 25f), Team.Player);
         var far = g.SpawnUnit(UnitKind.Villager, v[0].transform.position + new Vector3(35f, 0f, 0f), Team.Player);
@@ -79,7 +79,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void TapOnGround_MovesTheSelectionInAGrid_ALoneManToTheSpot()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         g.Select(v);
         var spot = new Vector3(-12f, 0f, 12f);
@@ -102,7 +102,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void TapOnEnemy_SelectedMenAttack_NotTheShamash_AndGiveUpBeyond30m()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         var r = Town.Raider(g, new Vector3(-4f, 0f, -13f));
         ShamashHire.Dress(v[2]);
@@ -123,7 +123,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void TapOnUnfinishedBuilding_EveryBuilderAddsProgress()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         var house = Town.Put(g, BuildKind.House, new Vector3(-14f, 0f, 10f), complete: false);
         g.Select(new[] { v[0], v[1] });
@@ -135,20 +135,20 @@ public class PlayTests : System.IDisposable
         GameHost.Seconds(1f);
         Assert.Equal(2f / house.def.buildTime, house.progress - p0, 0.01f);
         GameHost.Until(() => house.complete, 10f, "the house built");
-        Assert.Contains("House complete", Town.Toasts);
+        Assert.Contains("House complete", GameHost.Toasts);
         GameHost.NoExceptions();
     }
 
     [Fact]
     public void TapOnShelter_SendsAsManyAsFit_FullRefuses_GoodsLandAndMenHeal()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         var scout = g.units.First(u => u.team == Team.Player && u.kind == UnitKind.Scout);
         var tower = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.Tower);
         g.Select(new[] { scout }.Concat(v));
         Town.TapAt(tower.transform.position + Vector3.up * 2f);
-        Assert.Contains("5 men to the Watchtower, 1 have no room", Town.Toasts);
+        Assert.Contains("5 men to the Watchtower, 1 have no room", GameHost.Toasts);
         Assert.Empty(g.selection);
         GameHost.Until(() => tower.garrison.Count == 5, 30f, "five in the tower");
         Assert.False(v[4].inside);
@@ -158,13 +158,13 @@ public class PlayTests : System.IDisposable
         var last = v[4];
         g.Select(new[] { last });
         Town.TapAt(tower.transform.position + Vector3.up * 2f);
-        Assert.Contains("Watchtower is full", Town.Toasts);
+        Assert.Contains("Watchtower is full", GameHost.Toasts);
         last.carryType = Res.Wood; last.carryAmount = 6f; last.hp = 20f;
         float wood = g.res[Res.Wood];
         var tc = Town.Tc(g);
         g.Select(new[] { last });
         Town.TapAt(tc.transform.position + Vector3.up * 3f);
-        Assert.Contains("1 man to the Town Center", Town.Toasts);
+        Assert.Contains("1 man to the Town Center", GameHost.Toasts);
         GameHost.Until(() => last.inside, 20f, "the man inside");
         Assert.Equal(wood + 6f, g.res[Res.Wood], 0.01f);
         float hp = last.hp;
@@ -176,7 +176,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void TapOnAnimal_WithVillagersTendsTheFlock_WithoutSelectsIt()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         var farm = Town.Put(g, BuildKind.Farm, new Vector3(-16f, 0f, 14f));
         var cow = g.SpawnAnimal(AnimalKind.Cow, farm);
@@ -189,7 +189,7 @@ public class PlayTests : System.IDisposable
         Assert.Same(cow, g.selectedAnimal);
         g.Select(v);
         Town.TapAt(cow.transform.position + Vector3.up * 0.7f);
-        Assert.Contains("Tend the flock", Town.Toasts);
+        Assert.Contains("Tend the flock", GameHost.Toasts);
         Assert.All(v, u => Assert.Equal(Unit.State.Move, u.state));
         f0 = g.res[Res.Grain];
         GameHost.Seconds(3f);
@@ -207,7 +207,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Placement_TapPaysAndStartsTheBuilding_AtTheGhostsYaw_WithTheSelectedBuilders()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         g.Select(new[] { v[0], v[1] });
         float wood = g.res[Res.Wood], silver = g.res[Res.Silver];
@@ -223,7 +223,7 @@ public class PlayTests : System.IDisposable
         Assert.Equal(Town.Flat(spot), Town.Flat(house.transform.position));
         Assert.Equal(270f, house.transform.eulerAngles.y, 0.1f);
         Assert.Null(g.placing);
-        Assert.Contains("House started", Town.Toasts);
+        Assert.Contains("House started", GameHost.Toasts);
         Assert.Equal(Unit.State.Build, v[0].state);
         Assert.Equal(Unit.State.Build, v[1].state);
         GameHost.NoExceptions();
@@ -232,7 +232,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Ghost_RefusedOnABuildingOrTheMapEdge_FarmAwayFromTheRiver_DockOnTheWestBank()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         Town.Put(g, BuildKind.House, new Vector3(-14f, 0f, 10f));       // opens the Farm
         int count = g.buildings.Count;
@@ -241,7 +241,7 @@ public class PlayTests : System.IDisposable
         Town.InFrame(() => g.BeginPlacement(BuildKind.House));
         Town.TapAt(Town.Tc(g).transform.position);
         Assert.False(g.GhostOk);
-        Assert.Equal("Can't build there", Town.Toasts.Last());
+        Assert.Equal("Can't build there", GameHost.Toasts.Last());
         Assert.Equal(BuildKind.House, g.placing);
         // 4 m inside the map edge
         Fog.I.Reveal(new Vector3(-96f, 0f, 30f), 8f);
@@ -280,18 +280,18 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void BeginPlacement_RefusesLockedKindsBeforeCost_ShortStoresAtStartAndOnTheTap()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         foreach (var r in new[] { Res.Wood, Res.Stone, Res.Grain, Res.Silver }) g.res[r] = 0;
         foreach (var (k, why) in new[] {
             (BuildKind.BeisDin, "The kehillah needs a rov first."), (BuildKind.Dock, "Find the Rhine landing first."),
             (BuildKind.Farm, "The kehillah is not ready for this yet."), (BuildKind.ShochetHouse, "The kehillah is not ready for this yet.") })
         {
             Town.InFrame(() => g.BeginPlacement(k));
-            Assert.Equal(why, Town.Toasts.Last());
+            Assert.Equal(why, GameHost.Toasts.Last());
             Assert.Null(g.placing);
         }
         Town.InFrame(() => g.BeginPlacement(BuildKind.House));
-        Assert.Equal("Need 30 Gold  50 Wood", Town.Toasts.Last());
+        Assert.Equal("Need 30 Gold  50 Wood", GameHost.Toasts.Last());
         Assert.Null(g.placing);
 
         // a finished House opens the Farm; stores that fall while the ghost is out end the placement
@@ -301,7 +301,7 @@ public class PlayTests : System.IDisposable
         Assert.Equal(BuildKind.Farm, g.placing);
         g.res[Res.Wood] = 0;
         Town.TapAt(g.FindBuildSpot(BuildKind.Farm, new Vector3(-24f, 0f, 20f)));
-        Assert.Equal("Need 20 Gold  60 Wood  10 Stone", Town.Toasts.Last());
+        Assert.Equal("Need 20 Gold  60 Wood  10 Stone", GameHost.Toasts.Last());
         Assert.Null(g.placing);
         Assert.DoesNotContain(g.buildings, b => b.kind == BuildKind.Farm);
         GameHost.NoExceptions();
@@ -312,7 +312,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void WallDrag_ConfirmPaysThePlan_PostsAtBothEnds_SkipsTheBlocked_BuilderGoesOnToTheNext()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var builder = Town.Villagers(g)[0];
         g.PlaceBuilding(BuildKind.House, new Vector3(-16f, 0f, -8f), 180f, true);   // in the line's way
         Vector3 a = new Vector3(-36f, 0f, -8f), b = new Vector3(-12f, 0f, -8f);
@@ -327,7 +327,7 @@ public class PlayTests : System.IDisposable
         float wood = g.res[Res.Wood];
         g.res[Res.Wood] = 20;
         Town.InFrame(() => WallTool.I.Confirm());
-        Assert.Equal("Need 30 Wood", Town.Toasts.Last());
+        Assert.Equal("Need 30 Wood", GameHost.Toasts.Last());
         Assert.True(WallTool.Active);
         g.res[Res.Wood] = wood;
         g.Select(new[] { builder });
@@ -335,7 +335,7 @@ public class PlayTests : System.IDisposable
         Town.InFrame(() => WallTool.I.Confirm());
         Assert.False(WallTool.Active);
         Assert.Equal(wood - 30f, g.res[Res.Wood]);
-        Assert.Equal("Wall started: 2 sections (1 blocked skipped)", Town.Toasts.Last());
+        Assert.Equal("Wall started: 2 sections (1 blocked skipped)", GameHost.Toasts.Last());
         var walls = g.buildings.Skip(before).ToList();
         Assert.Equal(2, walls.Count);
         Assert.All(walls, w => Assert.True(w.kind == BuildKind.Palisade && !w.complete));
@@ -349,14 +349,14 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Gate_OnARoadCrossing_AcrossTheRoad_OrInPlaceOfAWallSection()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         var cross = Roads.RingCrossings().First(c => c.p.x < -40f);
         var at = new Vector3(cross.p.x, 0f, cross.p.y);
         Town.InFrame(() => WallTool.I.Begin(WallTool.Mode.Gate));
         Town.InFrame(() => WallTool.I.SetGateAt(new Vector3(0f, 0f, -20f)));                 // nowhere near a wall or a road ring
         Town.InFrame(() => WallTool.I.Confirm());
-        Assert.Equal("Drag the gate onto a wall section or a road opening", Town.Toasts.Last());
+        Assert.Equal("Drag the gate onto a wall section or a road opening", GameHost.Toasts.Last());
         Town.InFrame(() => WallTool.I.SetGateAt(at + new Vector3(2f, 0f, 1f)));
         Assert.Equal("Gate 30W 10St  (on the road)", WallTool.I.Summary());
         float wood = g.res[Res.Wood], stone = g.res[Res.Stone];
@@ -369,7 +369,7 @@ public class PlayTests : System.IDisposable
         Assert.Equal(0f, right.x * cross.dir.x + right.z * cross.dir.y, 0.01f);   // its width lies across the road
         Assert.Equal(wood - 30f, g.res[Res.Wood]);
         Assert.Equal(stone - 10f, g.res[Res.Stone]);
-        Assert.Equal("Gate started. Send villagers to build it.", Town.Toasts.Last());
+        Assert.Equal("Gate started. Send villagers to build it.", GameHost.Toasts.Last());
 
         var seg = g.buildings.Where(b => b.kind == BuildKind.Palisade)
             .OrderBy(b => (Town.Flat(b.transform.position) - new Vector3(-44f, 0f, 12f)).magnitude).First();
@@ -389,7 +389,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void GapTracking_GapsOpenFalls_AsAGateAndAWallCloseTheirGaps()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         GameHost.Until(() => WallTool.I.GapsOpen == 4, 3f, "four gaps in the ring");
         var west = Roads.RingCrossings().First(c => c.p.x < -40f);
         Town.InFrame(() => WallTool.I.Begin(WallTool.Mode.Gate));
@@ -416,7 +416,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Boat_FishesAShoal_KeepsTheCatchWithoutADock_ADockTrainsABoat_AndTakesTheCatch()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         var shoal = g.nodes.First(n => n.isShoal && Mathf.Abs(n.transform.position.z - 40f) < 1f);
         var boat = g.SpawnUnit(UnitKind.FishingBoat, shoal.transform.position + new Vector3(0f, 0f, -14f), Team.Player);
@@ -425,14 +425,14 @@ public class PlayTests : System.IDisposable
         Town.TapAt(shoal.transform.position);
         Assert.Equal(BoatMotor.Job.Fish, motor.job);
         float food = g.res[Res.Grain];
-        GameHost.Until(() => Town.Toasts.Contains("Build a dock to land the catch."), 30f, "a full hold");
+        GameHost.Until(() => GameHost.Toasts.Contains("Build a dock to land the catch."), 30f, "a full hold");
         Assert.Equal(12f, motor.carry, 0.5f);
         Assert.Equal(BoatMotor.Job.Idle, motor.job);
         Assert.Equal(food, g.res[Res.Grain]);
 
         var dock = g.PlaceBuilding(BuildKind.Dock, g.SnapDock(new Vector3(50f, 0f, 12f)), 90f, true);
         Assert.True(dock.Train(UnitKind.FishingBoat));
-        GameHost.Until(() => Town.Toasts.Contains("Fishing boat ready"), 13f, "the boat trained");
+        GameHost.Until(() => GameHost.Toasts.Contains("Fishing boat ready"), 13f, "the boat trained");
         var trained = g.units.Last(u => u.kind == UnitKind.FishingBoat);
         Assert.NotSame(boat, trained);
         Assert.True(Roads.InWater(trained.transform.position), "boat at " + trained.transform.position);
@@ -441,7 +441,7 @@ public class PlayTests : System.IDisposable
         // sent to another shoal with its hold full, the first boat lands the catch at the dock
         g.Select(new[] { boat });
         Town.TapAt(g.nodes.First(n => n.isShoal && Mathf.Abs(n.transform.position.z) < 1f).transform.position);
-        GameHost.Until(() => Town.Toasts.Contains("A catch comes in."), 30f, "the catch landed");
+        GameHost.Until(() => GameHost.Toasts.Contains("A catch comes in."), 30f, "the catch landed");
         Assert.True(g.res[Res.Grain] >= food + 12f, "food " + g.res[Res.Grain]);
         GameHost.NoExceptions();
     }
@@ -451,34 +451,34 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void BuyAnimal_RefusesUnfinishedFarmShortStoresAndAFullPen_ArrivesAfterItsWalk_NotToALostFarm()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         var farm = Town.Put(g, BuildKind.Farm, new Vector3(-16f, 0f, 14f), complete: false);
         Assert.False(g.BuyAnimal(farm, AnimalKind.Sheep));
         farm.AddProgress(farm.def.buildTime);
         g.res[Res.Grain] = 10;
         Assert.False(g.BuyAnimal(farm, AnimalKind.Sheep));
-        Assert.Equal("Need 20 Gold  25 Food", Town.Toasts.Last());
+        Assert.Equal("Need 20 Gold  25 Food", GameHost.Toasts.Last());
         g.res[Res.Grain] = 1000;
 
         Assert.True(g.BuyAnimal(farm, AnimalKind.Cow));
-        Assert.Equal("A cow is coming from the barn", Town.Toasts.Last());
+        Assert.Equal("A cow is coming from the barn", GameHost.Toasts.Last());
         GameHost.Seconds(9.5f);
         Assert.Equal(0, Animal.InPen(farm));
         GameHost.Seconds(1f);
         Assert.Equal(1, Animal.InPen(farm));
-        Assert.Contains("A cow joins the pen", Town.Toasts);
+        Assert.Contains("A cow joins the pen", GameHost.Toasts);
         for (int i = 0; i < 7; i++) g.SpawnAnimal(AnimalKind.Sheep, farm);
         float grain = g.res[Res.Grain];
         Assert.False(g.BuyAnimal(farm, AnimalKind.Sheep));
-        Assert.Equal("The pen is full", Town.Toasts.Last());
+        Assert.Equal("The pen is full", GameHost.Toasts.Last());
         Assert.Equal(grain, g.res[Res.Grain]);
 
         var farm2 = Town.Put(g, BuildKind.Farm, new Vector3(-30f, 0f, 4f));
         Assert.True(g.BuyAnimal(farm2, AnimalKind.Sheep));
         farm2.Damage(1e5f);
         GameHost.Seconds(9f);
-        Assert.DoesNotContain("A sheep joins the pen", Town.Toasts);
+        Assert.DoesNotContain("A sheep joins the pen", GameHost.Toasts);
         Assert.DoesNotContain(Animal.All, a => a.farm == farm2);
         GameHost.NoExceptions();
     }
@@ -486,7 +486,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void FarmIncome_MilkIsFood_WoolWaitsForAMarket_LambsGiveNothing()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var market = Town.Put(g, BuildKind.Market, new Vector3(-10f, 0f, 16f));
         var farm = Town.Put(g, BuildKind.Farm, new Vector3(-26f, 0f, 6f));
         g.SpawnAnimal(AnimalKind.Cow, farm);
@@ -508,17 +508,17 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Shochet_RefusesWithoutShochetAnimalOrHouse_OneAtATime_ThenFoodOrGold()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         var farm = Town.Put(g, BuildKind.Farm, new Vector3(-16f, 0f, 14f));
         Assert.Null(g.CallAnimalToShochet());
-        Assert.Equal("The kehillah needs a shochet.", Town.Toasts.Last());
+        Assert.Equal("The kehillah needs a shochet.", GameHost.Toasts.Last());
         g.SpawnUnit(UnitKind.Shochet, new Vector3(-8f, 0f, 8f), Team.Player);
         Assert.Null(g.CallAnimalToShochet());
-        Assert.Equal("No animal to bring", Town.Toasts.Last());
+        Assert.Equal("No animal to bring", GameHost.Toasts.Last());
         var sheep = g.SpawnAnimal(AnimalKind.Sheep, farm);
         g.CallAnimalToShochet();
-        Assert.Equal("Build a Shochet's House first.", Town.Toasts.Last());
+        Assert.Equal("Build a Shochet's House first.", GameHost.Toasts.Last());
         Assert.False(sheep.goingToShochet);
 
         var house = Town.Put(g, BuildKind.ShochetHouse, farm.transform.position + new Vector3(12f, 0f, 0f));
@@ -529,13 +529,13 @@ public class PlayTests : System.IDisposable
         float food = g.res[Res.Grain], silver = g.res[Res.Silver], t0 = g.gameTime;
         var second = g.SpawnAnimal(AnimalKind.Sheep, farm);
         g.CallAnimalToShochet();
-        Assert.Equal("The shochet is already at work.", Town.Toasts.Last());
+        Assert.Equal("The shochet is already at work.", GameHost.Toasts.Last());
         Assert.False(second.goingToShochet);
 
         // the roll: fit gives meat and trust, not fit sells for gold
         GameHost.Until(() => house.GetComponent<ShochetWait>() == null, 8f, "the shochet's work");
-        bool fit = Town.Toasts.Contains("Fit for our table. A blessing on the kehillah.");
-        Assert.NotEqual(fit, Town.Toasts.Any(t => t.StartsWith("It was not fit for our table")));
+        bool fit = GameHost.Toasts.Contains("Fit for our table. A blessing on the kehillah.");
+        Assert.NotEqual(fit, GameHost.Toasts.Any(t => t.StartsWith("It was not fit for our table")));
         if (fit)
         {
             Assert.Equal(food + 40f, g.res[Res.Grain], 0.1f);
@@ -557,7 +557,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Tier_RisesWhenItsRulesHold_PaysEachRise_FallsWhenOneLapses_AndFloorsTrustAtTier3()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         var house = Town.Put(g, BuildKind.ShochetHouse, new Vector3(-14f, 0f, 10f));
         var shochet = g.SpawnUnit(UnitKind.Shochet, house.transform.position + new Vector3(0f, 0f, -6f), Team.Player);
@@ -568,7 +568,7 @@ public class PlayTests : System.IDisposable
         Town.Spawn(g, 1);                                              // 12
         Assert.Equal(1, Kehillah.Tier);
         Assert.Equal(food + 40f, g.res[Res.Grain], 0.1f);
-        Assert.Contains("A first table. The kehillah has a shochet.", Town.Toasts);
+        Assert.Contains("A first table. The kehillah has a shochet.", GameHost.Toasts);
         Assert.Equal("with a shochet", Kehillah.BadgeSub);
 
         // the shochet dies: the tier falls; a new one raises it, and it pays again
@@ -591,7 +591,7 @@ public class PlayTests : System.IDisposable
         Building.Learning = 80f;
         GameHost.Frames(1);
         Assert.Equal(2, Kehillah.Tier);
-        Assert.Contains("A rov stands at the head of the kehillah.", Town.Toasts);
+        Assert.Contains("A rov stands at the head of the kehillah.", GameHost.Toasts);
 
         // 24 people, learning 200, a beis din and three dayanim with the rov
         Town.Put(g, BuildKind.BeisDin, new Vector3(18f, 0f, 14f));
@@ -601,7 +601,7 @@ public class PlayTests : System.IDisposable
         Building.Learning = 200f;
         GameHost.Frames(1);
         Assert.Equal(3, Kehillah.Tier);
-        Assert.Contains("Three dayanim sit. The kehillah has a beis din.", Town.Toasts);
+        Assert.Contains("Three dayanim sit. The kehillah has a beis din.", GameHost.Toasts);
         Kehillah.AddTrust(-100);
         Assert.Equal(40, Kehillah.Trust);
         GameHost.NoExceptions();
@@ -610,7 +610,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Trust_LowSlowsTrainingDrainsTheShulsSilverAndWarns_HighSpeedsTraining()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         Town.Put(g, BuildKind.Synagogue, new Vector3(-20f, 0f, -14f));
         var tc = Town.Tc(g);
@@ -619,7 +619,7 @@ public class PlayTests : System.IDisposable
         float t0 = g.gameTime;
         Town.SilverRate(g, 0.35f + 0.8f - 0.08f);
         Town.TrainTime(g, tc, 7f * 1.1f);
-        GameHost.Until(() => Town.Toasts.Contains("The kehillah is uneasy. Tend to your people."), 40f, "the warning");
+        GameHost.Until(() => GameHost.Toasts.Contains("The kehillah is uneasy. Tend to your people."), 40f, "the warning");
         Assert.InRange(g.gameTime - t0, 45f, 45.2f);
 
         Kehillah.AddTrust(200);
@@ -632,14 +632,14 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void EventCards_StudentWantsStores_ScalesCheckedInFiveSeconds_DisputePutOffComesBackIn25s()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var rov = g.SpawnUnit(UnitKind.Rov, new Vector3(0f, 0f, -8f), Team.Player);
         int trust = Kehillah.Trust;
         g.res[Res.Grain] = 10;
         Kehillah.DebugRuling(2);
         Assert.Equal("student", Kehillah.Current.id);
         Kehillah.ChooseA();
-        Assert.Equal("Need 20 Food and 20 Gold", Town.Toasts.Last());
+        Assert.Equal("Need 20 Food and 20 Gold", GameHost.Toasts.Last());
         Assert.NotNull(Kehillah.Current);
         g.res[Res.Grain] = 100;
         float learning = Building.Learning, silver = g.res[Res.Silver];
@@ -672,12 +672,12 @@ public class PlayTests : System.IDisposable
         Kehillah.DebugOffer(dispute: true);
         Kehillah.ChooseB();
         Assert.Equal(trust + 5, Kehillah.Trust);
-        int questions = Town.Toasts.Count(t => t == "A question for the rov.");
+        int questions = GameHost.Toasts.Count(t => t == "A question for the rov.");
         GameHost.Seconds(24.5f);
         Assert.Null(Kehillah.Current);
         GameHost.Seconds(1f);
         Assert.NotNull(Kehillah.Current);
-        Assert.Equal(questions + 1, Town.Toasts.Count(t => t == "A question for the rov."));
+        Assert.Equal(questions + 1, GameHost.Toasts.Count(t => t == "A question for the rov."));
         GameHost.NoExceptions();
     }
 
@@ -686,7 +686,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void ShamashHire_RefusedShortPausedOnShabbosOrFull_OneAtATime_UpkeepEvery30sUnlessNoSilver()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         var shul = Town.Put(g, BuildKind.Synagogue, new Vector3(-20f, 0f, -14f));
         ShamashHire.ResetForTest();
@@ -737,7 +737,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Raid_FirstWaveAtItsTime_WavesGrowAndLandInTurn_VictoryOnceAllAreBeaten()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var rd = RaidDirector.I;
         rd.StartIn(3f);
         GameHost.Seconds(2.5f);
@@ -746,7 +746,7 @@ public class PlayTests : System.IDisposable
         GameHost.Seconds(1f);
         Assert.Equal(3, Town.Raiders(g).Count);
         Assert.All(Town.Raiders(g), u => Assert.True((Town.Flat(u.transform.position) - rd.spawnPoints[0]).magnitude < 7f));
-        Assert.Contains("Raiders from the fog! (3)", Town.Toasts);
+        Assert.Contains("Raiders from the fog! (3)", GameHost.Toasts);
         Assert.Equal("Raiders! 3 left", rd.StatusText());
 
         // the first wave beaten, the next is still to come
@@ -764,7 +764,7 @@ public class PlayTests : System.IDisposable
         Town.KillRaiders(g);
         GameHost.Frames(2);
         Assert.True(g.gameOver && g.won);
-        Assert.Equal("Speyer holds! The raiders are driven off.", Town.Toasts.Last());
+        Assert.Equal("Speyer holds! The raiders are driven off.", GameHost.Toasts.Last());
         Assert.Equal("Raids over", rd.StatusText());
         GameHost.NoExceptions();
     }
@@ -772,7 +772,7 @@ public class PlayTests : System.IDisposable
     [Fact]
     public void Defeat_WhenTheTownCenterFalls_TheClockTricklesAndMenStop_TheWallToolCloses()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var v = Town.Villagers(g);
         Town.InFrame(() => WallTool.I.Begin(WallTool.Mode.Wall));
         v[0].CmdGather(g.NearestNode(v[0].transform.position, Res.Wood));
@@ -782,7 +782,7 @@ public class PlayTests : System.IDisposable
         GameHost.Frames(2);
         Assert.True(g.gameOver);
         Assert.False(g.won);
-        Assert.Contains("The Town Center has fallen.", Town.Toasts);
+        Assert.Contains("The Town Center has fallen.", GameHost.Toasts);
         Assert.Equal("Defeat", RaidDirector.I.StatusText());
         Assert.False(WallTool.Active);
         float time = g.gameTime, silver = g.res[Res.Silver];
@@ -797,23 +797,9 @@ public class PlayTests : System.IDisposable
     }
 }
 
-/// <summary>Free Play from the title, and what the tests need to set a town up and give input.</summary>
+/// <summary>What the tests need to set a town up and give input.</summary>
 static class Town
 {
-    /// <summary>Every toast of this boot, in order.</summary>
-    public static readonly List<string> Toasts = new List<string>();
-
-    public static Game Start()
-    {
-        GameHost.BootToTitle();
-        PlayerPrefs.SetInt("shum_tut_done", 1);
-        GameHost.Click("Free Play");
-        GameHost.Until(() => !MainMenu.Showing && Time.timeScale > 0f, 10f, "free play");
-        Toasts.Clear();
-        Game.I.onToast += Toasts.Add;
-        return Game.I;
-    }
-
     public static Building Tc(Game g) => g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter);
 
     public static List<Unit> Villagers(Game g)

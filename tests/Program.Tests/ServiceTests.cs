@@ -22,7 +22,7 @@ public class ServiceTests
     [Fact]
     public void BugReport_SendAsksForWords_ThenPostsWhatTheGameBuilds_AndThanks()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         using (var server = new ReportServer())
         {
             BugReport.Url = server.Url;
@@ -69,7 +69,7 @@ public class ServiceTests
     [Fact]
     public void BugReport_WithoutAConnection_IsSaved_AndTheNextLaunchSendsIt()
     {
-        Town.Start();
+        GameHost.FreePlay();
         BugReport.Url = "http://127.0.0.1:" + ReportServer.FreePort() + "/api/report";   // nothing listens there
         Report.Open();
         BugReport.I.Draft = "No network on the boat";
@@ -98,7 +98,7 @@ public class ServiceTests
     [Fact]
     public void BugReport_ARejectedReportIsDropped_ButABusyServerGetsItLater()
     {
-        Town.Start();
+        GameHost.FreePlay();
         GameHost.Seconds(3f);                                           // past the start's queue flush
         using (var server = new ReportServer())
         {
@@ -251,7 +251,7 @@ public class ServiceTests
     [Fact]
     public void OneFinger_DragPansWithoutAnOrder_ATapOrdersAMoveWithoutMovingTheView()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         TouchController.SimTouchActive = true;
         var v = Town.Villagers(g)[0];
         g.Select(new[] { v });
@@ -276,7 +276,7 @@ public class ServiceTests
     [Fact]
     public void TwoFingers_LockOnce_TwistPast12Degrees_PinchPastTenPercentOr28Pixels()
     {
-        Town.Start();
+        GameHost.FreePlay();
         TouchController.SimTouchActive = true;
         var rig = CameraRig.I;
         var tc = TouchController.I;
@@ -320,7 +320,7 @@ public class ServiceTests
     [Fact]
     public void Zoom_PinchStaysWithin14And110m_TheWheelZoomsTowardTheCursor()
     {
-        Town.Start();
+        GameHost.FreePlay();
         TouchController.SimTouchActive = true;
         var rig = CameraRig.I;
         var c = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
@@ -350,7 +350,7 @@ public class ServiceTests
     [Fact]
     public void KeyYaw_Turns90DegreesASecond_AStepCountsAtMostATenthOfASecond()
     {
-        Town.Start();
+        GameHost.FreePlay();
         var rig = CameraRig.I;
         for (int i = 0; i < 5; i++) TouchController.I.KeyYaw(1f, 0.1f);            // Q for half a second
         Assert.Equal(45f, rig.TargetYaw, 3);
@@ -363,7 +363,7 @@ public class ServiceTests
     [Fact]
     public void Escape_CancelsPlacement_ThenEndsTheWallTool_ThenClosesOrOpensTheSettings()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         Town.Rich(g);
         WallTool.I.Begin(WallTool.Mode.Wall);
         g.BeginPlacement(BuildKind.House);
@@ -388,7 +388,7 @@ public class ServiceTests
     [Fact]
     public void Pan_KeysMove900PixelsASecond_TheEdgePansOnlyInFullscreenInItsBandWithNothingOpen()
     {
-        Town.Start();
+        GameHost.FreePlay();
         var rig = CameraRig.I;
         var tc = TouchController.I;
         rig.SnapTo(new Vector3(-10f, 0f, 0f), 40f);
@@ -484,7 +484,7 @@ public class ServiceTests
     [Fact]
     public void Barks_KeepAGapOf1_5s_NeverRepeatTheLastLine_OneShotsOfAClipKeepTheirOwnGap()
     {
-        var g = Town.Start();
+        var g = GameHost.FreePlay();
         var heard = new List<string>();
         AudioManager.OnSound += (n, v) => heard.Add(n);
         var scout = g.units.First(u => u.team == Team.Player && u.kind == UnitKind.Scout);

@@ -8,11 +8,7 @@ public class StartTests
     [Fact]
     public void FreePlay_VillagerGathersWood_AndVillagersBuildAHouse()
     {
-        GameHost.BootToTitle();
-        PlayerPrefs.SetInt("shum_tut_done", 1);
-        GameHost.Click("Free Play");
-        GameHost.Until(() => !MainMenu.Showing && Time.timeScale > 0f, 10f, "free play");
-        var g = Game.I;
+        var g = GameHost.FreePlay();
         var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter);
         var v = g.units.First(u => u.kind == UnitKind.Villager && u.team == Team.Player);
 

@@ -13,14 +13,14 @@ public class WorldTests
     [Fact]
     public void Scout_ExploresUntilTheLandIsExplored()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         var scout = g.units.First(u => u.kind == UnitKind.Scout && u.team == Team.Player);
         g.Select(new[] { scout });
         GameHost.Frames(2);
         GameHost.Click("Speed");
         GameHost.Click("Explore");
         Assert.Equal(Unit.State.Explore, scout.state);
-        GameHost.Until(() => MendTown.Toasts.Contains("The land is explored"), 150f, "the land explored");
+        GameHost.Until(() => GameHost.Toasts.Contains("The land is explored"), 150f, "the land explored");
         Assert.Equal(Unit.State.Idle, scout.state);
         // All the scout's bank is open, but by the river and at the map's edge.
         for (float x = -94f; x <= 94f; x += 4f)
@@ -36,7 +36,7 @@ public class WorldTests
     [Fact]
     public void Placement_IsRefusedInTheFog_AndTakenOnceTheGroundIsExplored()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         g.Select(g.units.Where(u => u.kind == UnitKind.Villager && u.team == Team.Player));
         GameHost.Frames(2);
         GameHost.Click("Build");
@@ -49,7 +49,7 @@ public class WorldTests
         // before its Destroy lands (see the report).
         Assert.DoesNotContain(g.buildings, b => b && b.kind == BuildKind.House && b.team == Team.Player);
         Assert.Equal(BuildKind.House, g.placing);
-        Assert.Contains("Can't build there", MendTown.Toasts);
+        Assert.Contains("Can't build there", GameHost.Toasts);
 
         Fog.I.Reveal(spot, 10f);
         Input2.Tap(Input2.Screen(spot));
@@ -62,7 +62,7 @@ public class WorldTests
     [Fact]
     public void QualityTier_LowAndHigh_SetTheirPresets()
     {
-        MendTown.FreePlay();
+        GameHost.FreePlay();
         // A pipeline asset with its own settings, which High must give back after Low.
         var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
         asset.shadowDistance = 90f; asset.supportsHDR = true; asset.msaaSampleCount = 8;
@@ -108,7 +108,7 @@ public class WorldTests
     [Fact]
     public void StoneFinder_PlacesStonesNearTown_WhenTheTownHasTooFew()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         // The scene's own stones are near town: none placed at the start.
         Assert.Equal(0, StoneFinder.Placed);
         var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter).transform.position;
@@ -142,7 +142,7 @@ public class WorldTests
     [Fact]
     public void Deposit_ShowsAFloatText_ThatGoesAfterItsTime()
     {
-        var g = MendTown.FreePlay();
+        var g = GameHost.FreePlay();
         var tc = g.buildings.First(b => b.team == Team.Player && b.kind == BuildKind.TownCenter).transform.position;
         var tree = g.NearestNode(tc, Res.Wood);
         var v = g.units.First(u => u.kind == UnitKind.Villager && u.team == Team.Player);
@@ -162,7 +162,7 @@ public class WorldTests
     [Fact]
     public void FindFrontier_TakesTheNearestCellBesideExploredGround_OnTheUnitsSide_AwayFromTheRiver()
     {
-        MendTown.FreePlay();
+        GameHost.FreePlay();
         var fog = Fog.I;
         // A patch opened in the fog north-west of town: from the fog above it, the goal is the patch's edge,
         // not the unexplored ground the unit stands on.
@@ -200,7 +200,7 @@ public class WorldTests
     [Fact]
     public void FindFrontier_SearchesWithinReachOfTheAnchor_SkipsItsSpot_AndWidensWhenNoneIsThere()
     {
-        MendTown.FreePlay();
+        GameHost.FreePlay();
         var fog = Fog.I;
         var a = new Vector3(-70f, 0f, 60f); var b = new Vector3(-40f, 0f, 80f);
         fog.Reveal(a, 6f);
