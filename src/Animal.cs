@@ -30,7 +30,7 @@ public class Animal : MonoBehaviour
     GameObject ring;
     public float Speed { get; private set; }
     Vector3 dest; float destT; bool herding;
-    static float sheepBreed, cowBreed, farmWoolBank;
+    static float farmWoolBank;
     Animator anim; string animCur; float grazeT, grazeNext = -1f; bool grazing, noAnim;
     float pauseT;
     Building shochetHouse;
@@ -202,8 +202,8 @@ public class Animal : MonoBehaviour
         if (!mine) return;
         // Breeding needs two adults of the kind. A lamb arrives every 180 s and a calf every 270
         // s, and the timer resets whenever fewer than two adults remain.
-        if (InPen(farm, AnimalKind.Sheep, true) >= 2) { sheepBreed += dt; if (sheepBreed >= 180f) { sheepBreed = 0; if (InPen(farm) < Cap) Game.I.SpawnAnimal(AnimalKind.Sheep, farm, false); } } else sheepBreed = 0;
-        if (InPen(farm, AnimalKind.Cow, true) >= 2) { cowBreed += dt; if (cowBreed >= 270f) { cowBreed = 0; if (InPen(farm) < Cap) Game.I.SpawnAnimal(AnimalKind.Cow, farm, false); } } else cowBreed = 0;
+        if (InPen(farm, AnimalKind.Sheep, true) >= 2) { farm.sheepBreed += dt; if (farm.sheepBreed >= 180f) { farm.sheepBreed = 0; if (InPen(farm) < Cap) Game.I.SpawnAnimal(AnimalKind.Sheep, farm, false); } } else farm.sheepBreed = 0;
+        if (InPen(farm, AnimalKind.Cow, true) >= 2) { farm.cowBreed += dt; if (farm.cowBreed >= 270f) { farm.cowBreed = 0; if (InPen(farm) < Cap) Game.I.SpawnAnimal(AnimalKind.Cow, farm, false); } } else farm.cowBreed = 0;
     }
 
     void PickDest(bool force)

@@ -13,6 +13,7 @@ public class Building : MonoBehaviour
     public Vector2 footprint = new Vector2(6, 6);
     public GameObject smoke;
     public float progress;
+    public float sheepBreed, cowBreed;   // a farm pen's own breeding timers (Animal.TickBreed)
     public Transform model;
     public readonly List<UnitKind> queue = new List<UnitKind>();
     public float trainTimer;

@@ -326,8 +326,9 @@ public class CodexUI : MonoBehaviour
         cv.transform.SetParent(transform, false);
         canvas = cv.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        // The quit card uses order 80, so it draws over the open book.
-        canvas.sortingOrder = 40;
+        // Over the title (50) and the chapter card (45), which open the book; the quit card uses
+        // order 80, so it draws over the open book.
+        canvas.sortingOrder = 55;
         var s = cv.AddComponent<CanvasScaler>();
         s.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
         s.referenceResolution = new Vector2(1080, 1080);

@@ -43,11 +43,11 @@ public class RhineCurrent : MonoBehaviour
         Bit b = new Bit { t = go.transform, z0 = z0, xOff = Random.Range(-2.2f, 2.2f),
             speed = Random.Range(1.6f, 2.6f), life = Random.Range(7f, 12f),
             age = ageFrac * 10f, scale = Random.Range(0.7f, 1.4f) };
-        Place(b);
+        Place(ref b);
         return b;
     }
 
-    private void Place(Bit b)
+    private void Place(ref Bit b)
     {
         float z = b.z0 + b.age * b.speed;
         // Once a bit would carry off the world, home it at the top of the
@@ -79,7 +79,7 @@ public class RhineCurrent : MonoBehaviour
                 b.age = 0f;
                 b.speed = Random.Range(1.6f, 2.6f);
             }
-            Place(b);
+            Place(ref b);
             bits[i] = b;
         }
     }

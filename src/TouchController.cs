@@ -48,6 +48,7 @@ public class TouchController : MonoBehaviour {
     float twistLast;
     bool overUI, wallTap, touching;
     bool preferBox; // a left-drag boxes instead of panning
+    bool rightClick; // a right press that has not left the tap slop yet
 
     // ---------------- polish/feel state ----------------
     public bool BoxSelecting => mode == Mode.Box;
@@ -237,8 +238,8 @@ public class TouchController : MonoBehaviour {
         if (Mathf.Abs(sc) > 0.01f && !OverUI(p) && CameraRig.I)
             CameraRig.I.ZoomToward(sc > 0 ? 0.88f : 1.14f, p);
         bool shift = Keyboard.current != null && Keyboard.current.shiftKey.isPressed;
-        // RIGHT-drag pans. Right-click is still the move-order button: down/up pass
-        // through and Pointer()'s click-vs-drag threshold decides.
+        // RIGHT-drag pans. Right-click is still the move-order button: a release within
+        // the tap slop is a tap (Pointer's rightClick).
         if (m.rightButton.isPressed || m.rightButton.wasReleasedThisFrame)
             Pointer(m.rightButton.wasPressedThisFrame, m.rightButton.wasReleasedThisFrame, p,
                     forceBox: false, wantPan: true);
@@ -429,6 +430,7 @@ public class TouchController : MonoBehaviour {
                 else wallTap = true;                         // may be a tap (select hub) or start of a pan
             }
             this.preferBox = preferBox;
+            rightClick = mode == Mode.Pan;
             return;
         }
         if (mode == Mode.None) { if (ended) mode = Mode.None; return; }
@@ -457,6 +459,7 @@ public class TouchController : MonoBehaviour {
                 lastPos = startPos;
                 if (wallTap) { wallTap = false; if (WallTool.I) WallTool.I.CancelPending(); } // drag — not a tap
             }
+            if (dist > TapSlop) rightClick = false;
             if (mode == Mode.Pan) { CameraRig.I.PanPixels(p - lastPos); lastPos = p; }
             if (mode == Mode.BoatSteer) { M01Letter.SteerBoatFromScreen(p); lastPos = p; }
             if (mode == Mode.Ghost) {
@@ -473,7 +476,8 @@ public class TouchController : MonoBehaviour {
                 wallTap = false;
                 if (WallTool.Active && dist <= TapSlop) WallTool.I.Up(p);   // empty-space tap toggles a segment
                 else if (WallTool.I) WallTool.I.CancelPending();
-            } else if (mode == Mode.Pending && dist <= TapSlop && age <= TapTime) {
+            } else if ((mode == Mode.Pending && dist <= TapSlop && age <= TapTime)
+                       || (rightClick && dist <= TapSlop)) {
                 Game.I.OnTap(p);
             } else if (mode == Mode.Pending && dist <= TapSlop && age >= LongPress) {
                 LongPressCount++;

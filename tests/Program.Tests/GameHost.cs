@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -118,6 +119,16 @@ public static class GameHost
         Assert.True(b != null, "no button '" + label + "'");
         b.onClick.Invoke();
         Frames(2);
+    }
+
+    /// <summary>Whether a click at the button's centre lands on it: it is the top-most UI hit there.</summary>
+    public static bool OnTop(Button b)
+    {
+        var c = new Vector3[4];
+        ((RectTransform)b.transform).GetWorldCorners(c);
+        var hits = new List<RaycastResult>();
+        EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = (c[0] + c[2]) / 2f }, hits);
+        return hits.Count > 0 && hits[0].gameObject.transform.IsChildOf(b.transform);
     }
 
     public static void NoExceptions() => Assert.DoesNotContain(Log, l => l.StartsWith("EXCEPTION"));

@@ -107,6 +107,32 @@ public class LetterTests
     }
 
     [Fact]
+    public void RiverFoam_ABitPastTheEndOfTheRiverStartsAgainAtItsTopAndDriftsOn()
+    {
+        var m = Letter.FromTitle();
+        GameHost.Click("Accept");
+        GameHost.Until(() => Cinematic.Playing, 5f, "the intro");
+        GameHost.Click("Skip");
+        GameHost.Until(() => M01Letter.State == M01Letter.Phase.Play, 5f, "play");
+        if (Letter.RestDay(m)) return;
+        var rc = m.GetComponentInChildren<RhineCurrent>();
+        var field = typeof(RhineCurrent).GetField("bits", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var bits = (System.Array)field.GetValue(rc);
+        object bit = bits.GetValue(0);
+        var t = bit.GetType();
+        t.GetField("z0").SetValue(bit, 95f);                    // one step from the river's end
+        t.GetField("age").SetValue(bit, 1f);
+        t.GetField("life").SetValue(bit, 12f);
+        bits.SetValue(bit, 0);
+        var foam = (Transform)t.GetField("t").GetValue(bit);
+        GameHost.Frames(1);
+        Assert.InRange(foam.position.z, 32f, 33f);
+        GameHost.Seconds(2f);
+        Assert.True(foam.position.z > 35f, "the foam stands at z " + foam.position.z);
+        GameHost.NoExceptions();
+    }
+
+    [Fact]
     public void WormsKeepBuilding_TheLetterRunsLate_RetryRestartsTheFullClockWithoutTheIntro()
     {
         // Worms played to its end: the chapter card's "Keep building" offers the letter; the intro plays through

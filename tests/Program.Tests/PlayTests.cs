@@ -100,6 +100,30 @@ public class PlayTests : System.IDisposable
     }
 
     [Fact]
+    public void RightClick_OrdersTheSelectionToThePoint_ARightDragPansWithoutAnOrder()
+    {
+        var g = GameHost.FreePlay();
+        var v = Town.Villagers(g)[0];
+        g.Select(new[] { v });
+        var spot = new Vector3(-20f, 0f, 4f);
+        Input2.Look(spot);
+        var p = Input2.Screen(spot);
+        Town.InFrame(() => TouchController.I.SimulateRightDrag(true, false, p));
+        Town.InFrame(() => TouchController.I.SimulateRightDrag(false, true, p));
+        Assert.Equal(Unit.State.Move, v.state);
+        Assert.True((Town.Flat(v.MoveDest) - Town.Flat(spot)).magnitude < 0.3f, "dest " + v.MoveDest);
+
+        var cam = CameraRig.I.transform.position;
+        Town.InFrame(() => TouchController.I.SimulateRightDrag(true, false, p));
+        Town.InFrame(() => TouchController.I.SimulateRightDrag(false, false, p + new Vector2(150f, 60f)));
+        Town.InFrame(() => TouchController.I.SimulateRightDrag(false, true, p + new Vector2(300f, 120f)));
+        Assert.True((CameraRig.I.transform.position - cam).magnitude > 1f, "the drag pans");
+        Assert.True((Town.Flat(v.MoveDest) - Town.Flat(spot)).magnitude < 0.3f, "dest " + v.MoveDest);
+        Assert.Equal(new[] { v }, g.selection);                 // never a box
+        GameHost.NoExceptions();
+    }
+
+    [Fact]
     public void TapOnEnemy_SelectedMenAttack_NotTheShamash_AndGiveUpBeyond30m()
     {
         var g = GameHost.FreePlay();
@@ -502,6 +526,24 @@ public class PlayTests : System.IDisposable
         silver = g.res[Res.Silver];
         Town.Put(g, BuildKind.Market, new Vector3(-10f, 0f, 16f));
         Assert.InRange(g.res[Res.Silver] - silver, 0.57f, 0.68f);   // one sheep's five seconds of wool
+        GameHost.NoExceptions();
+    }
+
+    [Fact]
+    public void Breeding_EachPenKeepsItsOwnTimer_ALambIn180sWhereTwoAdultsStand()
+    {
+        var g = GameHost.FreePlay();
+        RaidDirector.I.StartIn(1e4f);
+        var a = Town.Put(g, BuildKind.Farm, new Vector3(-16f, 0f, 14f));
+        var b = Town.Put(g, BuildKind.Farm, new Vector3(-30f, 0f, 4f));
+        g.SpawnAnimal(AnimalKind.Sheep, a);
+        g.SpawnAnimal(AnimalKind.Sheep, a);
+        g.SpawnAnimal(AnimalKind.Sheep, b);                     // one sheep alone breeds nothing
+        GameHost.Seconds(178f);
+        Assert.Equal(2, Animal.InPen(a));
+        GameHost.Seconds(4f);
+        Assert.Equal(3, Animal.InPen(a));
+        Assert.Equal(1, Animal.InPen(b));
         GameHost.NoExceptions();
     }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>The story around the town: the title's choices, the campaign's chapters and tasks, the Sefer, the
@@ -66,6 +67,7 @@ public class StoryTests
         Assert.Contains("0/18 pages", Story.BookText());
         GameHost.Click("Next");                                // nothing to turn to
         Assert.Contains("0/18 pages", Story.BookText());
+        Assert.True(GameHost.OnTop(Story.BookButton("Close")), "the book opens under the title");
         GameHost.Click("Close");
         Assert.False(CodexUI.I.IsOpen);
         Assert.True(MainMenu.Showing);
@@ -171,8 +173,12 @@ public class StoryTests
         Assert.Contains("The Town's Charter", Story.Texts(card));
         Assert.Equal(0f, Time.timeScale);
         Assert.False(c.QuestCard.gameObject.activeSelf);
-        Assert.NotNull(GameHost.FindButton("Read the Sefer"));
         Assert.NotNull(GameHost.FindButton("Keep building"));
+        GameHost.Click("Read the Sefer");
+        Assert.True(CodexUI.I.IsOpen);
+        Assert.True(GameHost.OnTop(Story.BookButton("Close")), "the book opens under the card");
+        GameHost.Click("Close");
+        Assert.False(CodexUI.I.IsOpen);
 
         GameHost.Click("Main menu");
         GameHost.Until(() => MainMenu.I && MainMenu.Showing, 20f, "the title");
@@ -539,6 +545,9 @@ static class Story
     public static string Texts(Transform root) => string.Join("\n", root.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
 
     public static string BookText() => Texts(CodexUI.I.transform);
+
+    public static Button BookButton(string label) => CodexUI.I.GetComponentsInChildren<Button>()
+        .First(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
 
     /// <summary>The "!" on the HUD's Sefer button.</summary>
     public static GameObject Badge() => GameObject.Find("Round_book").transform.Find("Badge").gameObject;
