@@ -405,7 +405,11 @@ public class HUD : MonoBehaviour
         At(InfoPlate, Vector2.zero, new Vector2(12, 12), port ? new Vector2(size.x - 24, 180) : new Vector2(440, 220));
         int n = Shown(ActionGrid);
         float step = Cell + 10, x0 = port ? 12 : 464, y0 = port ? 204 : 12;
-        int cols = Mathf.Clamp(Mathf.FloorToInt((size.x - x0 - (port ? 12 : RailW + 20) + 10) / step), 1, 7);
+        int cols = Cols(size.x, x0, port);
+        // In landscape the grid keeps clear of the left column's cards: where its rows would reach
+        // under one, it starts right of them instead.
+        float right = port ? 0 : CardsRight(y0 + Mathf.CeilToInt(n / (float)cols) * step - 10);
+        if (right + 10 > x0) { x0 = right + 10; cols = Cols(size.x, x0, port); }
         actionLayout.constraintCount = cols;
         At(ActionGrid, Vector2.zero, new Vector2(x0, y0),
             new Vector2(Mathf.Min(n, cols) * step - 10, Mathf.CeilToInt(n / (float)cols) * step - 10));
@@ -417,6 +421,26 @@ public class HUD : MonoBehaviour
         float gw = sc * gridLayout.cellSize.x + (sc - 1) * 16, gh = Mathf.CeilToInt(m / (float)sc) * 156 - 16;
         At(settingsGrid, new Vector2(0.5f, 1), new Vector2(0, -100), new Vector2(gw, gh));
         settings.sizeDelta = new Vector2(gw + 64, gh + 196);
+        // A large UI size shrinks the panel until it fits on screen clear of the Menu roundel:
+        // between the rails, or across the width below the roundel's band, whichever is bigger.
+        float fit = Mathf.Max(Mathf.Min(1f, (size.x - 2 * (RailW + 24)) / (gw + 64), (size.y - 48) / (gh + 196)),
+                              Mathf.Min(1f, (size.x - 48) / (gw + 64), (size.y - 2 * (Round + 36)) / (gh + 196)));
+        settings.localScale = Vector3.one * fit;
+    }
+
+    // Action columns that fit between x0 and the rail (or the edge in portrait), 1 to 7.
+    static int Cols(float width, float x0, bool port)
+        => Mathf.Clamp(Mathf.FloorToInt((width - x0 - (port ? 12 : RailW + 20) + 10) / (Cell + 10)), 1, 7);
+
+    /// <summary>The right edge of the left column's cards (the quest cards) that reach down below y, in
+    /// safe-root units from the bottom-left; 0 when none does.</summary>
+    float CardsRight(float y)
+    {
+        float right = 0;
+        foreach (var card in new[] { M01Letter.I ? M01Letter.I.QuestCard : null, Campaign.I ? Campaign.I.QuestCard : null })
+            if (card && card.gameObject.activeInHierarchy && SafeRoot.rect.height + card.anchoredPosition.y - card.sizeDelta.y < y)
+                right = Mathf.Max(right, card.anchoredPosition.x + card.sizeDelta.x);
+        return right;
     }
 
     void Rail(RectTransform rt, Vector2 anchor, float y) => At(rt, anchor, new Vector2(0, y), rt.sizeDelta);

@@ -6,7 +6,7 @@ using UnityEngine.InputSystem.UI;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 
-/// Builds the build's scenes in code: index 0, the boot scene, and "Speyer1084", the town, with
+/// Builds the build's scenes in code: index 0, the boot scene, and the towns "Speyer1084" and "Worms1060", with
 /// the prefabs Game's inspector fields hold. Models are plain primitives in the game's colours.
 /// Prefabs are templates under one inactive "Prefabs" object, so they never run themselves;
 /// Instantiate gives an active copy.
@@ -21,7 +21,8 @@ public static class SceneBuilder
     /// Build index 0: BootLoader loads the town from here.
     public static void Boot() => new GameObject("BootLoader").AddComponent<BootLoader>();
 
-    /// The town. Chapter 2 (Worms) plays here too, with the other river and road layout.
+    /// A town: Speyer, or Worms (chapter 2) with the other river and road layout when the scene's
+    /// name says so or chapter 2 is on its way.
     public static void Speyer()
     {
         // Game.Awake settles the layout the same way; the river bed and the ring's gaps need it now.
@@ -183,9 +184,9 @@ public static class SceneBuilder
         g.postPrefab = post.gameObject;
         g.shoalPrefab = Shoal(p);
 
-        BuildingPrefab(g, p, BuildKind.TownCenter, new Vector2(8f, 8f), 6f, stone);
-        BuildingPrefab(g, p, BuildKind.House, new Vector2(5f, 5f), 3.5f, plaster);
-        BuildingPrefab(g, p, BuildKind.StoneHouse, new Vector2(5f, 5f), 4f, stone);
+        Chimney(BuildingPrefab(g, p, BuildKind.TownCenter, new Vector2(8f, 8f), 6f, stone));
+        Chimney(BuildingPrefab(g, p, BuildKind.House, new Vector2(5f, 5f), 3.5f, plaster));
+        Chimney(BuildingPrefab(g, p, BuildKind.StoneHouse, new Vector2(5f, 5f), 4f, stone));
         BuildingPrefab(g, p, BuildKind.Granary, new Vector2(5f, 5f), 4f, wood);
         BuildingPrefab(g, p, BuildKind.Mill, new Vector2(5f, 5f), 6f, plaster);
         BuildingPrefab(g, p, BuildKind.Synagogue, new Vector2(10f, 10f), 7f, stone);
@@ -278,6 +279,23 @@ public static class SceneBuilder
         if (block) Block(root, new Vector3(foot.x, height, foot.y));
         g.buildKinds.Add(k); g.buildPrefabs.Add(root);
         return b;
+    }
+
+    /// Chimney smoke on a dwelling's roof: a ParticleSystem rising from a "Smoke" child, kept off the
+    /// camera by SmokeGuard; Building shows it while the building stands finished.
+    static void Chimney(Building b)
+    {
+        float top = b.model.GetChild(0).localScale.y;      // the model's one box stands on the ground
+        var s = Empty("Smoke", b.transform, new Vector3(b.footprint.x * .25f, top + .4f, b.footprint.y * .25f));
+        s.localRotation = Quaternion.Euler(-90f, 0f, 0f);      // particles leave along +Z: up
+        var ps = s.gameObject.AddComponent<ParticleSystem>();
+        var main = ps.main;
+        main.startLifetime = 5f; main.startSpeed = .6f; main.startSize = .8f; main.maxParticles = 30;
+        main.simulationSpace = ParticleSystemSimulationSpace.World;
+        var em = ps.emission;
+        em.rateOverTime = 3f;
+        s.gameObject.AddComponent<SmokeGuard>();
+        b.smoke = s.gameObject;
     }
 
     static NavMeshObstacle Block(GameObject go, Vector3 size)

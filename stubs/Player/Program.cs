@@ -12,6 +12,7 @@ public static class Player
     {
         new Engine.SceneDef("Boot", SceneBuilder.Boot),
         new Engine.SceneDef("Speyer1084", SceneBuilder.Speyer),
+        new Engine.SceneDef("Worms1060", SceneBuilder.Speyer),
     };
 
     public static int Main(string[] args)

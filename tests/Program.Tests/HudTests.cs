@@ -111,6 +111,19 @@ public class HudTests
     }
 
     [Fact]
+    public void Build_WithTheQuestCardOpen_EveryBuildButtonTakesItsClick()
+    {
+        Story.Chapter1();
+        var g = Game.I;
+        g.Select(g.units.Where(u => u.kind == UnitKind.Villager && u.team == Team.Player));
+        Hud.Tap("Build");
+        Assert.True(HUD.I.BuildMenuOpen);
+        Assert.True(Campaign.I.QuestCard.gameObject.activeInHierarchy);
+        foreach (var k in Defs.BuildMenu)
+            Assert.True(GameHost.OnTop(Hud.Find(Defs.Builds[k].shortName)), Defs.Builds[k].shortName + " lies under a card");
+    }
+
+    [Fact]
     public void Build_Wall_ConfirmLaysSections_AndGateCancelEndsTheTool()
     {
         var g = GameHost.FreePlay();
@@ -307,6 +320,28 @@ public class HudTests
         Assert.Equal(125, DisplaySettings.UiScalePct);
         Assert.Equal("UI size 125%", HUD.I.UiScaleButtonText);
         Assert.True(HUD.I.CanvasScale > scale);
+    }
+
+    [Fact]
+    public void Settings_AtEveryUiSize_InLandscapeAndPortrait_LieOnScreen_ClearOfTheMenuRoundel()
+    {
+        GameHost.FreePlay();
+        Hud.Tap("Menu");
+        var panel = (RectTransform)HUD.I.SafeRoot.Find("Settings");
+        var c = new Vector3[4];
+        foreach (var (w, h) in new[] { (1920, 1080), (1080, 1920) })
+            foreach (var pct in new[] { 80, 100, 125, 150, 175 })
+            {
+                Screen.SetResolution(w, h, true);
+                DisplaySettings.SetUiScale(pct);
+                GameHost.Frames(2);
+                foreach (var rt in panel.GetComponentsInChildren<Button>().Select(b => (RectTransform)b.transform).Append(panel))
+                {
+                    rt.GetWorldCorners(c);
+                    Assert.True(c[0].x >= 0 && c[0].y >= 0 && c[2].x <= w && c[2].y <= h, rt.name + " off screen at " + w + "x" + h + " " + pct + "%");
+                }
+                Assert.True(GameHost.OnTop(Hud.Find("Menu")), "the panel covers Menu at " + w + "x" + h + " " + pct + "%");
+            }
     }
 
     [Fact]

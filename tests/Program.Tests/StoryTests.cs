@@ -33,6 +33,7 @@ public class StoryTests
             Assert.False(MainMenu.Showing);
             Assert.Equal(chapter, Campaign.Chapter);
             Assert.Equal(chapter == 2, Roads.Worms);
+            Assert.Equal(chapter == 2 ? "Worms1060" : "Speyer1084", SceneManager.GetActiveScene().name);
             Assert.Equal(intro, (bool)Cinematic.I);             // a New start opens with the chapter's intro
             if (intro) GameHost.Click("Skip");
             if (task >= 0) Assert.Equal(task, Campaign.I.Index);

@@ -7,7 +7,7 @@ using UnityEngine.Rendering.Universal;
 using Xunit;
 
 /// <summary>The world parts of issue 4: the fog and the scout's Explore, placement in the fog, the quality
-/// presets, the town's stones and the float text of a deposit; then the rules of Fog's frontier search.</summary>
+/// presets, the town's stones, the float text of a deposit and chimney smoke; then the rules of Fog's frontier search.</summary>
 public class WorldTests
 {
     [Fact]
@@ -157,6 +157,21 @@ public class WorldTests
         Assert.True(MendTown.Flat(ft.transform.position - v.transform.position).magnitude < 1f);
         GameHost.Seconds(1.7f);
         Assert.True(ft == null, "the float text is still there");
+    }
+
+    [Fact]
+    public void ChimneySmoke_RisesFromAFinishedHouse_NotFromOneBeingBuilt()
+    {
+        var g = GameHost.FreePlay();
+        var done = Town.Put(g, BuildKind.House, new Vector3(-16f, 0f, 14f));
+        var site = Town.Put(g, BuildKind.House, new Vector3(-30f, 0f, 4f), complete: false);
+        GameHost.Seconds(2f);
+        Assert.True(done.smoke.activeInHierarchy);
+        Assert.True(done.smoke.GetComponent<ParticleSystem>().particleCount > 0);
+        Assert.False(site.smoke.activeInHierarchy);
+        site.AddProgress(site.def.buildTime);
+        GameHost.Frames(2);
+        Assert.True(site.smoke.activeInHierarchy);
     }
 
     [Fact]
