@@ -23,7 +23,7 @@ public class ServiceTests
     public void BugReport_SendAsksForWords_ThenPostsWhatTheGameBuilds_AndThanks()
     {
         var g = GameHost.FreePlay();
-        using (var server = new ReportServer())
+        using (var server = new ReportReceiver())
         {
             BugReport.Url = server.Url;
             Report.Open();
@@ -70,7 +70,7 @@ public class ServiceTests
     public void BugReport_WithoutAConnection_IsSaved_AndTheNextLaunchSendsIt()
     {
         GameHost.FreePlay();
-        BugReport.Url = "http://127.0.0.1:" + ReportServer.FreePort() + "/api/report";   // nothing listens there
+        BugReport.Url = "http://127.0.0.1:" + ReportReceiver.FreePort() + "/api/report";   // nothing listens there
         Report.Open();
         BugReport.I.Draft = "No network on the boat";
         Report.Tap("Send");
@@ -81,15 +81,17 @@ public class ServiceTests
         Assert.Equal("No network on the boat", JsonUtility.FromJson<BugReport.Payload>(saved).text);
 
         // the next launch, online: the saved report goes out as it was built, a few seconds in
-        using (var server = new ReportServer())
+        int port = ReportReceiver.FreePort();
+        var folder = Path.Combine(Application.persistentDataPath, "received");
+        using (new ReportServer(port, folder))                          // the report service's stand-in
         {
             GameHost.Boot(sameProfile: true);
-            BugReport.Url = server.Url;
+            BugReport.Url = "http://localhost:" + port + "/api/report";
             GameHost.Seconds(2.5f);
-            Assert.Empty(server.Got);                                   // the first screen shows first
+            Assert.Empty(Directory.GetFiles(folder));                   // the first screen shows first
             GameHost.Seconds(1f);
             Hud.UntilRealTime(() => BugReport.QueueCount == 0, "the queue flushed");
-            Assert.Equal(saved, server.Got.Single().body);
+            Assert.Equal(saved, File.ReadAllText(Directory.GetFiles(folder).Single()));
             Assert.Contains(GameHost.Log, l => l.StartsWith("[BugReport] queued " + Path.GetFileName(file) + " -> sent"));
             GameHost.NoExceptions();
         }
@@ -100,7 +102,7 @@ public class ServiceTests
     {
         GameHost.FreePlay();
         GameHost.Seconds(3f);                                           // past the start's queue flush
-        using (var server = new ReportServer())
+        using (var server = new ReportReceiver())
         {
             BugReport.Url = server.Url;
             Report.Open();
@@ -607,16 +609,17 @@ static class Sound
     }
 }
 
-/// <summary>A report server on 127.0.0.1 at a free port: answers each request with Code and keeps what it got.
+/// <summary>A report server on 127.0.0.1 at a free port: answers each request with Code and keeps what it got,
+/// headers too, for the answers and checks the report service's stand-in (stubs/ReportServer) doesn't give.
 /// It serves at most 20 requests and stops when disposed.</summary>
-sealed class ReportServer : IDisposable
+sealed class ReportReceiver : IDisposable
 {
     readonly HttpListener http = new HttpListener();
     public readonly string Url;
     public volatile int Code = 200;
     public readonly ConcurrentQueue<(string body, string key, string type)> Got = new ConcurrentQueue<(string, string, string)>();
 
-    public ReportServer()
+    public ReportReceiver()
     {
         int port = FreePort();
         http.Prefixes.Add("http://127.0.0.1:" + port + "/");
