@@ -404,15 +404,27 @@ public class HUD : MonoBehaviour
         // or above it, never under the rail.
         At(InfoPlate, Vector2.zero, new Vector2(12, 12), port ? new Vector2(size.x - 24, 180) : new Vector2(440, 220));
         int n = Shown(ActionGrid);
-        float step = Cell + 10, x0 = port ? 12 : 464, y0 = port ? 204 : 12;
-        int cols = Cols(size.x, x0, port);
-        // In landscape the grid keeps clear of the left column's cards: where its rows would reach
-        // under one, it starts right of them instead.
-        float right = port ? 0 : CardsRight(y0 + Mathf.CeilToInt(n / (float)cols) * step - 10);
-        if (right + 10 > x0) { x0 = right + 10; cols = Cols(size.x, x0, port); }
+        float step = Cell + 10, x0 = port ? 12 : 464, y0 = port ? 204 : 12, xMax = size.x - (port ? 12 : RailW + 20);
+        int cols = Mathf.Clamp(Mathf.FloorToInt((xMax - x0 + 10) / step), 1, 7);
+        float gridFit = 1f;
+        // The grid keeps clear of the left column's cards (the quest cards): where its rows would
+        // reach under one, it goes below them or right of them, whichever lets it stay biggest, and
+        // shrinks to fit there.
+        if (Cards(out float cardsTop, out float cardsBottom, out float cardsRight) && cardsRight > x0
+            && y0 + Mathf.CeilToInt(n / (float)cols) * step - 10 > cardsBottom)
+        {
+            float best = 0f, left = x0;
+            for (int c = 1; c <= 7; c++)
+                foreach (var (x, yMax) in new[] { (left, cardsBottom - 10), (cardsRight + 10, cardsTop) })
+                {
+                    float s = Mathf.Min(1f, (xMax - x) / (c * step - 10), (yMax - y0) / (Mathf.CeilToInt(n / (float)c) * step - 10));
+                    if (s > best) { best = gridFit = s; cols = c; x0 = x; }
+                }
+        }
         actionLayout.constraintCount = cols;
         At(ActionGrid, Vector2.zero, new Vector2(x0, y0),
             new Vector2(Mathf.Min(n, cols) * step - 10, Mathf.CeilToInt(n / (float)cols) * step - 10));
+        ActionGrid.localScale = Vector3.one * gridFit;
 
         int sc = port ? 2 : 4, m = Shown(settingsGrid);
         // Settings cells stay 140 tall: a board-size tap target.
@@ -428,19 +440,19 @@ public class HUD : MonoBehaviour
         settings.localScale = Vector3.one * fit;
     }
 
-    // Action columns that fit between x0 and the rail (or the edge in portrait), 1 to 7.
-    static int Cols(float width, float x0, bool port)
-        => Mathf.Clamp(Mathf.FloorToInt((width - x0 - (port ? 12 : RailW + 20) + 10) / (Cell + 10)), 1, 7);
-
-    /// <summary>The right edge of the left column's cards (the quest cards) that reach down below y, in
-    /// safe-root units from the bottom-left; 0 when none does.</summary>
-    float CardsRight(float y)
+    /// <summary>The box the left column's cards (the quest cards) take, in safe-root units from the
+    /// bottom-left; false when none is up.</summary>
+    bool Cards(out float top, out float bottom, out float right)
     {
-        float right = 0;
+        top = 0f; bottom = float.MaxValue; right = 0f;
         foreach (var card in new[] { M01Letter.I ? M01Letter.I.QuestCard : null, Campaign.I ? Campaign.I.QuestCard : null })
-            if (card && card.gameObject.activeInHierarchy && SafeRoot.rect.height + card.anchoredPosition.y - card.sizeDelta.y < y)
+            if (card && card.gameObject.activeInHierarchy)
+            {
+                float y = SafeRoot.rect.height + card.anchoredPosition.y;   // HudCardStack pins each by its top-left
+                top = Mathf.Max(top, y); bottom = Mathf.Min(bottom, y - card.sizeDelta.y);
                 right = Mathf.Max(right, card.anchoredPosition.x + card.sizeDelta.x);
-        return right;
+            }
+        return right > 0f;
     }
 
     void Rail(RectTransform rt, Vector2 anchor, float y) => At(rt, anchor, new Vector2(0, y), rt.sizeDelta);

@@ -119,8 +119,13 @@ public class HudTests
         Hud.Tap("Build");
         Assert.True(HUD.I.BuildMenuOpen);
         Assert.True(Campaign.I.QuestCard.gameObject.activeInHierarchy);
-        foreach (var k in Defs.BuildMenu)
-            Assert.True(GameHost.OnTop(Hud.Find(Defs.Builds[k].shortName)), Defs.Builds[k].shortName + " lies under a card");
+        foreach (var pct in new[] { 100, 175 })                 // beside the card; and shrunk, as big as fits
+        {
+            DisplaySettings.SetUiScale(pct);
+            GameHost.Frames(2);
+            foreach (var b in Defs.BuildMenu.Select(k => Hud.Find(Defs.Builds[k].shortName)))
+                Assert.True(GameHost.OnTop(b) && Hud.OnScreen((RectTransform)b.transform), b.name + " lies under a card or off screen at " + pct + "%");
+        }
     }
 
     [Fact]
@@ -328,7 +333,6 @@ public class HudTests
         GameHost.FreePlay();
         Hud.Tap("Menu");
         var panel = (RectTransform)HUD.I.SafeRoot.Find("Settings");
-        var c = new Vector3[4];
         foreach (var (w, h) in new[] { (1920, 1080), (1080, 1920) })
             foreach (var pct in new[] { 80, 100, 125, 150, 175 })
             {
@@ -336,10 +340,7 @@ public class HudTests
                 DisplaySettings.SetUiScale(pct);
                 GameHost.Frames(2);
                 foreach (var rt in panel.GetComponentsInChildren<Button>().Select(b => (RectTransform)b.transform).Append(panel))
-                {
-                    rt.GetWorldCorners(c);
-                    Assert.True(c[0].x >= 0 && c[0].y >= 0 && c[2].x <= w && c[2].y <= h, rt.name + " off screen at " + w + "x" + h + " " + pct + "%");
-                }
+                    Assert.True(Hud.OnScreen(rt), rt.name + " off screen at " + w + "x" + h + " " + pct + "%");
                 Assert.True(GameHost.OnTop(Hud.Find("Menu")), "the panel covers Menu at " + w + "x" + h + " " + pct + "%");
             }
     }
@@ -410,6 +411,13 @@ static class Hud
         => HUD.I.SafeRoot.GetComponentsInChildren<Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy
             && (b.name == label || b.name == "Btn_" + label
                 || b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label)));
+
+    public static bool OnScreen(RectTransform rt)
+    {
+        var c = new Vector3[4];
+        rt.GetWorldCorners(c);
+        return c[0].x >= 0 && c[0].y >= 0 && c[2].x <= Screen.width && c[2].y <= Screen.height;
+    }
 
     /// <summary>Taps what the last frame drew: one frame first, so a new selection has its panel.</summary>
     public static void Tap(string label)
