@@ -6,8 +6,9 @@ using UnityEngine.InputSystem.UI;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 
-/// Builds the build's scenes in code: index 0, the boot scene, and the towns "Speyer1084" and "Worms1060", with
-/// the prefabs Game's inspector fields hold. Models are plain primitives in the game's colours.
+/// Builds the build's scenes in code: index 0, the boot scene, and the towns "Speyer1084" and
+/// "Worms1060", with the prefabs Game's inspector fields hold. Models are plain primitives in the
+/// game's colours.
 /// Prefabs are templates under one inactive "Prefabs" object, so they never run themselves;
 /// Instantiate gives an active copy.
 public static class SceneBuilder
