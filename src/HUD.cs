@@ -87,7 +87,7 @@ public class HUD : MonoBehaviour
         cgo.transform.SetParent(transform, false);
         canvas = cgo.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        // Under every other screen: board 30, codex 40, cards and title 50, quit and reports 80.
+        // Under every other screen: board 30, cards and title 50, codex 55, quit and reports 80.
         canvas.sortingOrder = 10;
         scaler = cgo.AddComponent<CanvasScaler>();
         scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
