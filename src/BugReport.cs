@@ -33,14 +33,8 @@ public class BugReport : MonoBehaviour
     // argument, then the default. Setting null goes back to the other two.
     static string overrideUrl;
     public static string Url {
-        get { return overrideUrl ?? Arg("-reporturl") ?? "https://bugreport-api.example/api/report"; }
+        get { return overrideUrl ?? UpdateCheck.Arg("-reporturl") ?? "https://bugreport-api.example/api/report"; }
         set { overrideUrl = value; }
-    }
-    // The word after the switch; a switch given last has no value and yields null.
-    static string Arg(string n) {
-        var a = Environment.GetCommandLineArgs();
-        for (int i = 0; i < a.Length - 1; i++) if (a[i] == n) return a[i + 1];
-        return null;
     }
     public static string LastResult = ""; // last send's server reply
 

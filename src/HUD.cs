@@ -406,24 +406,24 @@ public class HUD : MonoBehaviour
         int n = Shown(ActionGrid);
         float step = Cell + 10, x0 = port ? 12 : 464, y0 = port ? 204 : 12, xMax = size.x - (port ? 12 : RailW + 20);
         int cols = Mathf.Clamp(Mathf.FloorToInt((xMax - x0 + 10) / step), 1, 7);
+        float Tall(int c) => Mathf.CeilToInt(n / (float)c) * step - 10;   // the grid's height in c columns
         float gridFit = 1f;
         // The grid keeps clear of the left column's cards (the quest cards): where its rows would
         // reach under one, it goes below them or right of them, whichever lets it stay biggest, and
         // shrinks to fit there.
         if (Cards(out float cardsTop, out float cardsBottom, out float cardsRight) && cardsRight > x0
-            && y0 + Mathf.CeilToInt(n / (float)cols) * step - 10 > cardsBottom)
+            && y0 + Tall(cols) > cardsBottom)
         {
             float best = 0f, left = x0;
             for (int c = 1; c <= 7; c++)
                 foreach (var (x, yMax) in new[] { (left, cardsBottom - 10), (cardsRight + 10, cardsTop) })
                 {
-                    float s = Mathf.Min(1f, (xMax - x) / (c * step - 10), (yMax - y0) / (Mathf.CeilToInt(n / (float)c) * step - 10));
+                    float s = Mathf.Min(1f, (xMax - x) / (c * step - 10), (yMax - y0) / Tall(c));
                     if (s > best) { best = gridFit = s; cols = c; x0 = x; }
                 }
         }
         actionLayout.constraintCount = cols;
-        At(ActionGrid, Vector2.zero, new Vector2(x0, y0),
-            new Vector2(Mathf.Min(n, cols) * step - 10, Mathf.CeilToInt(n / (float)cols) * step - 10));
+        At(ActionGrid, Vector2.zero, new Vector2(x0, y0), new Vector2(Mathf.Min(n, cols) * step - 10, Tall(cols)));
         ActionGrid.localScale = Vector3.one * gridFit;
 
         int sc = port ? 2 : 4, m = Shown(settingsGrid);

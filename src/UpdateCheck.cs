@@ -40,7 +40,7 @@ public class UpdateCheck : MonoBehaviour {
   // Overrides of the check's address (used by tests and unusual builds): OverrideUrl
   // wins, then the -versionurl command-line argument.
   public static string OverrideUrl;
-  static string Arg(string n) {
+  internal static string Arg(string n) {
     var a = Environment.GetCommandLineArgs();
     // Returns the word after the first match. A flag given as the last argument has no value and
     // yields null.

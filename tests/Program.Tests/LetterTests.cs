@@ -21,10 +21,7 @@ public class LetterTests
         var m = Letter.FromTitle();
         Assert.Equal("Yekusiel", m.Shamash.name);
         Assert.Equal("M01Skiff", m.Boat.name);
-        GameHost.Click("Accept");
-        GameHost.Until(() => Cinematic.Playing && M01Letter.State == M01Letter.Phase.Intro, 5f, "the intro");
-        GameHost.Click("Skip");
-        GameHost.Until(() => M01Letter.State == M01Letter.Phase.Play, 5f, "play");
+        Letter.AcceptSkippingTheIntro();
         Assert.Contains(m.Shamash, Game.I.selection);
         if (Letter.RestDay(m)) return;
 
@@ -110,10 +107,7 @@ public class LetterTests
     public void RiverFoam_ABitPastTheEndOfTheRiverStartsAgainAtItsTopAndDriftsOn()
     {
         var m = Letter.FromTitle();
-        GameHost.Click("Accept");
-        GameHost.Until(() => Cinematic.Playing, 5f, "the intro");
-        GameHost.Click("Skip");
-        GameHost.Until(() => M01Letter.State == M01Letter.Phase.Play, 5f, "play");
+        Letter.AcceptSkippingTheIntro();
         if (Letter.RestDay(m)) return;
         var rc = m.GetComponentInChildren<RhineCurrent>();
         var field = typeof(RhineCurrent).GetField("bits", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
@@ -207,6 +201,15 @@ public static class Letter
         Assert.Contains("The Shamash will carry a letter to Mainz before Shabbos.", OnScreen());
         Listen();
         return M01Letter.I;
+    }
+
+    /// <summary>Accept on the offer, the intro skipped, until play.</summary>
+    public static void AcceptSkippingTheIntro()
+    {
+        GameHost.Click("Accept");
+        GameHost.Until(() => Cinematic.Playing && M01Letter.State == M01Letter.Phase.Intro, 5f, "the intro");
+        GameHost.Click("Skip");
+        GameHost.Until(() => M01Letter.State == M01Letter.Phase.Play, 5f, "play");
     }
 
     public static void Listen() { Toasts.Clear(); Game.I.onToast += Toasts.Add; }
