@@ -262,7 +262,8 @@ public class HudTests
         Minyan.ForceWindow(Minyan.Kind.Mincha, 60f);
         Hud.Tap("Gather the minyan");
         // Shabbos holds the minyan: the button is off and nobody walks.
-        int walking = g.units.Count(u => u.state == Unit.State.Garrison && u.garrisonTarget == shul);
+        // A man who stood at the door is already in.
+        int walking = g.units.Count(u => u.state == Unit.State.Garrison && u.garrisonTarget == shul) + shul.garrison.Count;
         if (Shabbos.Active) Assert.Equal(0, walking); else Assert.True(walking >= 5, "walking " + walking);
     }
 
