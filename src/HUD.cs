@@ -24,12 +24,13 @@ public class HUD : MonoBehaviour
     public static readonly Color Ink = new Color(0.16f, 0.1f, 0.05f);
 
     // Rail roundels: a 116 disc and a 6 gap, so CodexUI's Sefer at (0, -122) sits just under Menu.
-    const float Round = 116f, Step = 122f, RailW = 140f, Cell = 176f;
+    // The rail's column, its six roundels and the 140 compass, is RailTall from Menu's top to Idle's foot.
+    const float Round = 116f, Step = 122f, RailW = 140f, Cell = 176f, RailTall = 6 * Step + 140f;
 
     Canvas canvas;
     CanvasScaler scaler;
     CanvasGroup group;
-    RectTransform rail, toast, minyan, eventCard, choices, settings, settingsGrid, pauseLayer, tip, compass, needle;
+    RectTransform topBar, rail, toast, minyan, eventCard, choices, settings, settingsGrid, pauseLayer, tip, compass, needle;
     GridLayoutGroup actionLayout, gridLayout;
     TMP_Text statusText, trustText, badgeName, badgeSub, toastText, infoTitle, infoDetail, eventTitle, eventBody, tipText;
     TMP_Text bellLabel, versionText, displayLabel, resolutionLabel, uiScaleLabel, checkLabel;
@@ -138,7 +139,7 @@ public class HUD : MonoBehaviour
 
     void BuildTop()
     {
-        var top = At(NewRt("TopBar", SafeRoot), new Vector2(0, 1), new Vector2(8, -8), new Vector2(860, 56));
+        var top = topBar = At(NewRt("TopBar", SafeRoot), new Vector2(0, 1), new Vector2(8, -8), new Vector2(860, 56));
         Plate(top, false);
         for (int i = 0; i < resText.Length; i++)
         {
@@ -381,8 +382,14 @@ public class HUD : MonoBehaviour
     {
         bool port = Screen.height > Screen.width;
         Vector2 size = SafeRoot.rect.size, top = Vector2.one, mid = new Vector2(1, 0.5f);
+        // Where the screen is shorter than the rail's column, the rail shrinks from its top
+        // corner until Idle's foot is on screen; its height in its own units grows to match.
+        float railH = size.y - 24, railFit = Mathf.Min(1f, railH / RailTall);
+        rail.localScale = Vector3.one * railFit;
+        rail.sizeDelta = new Vector2(RailW, (railH /= railFit) - size.y);
         // Portrait stacks the rail down from Menu and Sefer; landscape centres Pause on the
-        // right edge and hangs the rest below it, with the compass under Sefer.
+        // right edge and hangs the rest below it, with the compass under Sefer. On a short rail
+        // Pause goes down until its group is clear of the compass's place.
         if (port)
         {
             Rail(PauseButton, top, -2 * Step); Rail(SpeedButton, top, -3 * Step); Rail(compass, top, -4 * Step);
@@ -390,15 +397,25 @@ public class HUD : MonoBehaviour
         }
         else
         {
-            Rail(compass, top, -2 * Step); Rail(PauseButton, mid, 0); Rail(SpeedButton, mid, -Step);
-            Rail(BellButton, mid, -2 * Step); Rail(IdleButton, mid, -3 * Step);
+            float y = Mathf.Min(0f, railH / 2 - (2 * Step + 146 + Round / 2));
+            Rail(compass, top, -2 * Step); Rail(PauseButton, mid, y); Rail(SpeedButton, mid, y - Step);
+            Rail(BellButton, mid, y - 2 * Step); Rail(IdleButton, mid, y - 3 * Step);
         }
+        // The resource rows shrink to the width left of the rail; the status row stays under them.
+        float rowFit = Mathf.Min(1f, (size.x - 8 - RailW - 24) / topBar.sizeDelta.x);
+        topBar.localScale = Row2.localScale = Vector3.one * rowFit;
+        Row2.anchoredPosition = new Vector2(8, -8 - 62 * rowFit);
         // The left column the cards use; toasts and questions keep to it, clear of the rail.
         float colW = size.x - HudCardStack.Left - HudCardStack.RightPad;
-        At(toast, new Vector2(0, 1), new Vector2(HudCardStack.Left, toastY), new Vector2(Mathf.Min(900, colW), 112));
+        At(toast, new Vector2(0, 1), new Vector2(HudCardStack.Left, ToastTop), new Vector2(Mathf.Min(900, colW), 112));
         float ew = Mathf.Min(900, colW);
         At(eventCard, new Vector2(0, 0.5f), new Vector2(HudCardStack.Left + (colW - ew) / 2, 40), new Vector2(ew, 480));
-        At(minyan, new Vector2(0, 1), port ? new Vector2(440, -126) : new Vector2(880, -8), minyan.sizeDelta);
+        // The minyan window stands right of the rows (of the badge in portrait) while it fits clear
+        // of the rail; else under the badge, shrunk to end by -304, where the card column's gap begins.
+        var mp = port ? new Vector2(440, -126) : new Vector2(880, -8);
+        bool beside = mp.x + minyan.sizeDelta.x <= size.x - RailW - 24;
+        At(minyan, new Vector2(0, 1), beside ? mp : new Vector2(8, -210), minyan.sizeDelta);
+        minyan.localScale = Vector3.one * (beside ? 1f : (304 - 210) / minyan.sizeDelta.y);
 
         // Selection: the plate bottom-left (across the bottom in portrait), the actions beside
         // or above it, never under the rail.
@@ -408,17 +425,28 @@ public class HUD : MonoBehaviour
         int cols = Mathf.Clamp(Mathf.FloorToInt((xMax - x0 + 10) / step), 1, 7);
         float Tall(int c) => Mathf.CeilToInt(n / (float)c) * step - 10;   // the grid's height in c columns
         float gridFit = 1f;
-        // The grid keeps clear of the left column's cards (the quest cards): where its rows would
-        // reach under one, it goes below them or right of them, whichever lets it stay biggest, and
-        // shrinks to fit there.
-        if (Cards(out float cardsTop, out float cardsBottom, out float cardsRight) && cardsRight > x0
-            && y0 + Tall(cols) > cardsBottom)
+        // The grid's top is under every top-left panel that reaches over its columns, and in
+        // portrait under the rail, or beside the rail, narrower.
+        float head = 0f;
+        foreach (var panel in new[] { Row2, KehBadge, minyan })
+            if (panel.gameObject.activeSelf && panel.anchoredPosition.x + panel.sizeDelta.x * panel.localScale.x > x0)
+                head = Mathf.Max(head, -panel.anchoredPosition.y + panel.sizeDelta.y * panel.localScale.y);
+        var room = port ? new List<(float x, float xMax, float yMax)> { (x0, xMax, size.y - 22 - RailTall * railFit),
+                                                                       (x0, size.x - RailW - 24, size.y - head - 10) }
+                        : new List<(float x, float xMax, float yMax)> { (x0, xMax, size.y - head - 10) };
+        // It keeps clear of the left column's cards (the quest cards) too: below them or right of them.
+        if (Cards(out float cardsTop, out float cardsBottom, out float cardsRight) && cardsRight > x0)
+            room = room.SelectMany(r => new[] { (r.x, r.xMax, Mathf.Min(r.yMax, cardsBottom - 10)),
+                                                (cardsRight + 10, r.xMax, Mathf.Min(r.yMax, cardsTop)) }).ToList();
+        // Where its rows would reach past the first room's top, it goes to the room that lets it
+        // stay biggest, and shrinks to fit there.
+        if (y0 + Tall(cols) > room[0].yMax)
         {
-            float best = 0f, left = x0;
+            float best = 0f;
             for (int c = 1; c <= 7; c++)
-                foreach (var (x, yMax) in new[] { (left, cardsBottom - 10), (cardsRight + 10, cardsTop) })
+                foreach (var (x, xm, yMax) in room)
                 {
-                    float s = Mathf.Min(1f, (xMax - x) / (c * step - 10), (yMax - y0) / Tall(c));
+                    float s = Mathf.Min(1f, (xm - x) / (c * step - 10), (yMax - y0) / Tall(c));
                     if (s > best) { best = gridFit = s; cols = c; x0 = x; }
                 }
         }
@@ -449,8 +477,8 @@ public class HUD : MonoBehaviour
             if (card && card.gameObject.activeInHierarchy)
             {
                 float y = SafeRoot.rect.height + card.anchoredPosition.y;   // HudCardStack pins each by its top-left
-                top = Mathf.Max(top, y); bottom = Mathf.Min(bottom, y - card.sizeDelta.y);
-                right = Mathf.Max(right, card.anchoredPosition.x + card.sizeDelta.x);
+                top = Mathf.Max(top, y); bottom = Mathf.Min(bottom, y - card.sizeDelta.y * card.localScale.y);
+                right = Mathf.Max(right, card.anchoredPosition.x + card.sizeDelta.x * card.localScale.x);
             }
         return right > 0f;
     }
@@ -661,10 +689,13 @@ public class HUD : MonoBehaviour
     }
 
     /// <summary>Where the toast's top sits below the safe root's top.</summary>
+    /// <summary>A toast under a long card column still ends on screen.</summary>
+    float ToastTop => Mathf.Max(toastY, 124 - SafeRoot.rect.height);
+
     public void SetToastOffset(float y)
     {
         toastY = y;
-        toast.anchoredPosition = new Vector2(toast.anchoredPosition.x, y);
+        toast.anchoredPosition = new Vector2(toast.anchoredPosition.x, ToastTop);
     }
 
     /// <summary>What the badge is and what the next tier asks for.</summary>

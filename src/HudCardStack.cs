@@ -32,21 +32,24 @@ public static class HudCardStack
         // Column width has a 280 floor: a 400-wide safe root gives 400-8-172=220, which is raised
         // to 280.
         float w = Mathf.Max(280, safe.rect.width - Left - RightPad);
+        // On a short screen the column shrinks from its top until its last card ends on screen.
+        float tall = (rovUp ? rov.sizeDelta.y + Gap : 0) + (questUp ? quest.sizeDelta.y + Gap : 0) - Gap;
+        float fit = tall > 0 ? Mathf.Min(1f, (safe.rect.height + top - 12f) / tall) : 1f;
 
         if (rovUp)
         {
             // Each card keeps its own height. Only the width is capped to the column.
             float cw = Mathf.Min(rov.sizeDelta.x, w), ch = rov.sizeDelta.y;
-            Place(rov, Left, top, cw, ch);
+            Place(rov, Left, top, cw, ch, fit);
             // y runs negative going down, so the next card starts the card's height plus Gap
             // lower.
-            top -= ch + Gap;
+            top -= (ch + Gap) * fit;
         }
         if (questUp)
         {
             float cw = Mathf.Min(quest.sizeDelta.x, w), ch = quest.sizeDelta.y;
-            Place(quest, Left, top, cw, ch);
-            top -= ch + Gap;
+            Place(quest, Left, top, cw, ch, fit);
+            top -= (ch + Gap) * fit;
         }
 
         // top already includes a trailing Gap, so toasts sit Gap+20 below the last card. With no
@@ -54,10 +57,11 @@ public static class HudCardStack
         h.SetToastOffset(top - 20f);
     }
 
-    static void Place(RectTransform rt, float x, float y, float w, float h)
+    static void Place(RectTransform rt, float x, float y, float w, float h, float scale)
     {
         rt.anchorMin = rt.anchorMax = new Vector2(0, 1); rt.pivot = new Vector2(0, 1);
         rt.sizeDelta = new Vector2(w, h);
+        rt.localScale = Vector3.one * scale;
         rt.anchoredPosition = new Vector2(x, y);
     }
 

@@ -347,6 +347,37 @@ public class HudTests
     }
 
     [Fact]
+    public void Hud_AtEveryUiSize_OnEveryScreen_BuildMenuAndRailTakeTheirClicks_AndEveryPanelLiesOnScreen()
+    {
+        // Free Play with a minyan window open, no card; then Worms with its quest card up
+        try
+        {
+            foreach (var worms in new[] { false, true })
+            {
+                if (worms) MinyanTown.Start(0); else { GameHost.FreePlay(); Minyan.ForceWindow(Minyan.Kind.Mincha, 600f); }
+                var g = Game.I;
+                g.Select(g.units.Where(u => u.kind == UnitKind.Villager && u.team == Team.Player));
+                Hud.Tap("Build");
+                Assert.Equal(worms, Campaign.I && Campaign.I.QuestCard.gameObject.activeInHierarchy);
+                foreach (var (w, h) in new[] { (1280, 720), (1920, 1080), (1080, 1920) })
+                    foreach (var pct in new[] { 80, 100, 125, 150, 175 })
+                    {
+                        Screen.SetResolution(w, h, true);
+                        DisplaySettings.SetUiScale(pct);
+                        GameHost.Frames(2);
+                        string at = " at " + w + "x" + h + " " + pct + "%" + (worms ? " in Worms" : "");
+                        Assert.True(HUD.I.BuildMenuOpen && (worms || HUD.I.MinyanHud.gameObject.activeSelf), "the menu or the minyan window is gone" + at);
+                        foreach (var b in HUD.I.ActionGrid.GetComponentsInChildren<Button>().Concat(HUD.I.MenuButton.parent.GetComponentsInChildren<Button>()))
+                            Assert.True(Hud.OnScreen((RectTransform)b.transform) && GameHost.OnTop(b), b.name + " off screen or covered" + at);
+                        foreach (RectTransform rt in HUD.I.SafeRoot)
+                            Assert.True(!rt.gameObject.activeSelf || Hud.OnScreen(rt), rt.name + " off screen" + at);
+                    }
+            }
+        }
+        finally { Story.LeaveWorms(); }
+    }
+
+    [Fact]
     public void CheckForUpdate_FindsANewerBuild_ThenOpensTheStore()
     {
         GameHost.FreePlay();
