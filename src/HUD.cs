@@ -384,7 +384,7 @@ public class HUD : MonoBehaviour
         Vector2 size = SafeRoot.rect.size, top = Vector2.one, mid = new Vector2(1, 0.5f);
         // Where the screen is shorter than the rail's column, the rail shrinks from its top
         // corner until Idle's foot is on screen; its height in its own units grows to match.
-        float railH = size.y - 24, railFit = Mathf.Min(1f, railH / RailTall);
+        float railH = size.y - 24, railFit = Mathf.Min(1f, railH / RailTall), clearOfRail = size.x - RailW - 24;
         rail.localScale = Vector3.one * railFit;
         rail.sizeDelta = new Vector2(RailW, (railH /= railFit) - size.y);
         // Portrait stacks the rail down from Menu and Sefer; landscape centres Pause on the
@@ -402,7 +402,7 @@ public class HUD : MonoBehaviour
             Rail(BellButton, mid, y - 2 * Step); Rail(IdleButton, mid, y - 3 * Step);
         }
         // The resource rows shrink to the width left of the rail; the status row stays under them.
-        float rowFit = Mathf.Min(1f, (size.x - 8 - RailW - 24) / topBar.sizeDelta.x);
+        float rowFit = Mathf.Min(1f, (clearOfRail - 8) / topBar.sizeDelta.x);
         topBar.localScale = Row2.localScale = Vector3.one * rowFit;
         Row2.anchoredPosition = new Vector2(8, -8 - 62 * rowFit);
         // The left column the cards use; toasts and questions keep to it, clear of the rail.
@@ -413,7 +413,7 @@ public class HUD : MonoBehaviour
         // The minyan window stands right of the rows (of the badge in portrait) while it fits clear
         // of the rail; else under the badge, shrunk to end by -304, where the card column's gap begins.
         var mp = port ? new Vector2(440, -126) : new Vector2(880, -8);
-        bool beside = mp.x + minyan.sizeDelta.x <= size.x - RailW - 24;
+        bool beside = mp.x + minyan.sizeDelta.x <= clearOfRail;
         At(minyan, new Vector2(0, 1), beside ? mp : new Vector2(8, -210), minyan.sizeDelta);
         minyan.localScale = Vector3.one * (beside ? 1f : (304 - 210) / minyan.sizeDelta.y);
 
@@ -432,7 +432,7 @@ public class HUD : MonoBehaviour
             if (panel.gameObject.activeSelf && panel.anchoredPosition.x + panel.sizeDelta.x * panel.localScale.x > x0)
                 head = Mathf.Max(head, -panel.anchoredPosition.y + panel.sizeDelta.y * panel.localScale.y);
         var room = port ? new List<(float x, float xMax, float yMax)> { (x0, xMax, size.y - 22 - RailTall * railFit),
-                                                                       (x0, size.x - RailW - 24, size.y - head - 10) }
+                                                                       (x0, clearOfRail, size.y - head - 10) }
                         : new List<(float x, float xMax, float yMax)> { (x0, xMax, size.y - head - 10) };
         // It keeps clear of the left column's cards (the quest cards) too: below them or right of them.
         if (Cards(out float cardsTop, out float cardsBottom, out float cardsRight) && cardsRight > x0)
