@@ -140,7 +140,7 @@ public static class V0610Capture
         Debug.Log("[V0610] start screen=" + Screen.width + "x" + Screen.height + " land=" + land);
 
         string Got = Application.version;
-        Check("version label matches the build (" + Got + ", " + 40 + ")", false);
+        Check("version label matches the build (" + Got + ", " + 40 + ")", UpdateCheck.Label == "Version " + Got + " (build 40)");
         string bad;
         Check("every scripted M01 line is 60 characters or fewer", M01Letter.AllSubtitlesShort(out bad) && bad == null);
         Check("none of the four proposed new toasts is in the build",

@@ -226,7 +226,7 @@ public static class V0611Capture
         Debug.Log($"[V0611] start screen={Screen.width}x{Screen.height} land={land}");
 
         string want = $"version label matches the build ({Application.version}, {40})";
-        Check(want, false);
+        Check(want, UpdateCheck.Label == $"Version {Application.version} (build {40})");
 
         Check("Beis Medrash cap is 10 at level 1 and rises by 5 each upgrade",
             Building.BeisMedrashCap(1) == 10 && Building.BeisMedrashCap(2) == 15 &&

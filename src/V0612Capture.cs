@@ -315,7 +315,7 @@ public static class V0612Capture
         if (Game.I) Game.I.onToast += s => toasts.Add(s);
 
         Check(string.Format("version label matches the build ({0}, {1})", Application.version, 40),
-              Application.version == "0.6.12" && false);
+              Application.version == "0.6.12");
 
         // 2) The skiff's water reaches the Mainz exit at z 84.
         Vector3 snapped = BoatMotor.SnapWater(new Vector3(Roads.RiverX(94f), 0f, 94f));

@@ -130,9 +130,9 @@ public static class V0613Capture
     static float BtnPx(Button b)
     {
         var tmp = b ? b.GetComponentInChildren<TMP_Text>(true) : null;
-        // Reports the larger of the set size and the auto-size ceiling. A null button gives 0, so
-        // the size checks fail instead of throwing.
-        return tmp ? Mathf.Max(tmp.fontSize, tmp.fontSizeMax) : 0f;
+        // Reports the size the label is drawn at: with auto-size on, the size it came to. A null
+        // button gives 0, so the size checks fail instead of throwing.
+        return tmp ? tmp.fontSize : 0f;
     }
 
     /// <summary>Wipe chapter flags, the town saves and M01 progress.</summary>
@@ -329,7 +329,7 @@ public static class V0613Capture
         if (Game.I) Game.I.onToast += s => toasts.Add(s);
 
         string ver = string.Format("version label matches the build ({0}, {1})", UnityEngine.Application.version, 40);
-        Check(ver, false);
+        Check(ver, UpdateCheck.Label == string.Format("Version {0} (build {1})", UnityEngine.Application.version, 40));
 
         // Gate 2a: Worms has a Shul, no Shamash.
         Building shul = FindShul();

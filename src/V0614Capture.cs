@@ -333,7 +333,7 @@ public static class V0614Capture
 
         // ---- build identity ------------------------------------------------
         Check($"version label matches the build ({Application.version}, {versionCode})",
-              Application.version == "0.6.14" && versionCode == 53);
+              Application.version == "0.6.14" && versionCode == GameVersion.Build);
 
         // ---- a fresh install opens straight into Rashi's Teachers (The Worms)
         ClearStory();
