@@ -145,7 +145,8 @@ public class Chicken : MonoBehaviour
             // as it turns. The step is capped at the remaining distance so it never overshoots.
             transform.position = Ambient.Ground(transform.position + transform.forward * Mathf.Min(to.magnitude, 0.7f * Time.deltaTime));
             // bobbing walk
-            body.localPosition = new Vector3(0, Mathf.Abs(Mathf.Sin(Time.time * 14f)) * 0.04f, 0);
+            // A chicken without a child bobs by its rotation alone; its root holds its walk.
+            if (body != transform) body.localPosition = new Vector3(0, Mathf.Abs(Mathf.Sin(Time.time * 14f)) * 0.04f, 0);
             body.localRotation = Quaternion.Euler(0, 0, Mathf.Sin(Time.time * 14f) * 6f) * baseRot;
         }
         else
@@ -154,7 +155,7 @@ public class Chicken : MonoBehaviour
             // pecking: dip head down periodically while standing
             float dip = Mathf.Max(0f, Mathf.Sin(peck * 9f));
             body.localRotation = Quaternion.Euler(dip * 35f, 0, 0) * baseRot;
-            body.localPosition = Vector3.zero;
+            if (body != transform) body.localPosition = Vector3.zero;
             if (t <= 0f) Pick();
         }
     }

@@ -13,6 +13,8 @@ public class AudioManager : MonoBehaviour {
     // restarts.
     public static float Master = 1f, Music = .6f, Voices = .8f, Effects = .8f, Duck = 1f;
     public static bool Muted = false;
+    // True while the mute comes from -mute alone, so a save keeps the stored setting.
+    static bool argMute;
     const string KMusic = "shum_vol_music053", KVoices = "shum_vol_voices053",
       KSfx = "shum_vol_sfx053", KMute = "shum_mute", KMaster = "shum_vol";
 
@@ -144,9 +146,8 @@ public class AudioManager : MonoBehaviour {
         Effects = PlayerPrefs.GetFloat(KSfx, 0.80f);
         Master = PlayerPrefs.GetFloat(KMaster, 1f);
         Muted = PlayerPrefs.GetInt(KMute, 0) == 1;
-        // The command-line mute is not saved here, but on a first run the Save below also stores
-        // it.
-        if (Arg("-mute")) Muted = true;
+        // The command-line mute is for this session only; Save stores the setting as it was.
+        if (Arg("-mute") && !Muted) { Muted = true; argMute = true; }
         // If two clips share a name, the one loaded later wins.
         foreach (var c in Resources.LoadAll<AudioClip>("Audio")) clips[c.name] = c;
 
@@ -182,7 +183,9 @@ public class AudioManager : MonoBehaviour {
     public static void Save() {
         PlayerPrefs.SetFloat(KMusic, Music); PlayerPrefs.SetFloat(KVoices, Voices);
         PlayerPrefs.SetFloat(KSfx, Effects); PlayerPrefs.SetFloat(KMaster, Master);
-        PlayerPrefs.SetInt(KMute, Muted ? 1 : 0); PlayerPrefs.Save();
+        // Unmuting in the menu ends the session's mute; muting again then is the player's own.
+        if (!Muted) argMute = false;
+        PlayerPrefs.SetInt(KMute, Muted && !argMute ? 1 : 0); PlayerPrefs.Save();
         if (I) I.Apply();
     }
     /// <summary>

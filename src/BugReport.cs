@@ -262,8 +262,9 @@ public class BugReport : MonoBehaviour
 
     private void BuildUI() {
         var hud = HUD.I;
-        // Without a HUD nothing is built, and clearing IsOpen lets a later Open try again.
-        if (!hud) { IsOpen = false; return; }
+        // Without a HUD nothing is built. Close clears IsOpen, so a later Open can try again, and
+        // gives back the time that the capture froze.
+        if (!hud) { Close(); return; }
         // The freeze is only applied on the first build. A rotation rebuild finds cgo still set
         // and leaves the saved scale alone.
         if (cgo == null) {
@@ -481,10 +482,12 @@ public class BugReport : MonoBehaviour
             sending = false;
             LastResult = r + " " + info;
             Debug.Log("[BugReport] send -> " + (r == 0 ? "sent" : r == 1 ? "queued" : "rejected") + " " + info);
-            if (r == 0) { Sent++; Thanks("Thanks! Sent to the ShUM team."); return; }
+            // A panel closed while the send was out is gone; the report is still counted or queued.
+            if (r == 0) { Sent++; if (cgo) Thanks("Thanks! Sent to the ShUM team."); return; }
             // The JSON is queued exactly as built, screenshot included, so a retry sends the same
             // bytes.
-            if (r == 1) { Enqueue(json); Thanks("No connection right now. Saved on your phone; it will be sent the next time you open ShUM."); return; }
+            if (r == 1) { Enqueue(json); if (cgo) Thanks("No connection right now. Saved on your phone; it will be sent the next time you open ShUM."); return; }
+            if (!cgo) return;
             // The first word of info is the status code.
             status.text = "The report could not be sent (" + info.Split(' ')[0] + ").";
             status.color = new Color(1f, 0.6f, 0.5f);

@@ -92,7 +92,7 @@ public class Building : MonoBehaviour
         if (progress >= 1)
         {
             progress = 1; complete = true;
-            Game.I.Toast(def.name + " complete");
+            if (team == Team.Player) Game.I.Toast(def.name + " complete");
             if (team == Team.Player) Game.I.onBuilt?.Invoke(this);
             if (team == Team.Player)
             {
@@ -146,7 +146,7 @@ public class Building : MonoBehaviour
                     // Only villagers follow the rally point.
                     if (rally.HasValue) u.CmdMove(rally.Value);
                 }
-                Game.I.Toast(d.name + " ready");
+                if (team == Team.Player) Game.I.Toast(d.name + " ready");
                 if (team == Team.Player)
                 {
                     Sfx.Play("sfx_train", 0.9f, 0.3f, 0.06f);

@@ -159,9 +159,8 @@ public class Cinematic : MonoBehaviour
         Sfx.Duck = 0.45f;
         CurrentSubtitle = "";
         ShotIndex = -1;
-        // Only M01 scenes reset the list. Chapter plays append to whatever earlier scenes left in
-        // it.
-        if (kind != Kind.Chapter) SeenSubtitles.Clear();
+        // Each scene starts its own list.
+        SeenSubtitles.Clear();
 
         if (kind == Kind.M01Intro) { SetupM01(true); return; }
         if (kind == Kind.M01Outro) { SetupM01(false); return; }

@@ -410,8 +410,9 @@ public class Game : MonoBehaviour
         if (!pf) { Debug.LogError("[Game] no animal prefab for " + k); return null; }
         pos.y = GroundY(pos);
         var go = Instantiate(pf, pos, Quaternion.Euler(0, Random.Range(0f, 360f), 0));
-        // The Animal component is added if the prefab lacks one.
-        var a = go.GetComponent<Animal>() ?? go.AddComponent<Animal>();
+        // The Animal component is added if the prefab lacks one. Unity's bool test, not ??, sees
+        // the editor's stand-in for a missing component.
+        var a = go.GetComponent<Animal>(); if (!a) a = go.AddComponent<Animal>();
         if (!go.GetComponent<ProceduralBob>()) go.AddComponent<ProceduralBob>();
         a.Init(k, farm, adult);
         // Counted after Init, so 1 means this is the pen's first adult.
@@ -431,17 +432,22 @@ public class Game : MonoBehaviour
         return best;
     }
 
+    // Animals bought and still on their way from the barn, per farm.
+    readonly Dictionary<Building, int> animalsComing = new Dictionary<Building, int>();
+
     /// Buying a new sheep or cow for the pen costs grain and silver.
     public bool BuyAnimal(Building farm, AnimalKind k)
     {
         if (!farm || !farm.complete || farm.dead) return false;
-        // The cap of 8 counts animals already in the pen.
-        if (Animal.InPen(farm) >= 8) { Toast("The pen is full"); return false; }
+        // The cap of 8 counts animals already in the pen and those on their way.
+        animalsComing.TryGetValue(farm, out int coming);
+        if (Animal.InPen(farm) + coming >= 8) { Toast("The pen is full"); return false; }
         var cost = k == AnimalKind.Sheep ? new Cost(0, 0, 25, 20) : new Cost(0, 0, 40, 40);
         if (!CanAfford(cost)) { Toast($"Need {cost}"); return false; }
         Spend(cost);
         Sfx.Play("coin_trade", 0.9f, 0.3f, 0.06f);
         AudioManager.BarkPrefix("bark_merchant_buy_");
+        animalsComing[farm] = coming + 1;
         StartCoroutine(BringAnimal(farm, k));
         Toast((k == AnimalKind.Sheep ? "A sheep" : "A cow") + " is coming from the barn");
         return true;
@@ -451,6 +457,7 @@ public class Game : MonoBehaviour
     {
         // The wait is 8s for a sheep and 10s for a cow, in scaled time.
         yield return new WaitForSeconds(k == AnimalKind.Sheep ? 8f : 10f);
+        animalsComing[farm]--;
         // If the farm is gone by then, no animal arrives.
         if (!farm || farm.dead) yield break;
         SpawnAnimal(k, farm, true);
@@ -462,7 +469,7 @@ public class Game : MonoBehaviour
         if (!at) return null;
         var def = Defs.Units[k];
         // a further shochet is allowed, but the player is told one is enough.
-        if (k == UnitKind.Shochet && Kehillah.CountKind(UnitKind.Shochet) >= 2) Toast("One shochet is enough; a second may stand by");
+        if (k == UnitKind.Shochet && Kehillah.CountKind(UnitKind.Shochet) >= 1) Toast("One shochet is enough; a second may stand by");
         // Room is checked before cost, so a full town is not charged.
         if (PopUsed >= PopCap) { Toast("Build houses for more room"); return null; }
         if (!CanAfford(def.cost)) { Toast($"Need {def.cost}"); return null; }

@@ -12,7 +12,7 @@ public class HoverHint : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
     {
         if (!c) return;
         // Reuses an existing hint, so calling Attach again only replaces the text.
-        var h = c.gameObject.GetComponent<HoverHint>() ?? c.gameObject.AddComponent<HoverHint>();
+        var h = c.gameObject.GetComponent<HoverHint>(); if (!h) h = c.gameObject.AddComponent<HoverHint>();
         h.Title = title; h.Detail = detail ?? "";
     }
     static bool MouseHover

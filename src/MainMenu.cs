@@ -16,6 +16,7 @@ public class MainMenu : MonoBehaviour
     public static MainMenu I;
     private RectTransform col;
     private TMP_Text title;
+    private CanvasScaler scaler;
     public TMP_Text verText;
     private static readonly Color Gold = HUD.Gold;
     private static readonly Color Cream = HUD.Cream;
@@ -41,11 +42,11 @@ public class MainMenu : MonoBehaviour
         cgo.transform.SetParent(transform, false);
         Canvas c = cgo.AddComponent<Canvas>();
         c.renderMode = RenderMode.ScreenSpaceOverlay; c.sortingOrder = 50;
-        CanvasScaler sc = cgo.AddComponent<CanvasScaler>();
+        CanvasScaler sc = scaler = cgo.AddComponent<CanvasScaler>();
         sc.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
         sc.referenceResolution = new Vector2(1080, 1080);
-        // Portrait matches width and landscape matches height. Landscape layout maths below
-        // therefore works on a 1080-high canvas.
+        // Portrait matches width and landscape matches height (Update follows a rotation).
+        // Landscape layout maths below therefore works on a 1080-high canvas.
         sc.matchWidthOrHeight = Screen.height > Screen.width ? 0f : 1f;
         cgo.AddComponent<GraphicRaycaster>();
         // Backdrop image filling the screen at 16:9, toned down, with a soft
@@ -221,6 +222,7 @@ public class MainMenu : MonoBehaviour
     private void Update()
     {
         bool port = Screen.height > Screen.width;
+        scaler.matchWidthOrHeight = port ? 0f : 1f;
         // colH + 82 equals the heights plus the gaps between buttons plus 96 of padding. 82 + 14
         // is the padding, with the surplus final gap taken off.
         col.sizeDelta = port ? new Vector2(920, colH + 82) : new Vector2(980, colH + 82);
@@ -236,7 +238,7 @@ public class MainMenu : MonoBehaviour
             bool sixteenths = uh > rd - 20f;
             if (title)
             {
-                RectTransform trr = (RectTransform)title.transform;
+                RectTransform trr = (RectTransform)title.transform.parent;   // the band, not its text
                 trr.sizeDelta = new Vector2(0, sixteenths ? 236 : 300);
                 trr.anchoredPosition = new Vector2(0, sixteenths ? -10 : -40);
                 string mark = sixteenths ? "ShUM\n<size=40>The Kehilos of the Rhine" +

@@ -276,10 +276,11 @@ public class TouchController : MonoBehaviour {
         if (k.sKey.isPressed || k.downArrowKey.isPressed) pan.y += 1;
         if (k.aKey.isPressed || k.leftArrowKey.isPressed) pan.x += 1;
         if (k.dKey.isPressed || k.rightArrowKey.isPressed) pan.x -= 1;
-        if (pan != Vector2.zero && CameraRig.I)
+        // Keys typed into a focused text field neither pan nor rotate.
+        if (pan != Vector2.zero && CameraRig.I && !TextFieldFocused())
             CameraRig.I.PanPixels(pan * 900f * Time.unscaledDeltaTime);
         if (k.escapeKey.wasPressedThisFrame) DoEscape();
-        if (k.rKey.wasPressedThisFrame && Game.I && Game.I.placing != null) Game.I.RotateGhost(k.shiftKey.isPressed ? 15f : 90f);
+        if (k.rKey.wasPressedThisFrame && Game.I && Game.I.placing != null && !TextFieldFocused()) Game.I.RotateGhost(k.shiftKey.isPressed ? 15f : 90f);
         // Keyboard camera yaw.
         if (!TextFieldFocused()) {
             float yaw = (k.qKey.isPressed ? 1f : 0f) - (k.eKey.isPressed ? 1f : 0f);

@@ -644,7 +644,8 @@ public class Unit : MonoBehaviour
         if (team == Team.Enemy && siegeTarget && !attackTarget)
         {
             var near = FindFoe(6f);
-            if (near) attackTarget = near;
+            // The unit, not the building, is then what the raider must reach.
+            if (near) { attackTarget = near; tp = near.transform.position; want = def.range + 0.9f; }
         }
         var d = Vector3.Distance(Flat(tp), Flat(transform.position));
         // Player units give up a chase beyond 30 m.
@@ -700,10 +701,10 @@ public class Unit : MonoBehaviour
         else exploreStuck = 0;
         bool stuckR = exploreStuck > 2.2f | partial;
         if (!(reached | stuckR)) return;
-        if (stuckR) exploreReroutes++;
         repathTimer -= Time.deltaTime;
-        // A stuck explorer repicks after 0.05 s, one that arrived after 0.25 s.
-        if (repathTimer <= 0) { repathTimer = stuckR ? 0.05f : 0.25f; NextExplore(stuckR); }
+        // A stuck explorer repicks after 0.05 s, one that arrived after 0.25 s. Only a repick counts
+        // as a reroute.
+        if (repathTimer <= 0) { if (stuckR) exploreReroutes++; repathTimer = stuckR ? 0.05f : 0.25f; NextExplore(stuckR); }
     }
 
     void NextExplore(bool stuck = false)

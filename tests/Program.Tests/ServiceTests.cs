@@ -67,6 +67,18 @@ public class ServiceTests
     }
 
     [Fact]
+    public void BugReport_WithNoHudToBuildOn_ClosesAgain_AndTimeRuns()
+    {
+        GameHost.FreePlay();
+        UnityEngine.Object.Destroy(HUD.I.gameObject);
+        GameHost.Frames(1);
+        BugReport.Open();
+        GameHost.Frames(6);
+        Assert.False(BugReport.IsOpen);
+        Assert.Equal(1f, Time.timeScale);
+    }
+
+    [Fact]
     public void BugReport_WithoutAConnection_IsSaved_AndTheNextLaunchSendsIt()
     {
         GameHost.FreePlay();

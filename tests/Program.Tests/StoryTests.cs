@@ -111,6 +111,25 @@ public class StoryTests
     }
 
     [Fact]
+    public void Title_FollowsARotation_ItsColumnStaysOnScreen_AndTheWordmarkInItsBand()
+    {
+        Story.Title("");
+        var canvas = MainMenu.I.transform.Find("MenuCanvas");
+        var band = (RectTransform)canvas.Find("Title");
+        var mark = band.GetComponentInChildren<TMP_Text>().rectTransform;
+        foreach (var (w, h) in new[] { (1080, 1920), (1920, 1080) })
+        {
+            Screen.SetResolution(w, h, true);
+            GameHost.Frames(2);
+            Assert.True(Hud.OnScreen((RectTransform)canvas.Find("Choices")), "the choices run off a " + w + "x" + h + " screen");
+            Vector3[] b = new Vector3[4], m = new Vector3[4];
+            band.GetWorldCorners(b);
+            mark.GetWorldCorners(m);
+            Assert.True(m[0].y >= b[0].y - 0.5f && m[1].y <= b[1].y + 0.5f, "the wordmark spills out of its band at " + w + "x" + h);
+        }
+    }
+
+    [Fact]
     public void FiveTapsOnTheWordmark_UnlockSpeyer_AndRebuildTheTitle()
     {
         Story.Title("");
