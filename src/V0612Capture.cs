@@ -277,9 +277,8 @@ public static class V0612Capture
     private static float BtnPx(Button b)
     {
         var t = b ? b.GetComponentInChildren<TMP_Text>(true) : null;
-        // Reports the larger of fontSize and fontSizeMax, so an auto-sized label is measured at
-        // its cap.
-        return t ? Mathf.Max(t.fontSize, t.fontSizeMax) : 0f;
+        // Reports the size the label is drawn at: with auto-size on, the size it came to.
+        return t ? t.fontSize : 0f;
     }
 
     public static IEnumerator Run(string d, string p)
