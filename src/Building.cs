@@ -146,9 +146,9 @@ public class Building : MonoBehaviour
                     // Only villagers follow the rally point.
                     if (rally.HasValue) u.CmdMove(rally.Value);
                 }
-                if (team == Team.Player) Game.I.Toast(d.name + " ready");
                 if (team == Team.Player)
                 {
+                    Game.I.Toast(d.name + " ready");
                     Sfx.Play("sfx_train", 0.9f, 0.3f, 0.06f);
                     Game.I.onTrained?.Invoke(k);
                 }
