@@ -171,11 +171,11 @@ public static class DiagCapture {
         var house = g.PlaceBuilding(BuildKind.House, hs, 180f, false, Team.Player);
         // The two builders start on different sides of the house, south and east, so two approach
         // directions are checked.
-        men[0].WarpTo(hs + new Vector3(0, 0, -7)); men[0].CmdBuild(house);
-        men[1].WarpTo(hs + new Vector3(8, 0, 1)); men[1].CmdBuild(house);
-        var wood = g.NearestNode(men[2].transform.position, Res.Wood, 150f);   men[2].CmdGather(wood);
-        var stone = g.NearestNode(men[3].transform.position, Res.Stone, 150f); men[3].CmdGather(stone);
-        var grain = g.NearestNode(men[4].transform.position, Res.Grain, 150f); men[4].CmdGather(grain);
+        men[0].WarpTo(hs + new Vector3(0, 0, -7)); if (house) men[0].CmdBuild(house);
+        men[1].WarpTo(hs + new Vector3(8, 0, 1)); if (house) men[1].CmdBuild(house);
+        var wood = g.NearestNode(men[2].transform.position, Res.Wood, 150f);   if (wood) men[2].CmdGather(wood);
+        var stone = g.NearestNode(men[3].transform.position, Res.Stone, 150f); if (stone) men[3].CmdGather(stone);
+        var grain = g.NearestNode(men[4].transform.position, Res.Grain, 150f); if (grain) men[4].CmdGather(grain);
         Unit boat = null;
         var shoal = g.NearestShoal(Vector3.zero, 400f);
         if (shoal) {
@@ -189,15 +189,15 @@ public static class DiagCapture {
         // Targets are functions so they are read at each measurement. The closest point on the
         // house depends on where the builder stands then.
         var jobs = new[] {
-            (u: men[0], tag: "build_a", at: new System.Func<Vector3>(() => house.ClosestPoint(men[0].transform.position))),
-            (u: men[1], tag: "build_b", at: new System.Func<Vector3>(() => house.ClosestPoint(men[1].transform.position))),
-            (u: men[2], tag: "chop",    at: new System.Func<Vector3>(() => wood.transform.position)),
-            (u: men[3], tag: "mine",    at: new System.Func<Vector3>(() => stone.transform.position)),
-            (u: men[4], tag: "farm",    at: new System.Func<Vector3>(() => grain.transform.position)),
+            (u: men[0], tag: "build_a", on: (Component)house, at: new System.Func<Vector3>(() => house.ClosestPoint(men[0].transform.position))),
+            (u: men[1], tag: "build_b", on: (Component)house, at: new System.Func<Vector3>(() => house.ClosestPoint(men[1].transform.position))),
+            (u: men[2], tag: "chop",    on: (Component)wood,  at: new System.Func<Vector3>(() => wood.transform.position)),
+            (u: men[3], tag: "mine",    on: (Component)stone, at: new System.Func<Vector3>(() => stone.transform.position)),
+            (u: men[4], tag: "farm",    on: (Component)grain, at: new System.Func<Vector3>(() => grain.transform.position)),
         };
         foreach (var j in jobs) {
-            // Skips a unit that has been destroyed.
-            if (!j.u) continue;
+            // Skips a unit that has been destroyed, or a job whose house or node was not found.
+            if (!j.u || !j.on) continue;
             // Waits for 1.5 s of uninterrupted work, six 0.25 s samples in a row, where any idle
             // sample resets the count. It gives up after 30 s of game time.
             for (float worked = 0f, t = 0f; t < 30f && worked < 1.5f; t += 0.25f) { yield return WaitGame(0.25f); worked = j.u.IsWorking ? worked + 0.25f : 0f; }

@@ -43,6 +43,7 @@ public static class V060Capture {
 
   public static IEnumerator Run(string d, string p) {
     dir = d; prefix = p;
+    pass = fail = 0;
     var g = global::Game.I; var cam = CameraRig.I;
     GoalHint.ResetAll(Campaign.TaskCount);
 
@@ -204,11 +205,11 @@ public static class V060Capture {
     Check("first raid is small (" + foeN + " robbers)", foeN == 2);
 
     // capture: let them come, then make sure the town fights back
-    var foe = g.units.First(u => u.team == Team.Enemy && !u.dead);
+    var foe = g.units.FirstOrDefault(u => u.team == Team.Enemy && !u.dead);
     // 2x only shortens the approach; it is toggled back once the raiders are gone.
     GameSpeed.ToggleFast();
-    yield return Until(() => (foe.transform.position - tc.transform.position).magnitude < 40, 60);
-    cam.SnapTo(foe.transform.position, 40);
+    yield return Until(() => !foe || (foe.transform.position - tc.transform.position).magnitude < 40, 60);
+    if (foe) cam.SnapTo(foe.transform.position, 40);
     yield return Frames(6);
     Shot("09_first_raid");
     yield return null;

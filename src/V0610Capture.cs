@@ -92,7 +92,7 @@ public static class V0610Capture
         PlayerPrefs.Save();
         M01Letter.OfferOrResume(false);
         yield return Real(() => M01Letter.I && M01Letter.State == M01Letter.Phase.Offered, 120);
-        M01Letter.I.Accept();
+        if (M01Letter.I) M01Letter.I.Accept();
         yield return Real(() => Cinematic.Playing || M01Letter.State == M01Letter.Phase.Play, 120);
         // Cuts the intro short. Only the first attempt's intro is examined.
         if (Cinematic.Playing && Cinematic.I) Cinematic.I.Finish();
@@ -136,6 +136,7 @@ public static class V0610Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         bool land = Screen.width > Screen.height;
         Debug.Log("[V0610] start screen=" + Screen.width + "x" + Screen.height + " land=" + land);
 
@@ -205,7 +206,7 @@ public static class V0610Capture
         Check("quest card text has no 'Chapter'", !OnScreenText().Contains("CHAPTER") && !OnScreenText().Contains("Chapter "));
 
         // ---- accept: the intro plays, with the live stack out of the way
-        M01Letter.I.Accept();
+        if (M01Letter.I) M01Letter.I.Accept();
         yield return Real(() => Cinematic.Playing, 15);
         yield return Frames(4);
         Check("intro is playing (state " + M01Letter.State + ")", Cinematic.Playing && M01Letter.State == M01Letter.Phase.Intro);
@@ -369,7 +370,7 @@ public static class V0610Capture
         // previous run.
         int cards = UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Count(c => c && c.name == "M01Card");
         Check("no M01 card left over from the last run (" + cards + ")", cards == 0);
-        M01Letter.I.DebugExpire();
+        if (M01Letter.I) M01Letter.I.DebugExpire();
         yield return Real(() => M01Letter.State == M01Letter.Phase.Late, 60);
         yield return Frames(4);
         var onLate = OnScreenText();
@@ -381,7 +382,7 @@ public static class V0610Capture
         yield return Frames(2);
 
         // ---- Retry skips the intro
-        M01Letter.I.Retry();
+        if (M01Letter.I) M01Letter.I.Retry();
         yield return Frames(6);
         m = M01Letter.I; sh = m.Shamash;
         Check("retry skips the intro (state " + M01Letter.State + ")", M01Letter.State == M01Letter.Phase.Play && !Cinematic.Playing);

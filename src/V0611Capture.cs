@@ -130,7 +130,7 @@ public static class V0611Capture
         PlayerPrefs.Save();
         M01Letter.OfferOrResume(false);
         yield return Real(() => M01Letter.I && M01Letter.State == M01Letter.Phase.Offered, 120);
-        M01Letter.I.Accept();
+        if (M01Letter.I) M01Letter.I.Accept();
         yield return Real(() => Cinematic.Playing || M01Letter.State == M01Letter.Phase.Play, 120);
         // The intro cinematic is skipped so play starts at once.
         if (Cinematic.Playing && Cinematic.I) Cinematic.I.Finish();
@@ -221,6 +221,7 @@ public static class V0611Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         // Landscape decides the framing distance and whether the towpath walk runs.
         bool land = Screen.width > Screen.height;
         Debug.Log($"[V0611] start screen={Screen.width}x{Screen.height} land={land}");
@@ -384,7 +385,7 @@ public static class V0611Capture
         // Makes sure a kehillah event is live, so the late card is tested with another card on the
         // stack.
         if (Kehillah.Current == null) Kehillah.DebugEventNow();
-        M01Letter.I.DebugExpire();
+        if (M01Letter.I) M01Letter.I.DebugExpire();
         yield return Real(() => M01Letter.State == M01Letter.Phase.Late, 60);
         yield return Frames(6);
         var late = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)

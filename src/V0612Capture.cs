@@ -178,7 +178,7 @@ public static class V0612Capture
         PlayerPrefs.Save();
         M01Letter.OfferOrResume(false);
         yield return Real(() => M01Letter.I && M01Letter.State == M01Letter.Phase.Offered, 120f);
-        M01Letter.I.Accept();
+        if (M01Letter.I) M01Letter.I.Accept();
         // Accepting may start a cinematic or go straight to Play. A running cinematic is finished
         // so play begins.
         yield return Real(() => Cinematic.Playing || M01Letter.State == M01Letter.Phase.Play, 120f);
@@ -284,6 +284,7 @@ public static class V0612Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         // Square screens count as portrait.
         bool land = Screen.width > Screen.height;
         Debug.Log(string.Format("[V0612] start screen={0}x{1} land={2}",
@@ -360,7 +361,7 @@ public static class V0612Capture
         float kickPx = TextPx(kick);
         Check(string.Format("M01 kicker renders at least 36 px on FHD, or font 52 in portrait ({0:0.0} px, font={1:0}, land={2})",
               kickPx, kick ? kick.fontSize : 0f, land),
-              kick && kick.fontSize >= 52f && (!land || kickPx >= 36f));
+              kick && (land ? kickPx >= 36f : kick.fontSize >= 52f));
 
         TMP_Text trustText = HUD.I && HUD.I.SafeRoot
             ? HUD.I.SafeRoot.GetComponentsInChildren<TMP_Text>(true)

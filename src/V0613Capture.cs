@@ -293,20 +293,21 @@ public static class V0613Capture
         Check(string.Format("{0} card collapses to a small tab (canvas {1:0}, screen {2:0} px, land={3})",
                 kind, r, px, land),
             collapsed() && card.gameObject.activeInHierarchy && r >= 132f && (land ? px >= 132f : true));
-        if (kind == "story" || kind == "mission") Shot("card_collapsed");
+        if (kind == "story" || kind == "mission") Shot(kind + "_card_collapsed");
 
         yield return Frames(2);
         toggle();
         yield return Frames(5);
         Check(kind + " tab restores the card", !collapsed() && card.gameObject.activeInHierarchy &&
               RectMinCanvas(card) >= 132f);
-        if (kind == "story" || kind == "mission") Shot("card_expanded");
+        if (kind == "story" || kind == "mission") Shot(kind + "_card_expanded");
         yield return Frames(2);
     }
 
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         bool land = Screen.width > Screen.height;
         Debug.Log(string.Format("[V0613] start screen={0}x{1} land={2}", Screen.width, Screen.height, land));
         // Set before any step can click Quit, so a confirm never ends the run.

@@ -61,6 +61,7 @@ public static class V061Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         Game g = global::Game.I; CameraRig cam = CameraRig.I;
         string mode = Arg("-raidmode") ?? "fight";
         // A square screen counts as portrait.
@@ -155,7 +156,7 @@ public static class V061Capture
         SetEventTimer(0.3f);
         float raidStart = g.gameTime;
         bool qDuring = false; float maxFrac = 0f; bool shot2 = false;
-        Unit foe = g.units.First(u => u.team == Team.Enemy && !u.dead);
+        Unit foe = g.units.FirstOrDefault(u => u.team == Team.Enemy && !u.dead);
         if (mode == "alarm") g.RingAlarm();
         float nextOrder = 0f; float nextDiag = 0f;
         // Runs while the raid is in state 2, for at most 200 s of game time. The shots below yield

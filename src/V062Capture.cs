@@ -98,6 +98,7 @@ public static class V062Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         Game g = global::Game.I;
         CameraRig cam = CameraRig.I;
         string mode = Arg("-raidmode") ?? "hurt";

@@ -28,6 +28,7 @@ public static class V063Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         bool landscape = Screen.width > Screen.height;
         Debug.Log("[V063] start screen=" + Screen.width + "x" + Screen.height + " land=" + landscape + " cine=" + (Cinematic.Playing ? "playing" : "no"));
         yield return Frames(2);

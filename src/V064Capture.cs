@@ -47,6 +47,7 @@ public static class V064Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         bool landscape = Screen.width > Screen.height;
         Debug.Log("[V064] start screen=" + Screen.width + "x" + Screen.height + " land=" + landscape);
 

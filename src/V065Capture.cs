@@ -13,8 +13,7 @@ using UnityEngine.EventSystems;
 public static class V065Capture
 {
     /// <summary>
-    /// pass and fail are never reset, so a second Run in the same session adds to the earlier
-    /// totals.
+    /// Run resets pass and fail, so each DONE line counts that run alone.
     /// </summary>
     static string dir, prefix;
     static int pass, fail;
@@ -108,6 +107,7 @@ public static class V065Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         bool land = Screen.width > Screen.height;
         Debug.Log($"[V065] start screen={Screen.width}x{Screen.height} land={land}");
         Check($"version label matches the build ({Application.version}, {GameVersion.Build}; wall fix since 0.6.5 build 29)",

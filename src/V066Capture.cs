@@ -13,7 +13,7 @@ using UnityEngine;
 public static class V066Capture
 {
     /// <summary>
-    /// pass and fail are never reset between runs in the same session.
+    /// Run resets pass and fail, so each DONE line counts that run alone.
     /// </summary>
     static string dir, prefix;
     static int pass, fail;
@@ -87,6 +87,7 @@ public static class V066Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         bool land = Screen.width > Screen.height;
         Debug.Log($"[V066] start screen={Screen.width}x{Screen.height} land={land}");
         Check($"version 0.6.6 build 30 ({Application.version}, {GameVersion.Build})", Application.version == "0.6.6" && GameVersion.Build == 30);

@@ -115,6 +115,7 @@
         public static IEnumerator Run(string d, string p)
         {
             dir = d; prefix = p;
+            pass = fail = 0;
             bool land = Screen.width > Screen.height;
             Debug.Log($"[V067] start screen={Screen.width}x{Screen.height} land={land}");
 
@@ -238,7 +239,7 @@
             yield return Real(() => GoalHint.Showing || ch.Index != 3, 40);
             yield return Frames(4);
             Check($"'Sit and learn' has a ring or is done (index {ch.Index}, ring {GoalHint.Showing})",
-                ch.Index != 3 || GoalHint.Showing || GoalHint.CurrentTarget == null);
+                ch.Index != 3 || GoalHint.Showing);
 
             // Speyer after Worms does not teach again.
             PlayerPrefs.SetInt("shum_ch2_done", 1);

@@ -16,8 +16,7 @@ using TMPro;
 public static class V068Capture
 {
     /// <summary>
-    /// These are static and Run never resets the counts, so a second Run in one session adds to the
-    /// first.
+    /// These are static, and Run resets the counts, so each DONE line counts that run alone.
     /// </summary>
     static string dir, prefix;
     static int pass, fail;
@@ -78,6 +77,7 @@ public static class V068Capture
     public static IEnumerator Run(string d, string p)
     {
         dir = d; prefix = p;
+        pass = fail = 0;
         UnityEngine.Debug.Log($"[V068] start screen={Screen.width}x{Screen.height} land={Screen.width > Screen.height}");
 
         Check($"version label matches the build ({Application.version}, 40)",

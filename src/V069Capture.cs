@@ -105,6 +105,7 @@ public static class V069Capture {
     {
         dir = d;
         prefix = p;
+        pass = fail = 0;
         // Only logged, so a run can be matched to its screen orientation.
         bool land = Screen.width > Screen.height;
         Debug.Log(string.Format("[V069] start screen={0}x{1} land={2}", Screen.width, Screen.height, land));
@@ -140,7 +141,7 @@ public static class V069Capture {
         Check("Accept is on the offer card", HasButton("Accept"));
         Shot("offer");
         yield return Frames(2);
-        M01Letter.I.Accept();
+        if (M01Letter.I) M01Letter.I.Accept();
         yield return Real(() => Cinematic.Playing, 15f);
         yield return Frames(4);
         Check("intro starts in the live town (Cinematic playing)", Cinematic.Playing && M01Letter.State == M01Letter.Phase.Intro);
@@ -298,13 +299,13 @@ public static class V069Capture {
         M01Letter.OfferOrResume(false);
         yield return Real(() => M01Letter.I && M01Letter.State == M01Letter.Phase.Offered, 120f);
         Check("late path: the letter is offered again", M01Letter.I && M01Letter.State == M01Letter.Phase.Offered);
-        M01Letter.I.Accept();
+        if (M01Letter.I) M01Letter.I.Accept();
         yield return Real(() => Cinematic.Playing || M01Letter.State == M01Letter.Phase.Play, 120f);
         if (Cinematic.Playing && Cinematic.I) Cinematic.I.Finish();
         yield return Real(() => M01Letter.State == M01Letter.Phase.Play, 120f);
         yield return Frames(3);
         // Forces the lateness branch without waiting out the clock.
-        M01Letter.I.DebugExpire();
+        if (M01Letter.I) M01Letter.I.DebugExpire();
         yield return Real(() => M01Letter.State == M01Letter.Phase.Late, 120f);
         yield return Frames(4);
         string late = OnScreenText();
@@ -321,7 +322,7 @@ public static class V069Capture {
             && Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Count(c => c && c.name == "M01Card") == 1);
         Shot("late");
         yield return Frames(2);
-        M01Letter.I.Retry();
+        if (M01Letter.I) M01Letter.I.Retry();
         // Without a wait for the intro, a retry that still played it would fail here.
         yield return Frames(8);
         Check("retry skips the intro (playing=" + Cinematic.Playing + ", state=" + M01Letter.State + ")",
