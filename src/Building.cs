@@ -92,8 +92,7 @@ public class Building : MonoBehaviour
         if (progress >= 1)
         {
             progress = 1; complete = true;
-            if (team == Team.Player) Game.I.Toast(def.name + " complete");
-            if (team == Team.Player) Game.I.onBuilt?.Invoke(this);
+            if (team == Team.Player) { Game.I.Toast(def.name + " complete"); Game.I.onBuilt?.Invoke(this); }
             if (team == Team.Player)
             {
                 Sfx.Play("sfx_complete", 0.6f, 0.5f, 0.06f);
