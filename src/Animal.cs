@@ -120,10 +120,10 @@ public class Animal : MonoBehaviour
             else if (destT <= 0f) PickDest(false);
             if (pauseT <= 0f)
             {
-                const float CowSpeed = 0.85f;
+                const float StrollSpeed = 0.85f;
                 const float HerdSpeed = 1.8f;                 // farmer herding — purposeful, not a stroll
                 Vector3 cur = transform.position;
-                Vector3 go = Vector3.MoveTowards(cur, new Vector3(dest.x, cur.y, dest.z), (herding ? HerdSpeed : CowSpeed) * dt);
+                Vector3 go = Vector3.MoveTowards(cur, new Vector3(dest.x, cur.y, dest.z), (herding ? HerdSpeed : StrollSpeed) * dt);
                 // the stream is no flock's road
                 if (Roads.InWater(go) || Roads.NearRiver(go, 1.5f)) { PickDest(true); Speed = 0f; return; }
                 go.y = Game.GroundY(go);

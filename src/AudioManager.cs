@@ -50,13 +50,13 @@ public class AudioManager : MonoBehaviour {
         if (role == "villager" || role == "builder" || role == "guard") {
             if (!I) return false;
             string voiceTag = role == "builder" ? "viktor" : "erez";
-            var colonPre = $"bark_work_{task}_";
+            var taskPrefix = $"bark_work_{task}_";
             // Clips tagged with the role's voice are preferred. Otherwise any clip for the task is
             // used.
-            if (I.clips.Keys.Any(k => k.StartsWith(colonPre + voiceTag + "_"))) {
-                return BarkClips(colonPre + voiceTag + "_");
+            if (I.clips.Keys.Any(k => k.StartsWith(taskPrefix + voiceTag + "_"))) {
+                return BarkClips(taskPrefix + voiceTag + "_");
             }
-            return I.clips.Keys.Any(k => k.StartsWith(colonPre)) && BarkClips(colonPre);
+            return I.clips.Keys.Any(k => k.StartsWith(taskPrefix)) && BarkClips(taskPrefix);
         }
         if (u && u.kind == UnitKind.Villager) return false;
         return Bark(role, "work");

@@ -1674,7 +1674,7 @@ public class AutoShot : MonoBehaviour
             if (want == Res.Wood && !wood) wood = node;
             if (want == Res.Stone && !stone) stone = node;
         }
-        var cam0 = CameraRig.I;
+        var cam = CameraRig.I;
         g.ClearSelection();
         yield return WaitReal(0.5f);
 
@@ -1683,15 +1683,15 @@ public class AutoShot : MonoBehaviour
         int within40 = stones.Count(n => Vector3.Distance(n.transform.position, tc.transform.position) < 40f);
         Debug.Log($"[V055] stones={stones.Count} placed={StoneFinder.Placed} nearTown={StoneFinder.NearTown} within40m={within40} dists="
                   + string.Join(",", stones.Select(n => Vector3.Distance(n.transform.position, tc.transform.position).ToString("0"))));
-        if (cam0 && stones.Count > 0)
+        if (cam && stones.Count > 0)
         {
-            cam0.SnapTo(stones[0].transform.position, 26f);
+            cam.SnapTo(stones[0].transform.position, 26f);
             yield return WaitReal(1.2f);
             yield return Snap("s01_stone_natural");
         }
-        if (cam0)
+        if (cam)
         {
-            cam0.SnapTo(tc.transform.position, 95f);
+            cam.SnapTo(tc.transform.position, 95f);
             yield return WaitReal(1.5f);
             yield return Snap("s02_stone_spread");
         }
@@ -1711,7 +1711,7 @@ public class AutoShot : MonoBehaviour
             var look = AudioManager.Count("chop_wood") == 0 && k % 2 == 0 && wood ? wood.transform.position
                      : stone ? stone.transform.position
                      : tc.transform.position;
-            if (cam0) cam0.SnapTo(look, 26f);
+            if (cam) cam.SnapTo(look, 26f);
             float t = 0f;
             // Seven seconds of real time per try, up to 20 tries.
             while (t < 7f)
@@ -1728,7 +1728,7 @@ public class AutoShot : MonoBehaviour
         Time.timeScale = ts0 > 0f ? ts0 : 1f;
         Time.maximumDeltaTime = md0;
         Unstick054();
-        if (cam0) cam0.SnapTo(tc.transform.position, 40f);
+        if (cam) cam.SnapTo(tc.transform.position, 40f);
         yield return WaitReal(1f);
 
         // Barks, one after another.

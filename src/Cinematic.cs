@@ -451,17 +451,17 @@ public class Cinematic : MonoBehaviour
         if (stillImg && mapTex)
         {
             // The route map fades in and out over the third beat only.
-            bool arrival = want == 2;
+            bool mapBeat = want == 2;
             PlaceTex(stillImg, mapTex, local, new Vector2(-0.020f, 0.010f), new Vector2(0.020f, -0.010f), 1.04f, 1.12f);
-            float arrivalAlpha = 0f;
-            if (arrival)
+            float mapAlpha = 0f;
+            if (mapBeat)
             {
                 // The map fades in over 10.0 to 10.4 s, holds, and fades out over 13.6 to 14.0 s.
                 // At t = 10.2 its alpha is 0.5.
-                arrivalAlpha = t < 10.4f ? Mathf.InverseLerp(10.0f, 10.4f, t) :
+                mapAlpha = t < 10.4f ? Mathf.InverseLerp(10.0f, 10.4f, t) :
                                t > 13.6f ? 1f - Mathf.InverseLerp(13.6f, 14.0f, t) : 1f;
             }
-            stillImg.color = new Color(1, 1, 1, arrivalAlpha);
+            stillImg.color = new Color(1, 1, 1, mapAlpha);
         }
         string line = "";
         foreach (var s in M01IntroSubs) if (t >= s.t0 && t < s.t1) line = s.text;

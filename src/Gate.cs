@@ -36,7 +36,7 @@ public class Gate : MonoBehaviour
         {
             check = .2f;
 
-            bool anyone = false, deadin = false, our = false, innoInWall = false;
+            bool anyone = false, foeInWall = false, our = false, innoInWall = false;
             Vector3 p = transform.position;
             foreach (var u in Game.I.units)
             {
@@ -49,7 +49,7 @@ public class Gate : MonoBehaviour
                 if (u.team == Team.Enemy && !u.noAttack)
                 {
                     if (d2 < 16f * 16f) anyone = true;
-                    if (inWall) deadin = true;
+                    if (inWall) foeInWall = true;
                 }
                 else if (u.team == Team.Player)
                 {
@@ -58,7 +58,7 @@ public class Gate : MonoBehaviour
                 }
             }
 
-            bool hold = innoInWall && !deadin;           // our man in the gateway and none of theirs: it stays open
+            bool hold = innoInWall && !foeInWall;        // our man in the gateway and none of theirs: it stays open
             // An unfinished gate is always shut. Locks and nearby raiders shut it unless hold
             // applies.
             bool close = !b.complete || ((locked || AllLocked || anyone) && !hold);

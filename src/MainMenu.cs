@@ -158,12 +158,12 @@ public class MainMenu : MonoBehaviour
         verText.name = "VersionLabel";
         // The transparent Image gives the title a raycast target, so taps reach the Button without
         // anything showing.
-        Button backdrop = tr.gameObject.AddComponent<Button>();
-        backdrop.transition = Selectable.Transition.None;
+        Button titleButton = tr.gameObject.AddComponent<Button>();
+        titleButton.transition = Selectable.Transition.None;
         Image clickShield = tr.gameObject.AddComponent<Image>();
         clickShield.color = new Color(0, 0, 0, 0);
-        backdrop.targetGraphic = clickShield;
-        backdrop.onClick.AddListener(() =>
+        titleButton.targetGraphic = clickShield;
+        titleButton.onClick.AddListener(() =>
         {
             titleTaps++;
             // Counts only while Speyer is locked. Once it is unlocked, further taps do nothing.
@@ -232,33 +232,33 @@ public class MainMenu : MonoBehaviour
         // second size and the column may sit lower.
         if (!port)
         {
-            float uh = colH + 82;
-            float rd = 740;
+            float plateH = colH + 82;
+            float ceiling = 740;
             // Above 720 reference units the column counts as tall.
-            bool sixteenths = uh > rd - 20f;
+            bool tall = plateH > ceiling - 20f;
             if (title)
             {
                 RectTransform trr = (RectTransform)title.transform.parent;   // the band, not its text
-                trr.sizeDelta = new Vector2(0, sixteenths ? 236 : 300);
-                trr.anchoredPosition = new Vector2(0, sixteenths ? -10 : -40);
-                string mark = sixteenths ? "ShUM\n<size=40>The Kehilos of the Rhine" +
+                trr.sizeDelta = new Vector2(0, tall ? 236 : 300);
+                trr.anchoredPosition = new Vector2(0, tall ? -10 : -40);
+                string mark = tall ? "ShUM\n<size=40>The Kehilos of the Rhine" +
                     "</size>" : "ShUM\n<size=50>The Kehilos of the Rhine</size>";
                 // Set only when the text differs, so TextMeshPro doesn't rebuild the mesh every
                 // frame.
                 if (title.text != mark)
                 {
-                    title.fontSize = sixteenths ? 112 : 150;
+                    title.fontSize = tall ? 112 : 150;
                     title.text = mark;                // re-wrap at the new size, not the old one
                 }
             }
-            if (sixteenths) rd = 830;
+            if (tall) ceiling = 830;
             // Heights are in reference units from the bottom of the 1080 canvas. With four
-            // landscape buttons, 160 + 3 × 136 + 56 + 82 gives uh = 706. Top is then
+            // landscape buttons, 160 + 3 × 136 + 56 + 82 gives plateH = 706. Top is then
             // min(max(367.2, 373), 740 − 353) = 373, and PlateTop is 726.
-            float top = Mathf.Min(Mathf.Max(367.2f, 0.5f * uh + 20f), rd - 0.5f * uh);
+            float top = Mathf.Min(Mathf.Max(367.2f, 0.5f * plateH + 20f), ceiling - 0.5f * plateH);
             col.anchorMin = col.anchorMax = new Vector2(0.5f, top / 1080);
-            PlateTop = top + 0.5f * uh;
-            TitleBottom = 1080 - (sixteenths ? 246f : 340f);
+            PlateTop = top + 0.5f * plateH;
+            TitleBottom = 1080 - (tall ? 246f : 340f);
         }
         // The codex opened over the menu keeps the clock stopped.
         if (CodexUI.I && CodexUI.I.IsOpen) Time.timeScale = 0;
@@ -470,9 +470,9 @@ public static class MapHorizon
     {
         // 4 sides × 40 segments gives 160 vertices per row. The inner row takes indices 0..159 and
         // the outer row 160..319.
-        int splits = 4, floatsStep = splits * Segs;
-        var verts = new Vector3[floatsStep * 2];
-        var uvs = new Vector2[floatsStep * 2];
+        int splits = 4, rowVerts = splits * Segs;
+        var verts = new Vector3[rowVerts * 2];
+        var uvs = new Vector2[rowVerts * 2];
         for (int s = 0; s < splits; s++)
             for (int i = 0; i < Segs; i++)
             {
@@ -505,23 +505,23 @@ public static class MapHorizon
                 // it.
                 float y0 = EdgeY(t, inner.x, inner.y), y1 = y0 - 2.5f;
                 verts[k] = new Vector3(inner.x, y0, inner.y);
-                verts[k + floatsStep] = new Vector3(outer.x, y1, outer.y);
+                verts[k + rowVerts] = new Vector3(outer.x, y1, outer.y);
                 uvs[k] = new Vector2(f, 0);
                 // V runs 0 on the bank and 1 far out, matching the texture's dark-to-light rows.
-                uvs[k + floatsStep] = new Vector2(f, 1);
+                uvs[k + rowVerts] = new Vector2(f, 1);
             }
-        var tri = new int[floatsStep * 12];    // both windings, gap-free over closed rings
+        var tri = new int[rowVerts * 12];    // both windings, gap-free over closed rings
         int n = 0;
-        for (int i = 0; i < floatsStep; i++)
+        for (int i = 0; i < rowVerts; i++)
         {
             // The modulo joins the last segment back to vertex 0, closing the ring.
-            int j = (i + 1) % floatsStep;
-            tri[n++] = i; tri[n++] = i + floatsStep; tri[n++] = j;
-            tri[n++] = j; tri[n++] = i + floatsStep; tri[n++] = j + floatsStep;
+            int j = (i + 1) % rowVerts;
+            tri[n++] = i; tri[n++] = i + rowVerts; tri[n++] = j;
+            tri[n++] = j; tri[n++] = i + rowVerts; tri[n++] = j + rowVerts;
             // The same two triangles again with reversed winding, so the skirt shows from either
             // side whatever the culling.
-            tri[n++] = i; tri[n++] = j; tri[n++] = i + floatsStep;
-            tri[n++] = j; tri[n++] = j + floatsStep; tri[n++] = i + floatsStep;
+            tri[n++] = i; tri[n++] = j; tri[n++] = i + rowVerts;
+            tri[n++] = j; tri[n++] = j + rowVerts; tri[n++] = i + rowVerts;
         }
         var m = new Mesh { name = "MapHorizon" };
         m.SetVertices(verts);

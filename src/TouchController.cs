@@ -155,16 +155,16 @@ public class TouchController : MonoBehaviour {
                 float dAng = Mathf.Abs(Mathf.DeltaAngle(twoStartAng, ang));
                 // The pinch threshold is 10% of the start spread with a 28 px floor; a 400 px
                 // spread needs 40 px, and a 200 px spread needs 28.
-                float dDist = Mathf.Max(PinchLockFrac * twoStartDist, PinchLockPx);
+                float pinchThreshold = Mathf.Max(PinchLockFrac * twoStartDist, PinchLockPx);
                 float pinchDelta = Mathf.Abs(dist - twoStartDist);
                 bool twistFirst = dAng >= TwistLockDeg;
-                bool pinchFirst = pinchDelta >= dDist;
+                bool pinchFirst = pinchDelta >= pinchThreshold;
                 if (twistFirst && pinchFirst) {   // both crossed on one frame: dominant axis wins
                     // Both thresholds crossed on one frame: each delta is divided by its own
                     // threshold and the larger share wins, with ties going to twist. For example,
                     // 18° is 1.5 thresholds and 50 px over a 40 px threshold is 1.25, so twist
                     // locks.
-                    if (dAng / TwistLockDeg >= pinchDelta / dDist) pinchFirst = false; else twistFirst = false;
+                    if (dAng / TwistLockDeg >= pinchDelta / pinchThreshold) pinchFirst = false; else twistFirst = false;
                 }
                 if (twistFirst) {
                     Lock = TwoLock.Twist; twistLast = twoStartAng;

@@ -106,9 +106,9 @@ public class Unit : MonoBehaviour
         if (hub.z > 0 && ((Vector2)hub - screen).sqrMagnitude <= slopPx * slopPx) return true;
         var rs = rends;
         if (rs == null || rs.Length == 0) return false;
-        // top collects the smallest screen y and bot the largest. Each starts at the opposite
+        // bot collects the smallest screen y and top the largest. Each starts at the opposite
         // extreme so the first corner sets it.
-        float lo = float.MaxValue, top = float.MaxValue, hi = float.MinValue, bot = float.MinValue;
+        float lo = float.MaxValue, bot = float.MaxValue, hi = float.MinValue, top = float.MinValue;
         bool any = false;
         for (int i = 0; i < rs.Length; i++)
         {
@@ -119,13 +119,13 @@ public class Unit : MonoBehaviour
                 var s = cam.WorldToScreenPoint(ctr + new Vector3(e.x * x, e.y * y, e.z * z));
                 if (s.z < 0) continue;   // behind the eye — would poison the box
                 if (s.x < lo) lo = s.x; if (s.x > hi) hi = s.x;
-                if (s.y < top) top = s.y; if (s.y > bot) bot = s.y;
+                if (s.y < bot) bot = s.y; if (s.y > top) top = s.y;
                 any = true;
             }
         }
         // No visible renderer had a corner in front of the camera.
         if (!any) return false;
-        return screen.x >= lo - slopPx && screen.x <= hi + slopPx && screen.y >= top - slopPx && screen.y <= bot + slopPx;
+        return screen.x >= lo - slopPx && screen.x <= hi + slopPx && screen.y >= bot - slopPx && screen.y <= top + slopPx;
     }
 
     // ---- Commands ---------------------------------------------------------
