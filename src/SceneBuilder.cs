@@ -24,7 +24,7 @@ public static class SceneBuilder
 
     /// A town: Speyer, or Worms (chapter 2) with the other river and road layout when the scene's
     /// name says so or chapter 2 is on its way.
-    public static void Speyer()
+    public static void Town()
     {
         // Game.Awake settles the layout the same way; the river bed and the ring's gaps need it now.
         Roads.Worms = SceneManager.GetActiveScene().name.Contains("Worms") || Campaign.PendingChapter == 2 || Campaign.ForceWorms;

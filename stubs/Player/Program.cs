@@ -11,8 +11,8 @@ public static class Player
     public static Engine.SceneDef[] Scenes => new[]
     {
         new Engine.SceneDef("Boot", SceneBuilder.Boot),
-        new Engine.SceneDef("Speyer1084", SceneBuilder.Speyer),
-        new Engine.SceneDef("Worms1060", SceneBuilder.Speyer),
+        new Engine.SceneDef("Speyer1084", SceneBuilder.Town),
+        new Engine.SceneDef("Worms1060", SceneBuilder.Town),
     };
 
     public static int Main(string[] args)
