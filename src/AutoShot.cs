@@ -354,7 +354,7 @@ public class AutoShot : MonoBehaviour
     static Vector3 RingPt(float deg)
     {
         float a = deg * Mathf.Deg2Rad;
-        return new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * 46f;
+        return new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * Roads.TownR;
     }
 
     /// <summary>
@@ -1214,7 +1214,7 @@ public class AutoShot : MonoBehaviour
                 Fog.I.Reveal(p, 16f);
         }
         int n = 0;
-        while (camp.Index < 7 && n++ < 12) camp.DebugComplete();
+        while (camp.Index < Campaign.EscortIdx && n++ < 12) camp.DebugComplete();
         yield return WaitGame(0.6f);
         var scholar = camp.scholar;
         if (cam) cam.SnapTo(scholar ? scholar.transform.position : Roads.Landing, 36f);
@@ -2300,7 +2300,7 @@ public class AutoShot : MonoBehaviour
         var camp = Campaign.I;
         int guard = 0;
         // Advances to objective 4 with at most eight completions.
-        while (camp && camp.Started && camp.Index < 4 && guard++ < 8)
+        while (camp && camp.Started && camp.Index < Campaign.RovIdx && guard++ < 8)
         {
             camp.DebugComplete();
             yield return WaitGame(0.3f);

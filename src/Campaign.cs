@@ -107,11 +107,11 @@ public class Campaign : MonoBehaviour
     static void MigrateTasks() {
         // The flag is stored after the shift, so the shift happens only once per device.
         if (PlayerPrefs.GetInt(KTaskV, 0) == 1) return;
-        foreach (int ch in new[] { 1, 2 }) {
+        foreach (int ch in new[] { SpeyerTown, WormsTown }) {
             // Saves made before a task was inserted hold an index one too low from the insert
             // point on: chapter 1 shifts tasks 6 and above, chapter 2 tasks 4 and above. For
             // example, a saved chapter 1 task 6 becomes 7. Finished chapters are left as they are.
-            int task = PlayerPrefs.GetInt("shum_ch" + ch + "_task", 0), n = ch == 1 ? 6 : 4;
+            int task = PlayerPrefs.GetInt("shum_ch" + ch + "_task", 0), n = ch == SpeyerTown ? 6 : 4;
             if (task >= n && !SavedDoneOf(ch)) PlayerPrefs.SetInt("shum_ch" + ch + "_task", task + 1);
         }
         PlayerPrefs.SetInt(KTaskV, 1); PlayerPrefs.Save();
@@ -939,7 +939,7 @@ public class Campaign : MonoBehaviour
             firstRaid = 2;
             // Enemies are listed first, so only the units this wave adds are weakened below.
             List<Unit> before = g.units.Where(u => u.team == Team.Enemy).ToList();
-            RaidDirector.I.SpawnWave(2, "Two robbers on the road! Select your men and tap a robber, or ring the alarm.");
+            RaidDirector.I.SpawnWave(firstRaidN, "Two robbers on the road! Select your men and tap a robber, or ring the alarm.");
             foreach (var r in g.units.Where(u => u.team == Team.Enemy && !before.Contains(u))) {
                 // The pair have 46 hp, deal 45% damage and flee at 40% health.
                 r.hp = r.maxHp = 46f; r.dmgMul = 0.45f; r.fleeFrac = 0.4f;   // the warned pair is modest
@@ -1028,7 +1028,7 @@ public class Campaign : MonoBehaviour
             // The gather task counts only what is deposited from its own start.
             if (idx == 1) { wood = 0f; stone = 0f; }
             // The Worms gates task counts walls and gates built from its own start.
-            if (Chapter == WormsTown && idx == 5) { palisades = 0; gates = 0; }
+            if (Chapter == WormsTown && idx == Ch2GatesIdx) { palisades = 0; gates = 0; }
             Save();
             tasks[idx].enter?.Invoke(this);
             flash = 1.6f; expandT = ExpandTime; cardCollapsed = false;

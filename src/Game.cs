@@ -70,7 +70,7 @@ public class Game : MonoBehaviour
         if (Time.timeScale > 0f) Time.timeScale = 1f;
         Gate.AllLocked = false;
         // which town this run plays in: the scene name, the pending campaign chapter or a forced switch.
-        Roads.Worms = gameObject.scene.name.Contains("Worms") || Campaign.PendingChapter == 2 || Campaign.ForceWorms;
+        Roads.Worms = gameObject.scene.name.Contains("Worms") || Campaign.PendingChapter == Campaign.WormsTown || Campaign.ForceWorms;
         Building.Learning = 0f;
         Kehillah.Reset();
         // the beis medrash falls back to an existing mesh until it has its own model.
@@ -101,7 +101,7 @@ public class Game : MonoBehaviour
         for (float d = 0f; d < 19f; d += 0.25f)
             if (GroundY(new Vector3(river - d, 0f, z)) > BoatMotor.WaterHeight + 0.3f)
                 return river - d;
-        return river - 7f;
+        return river - Roads.RiverHalf;
     }
 
     /// Which city the player is in, for dialogue lines.
@@ -157,7 +157,7 @@ public class Game : MonoBehaviour
 
     void MikvehHint()
     {
-        if (Roads.Worms || (Campaign.Active && Campaign.Chapter == 2)) { mikvehHinted = true; MikvehHintNow = false; return; }
+        if (Roads.Worms || (Campaign.Active && Campaign.Chapter == Campaign.WormsTown)) { mikvehHinted = true; MikvehHintNow = false; return; }
         // The counter advances only while the hint is unshown, and the checks below run at most
         // once a second.
         if (mikvehHinted || (hintCheck += Time.deltaTime) < 1f) return;
@@ -939,7 +939,7 @@ public class Game : MonoBehaviour
         float river = Roads.RiverX(p.z);
         // With the river at x=20 and the bank at 16.5 this gives 17.3. The floor is river − 13 =
         // 7, so a quay never sits further west.
-        p.x = Mathf.Max(WestBankX(p.z) + .8f, river - 7f - 6f);
+        p.x = Mathf.Max(WestBankX(p.z) + .8f, river - Roads.RiverHalf - 6f);
         // The quay deck sits 0.35m above the water surface.
         p.y = BoatMotor.WaterHeight + .35f;
         // Kept 8m inside the map's north and south edges.

@@ -100,7 +100,7 @@ public class M01Letter : MonoBehaviour
     bool shamashFrozen;
     AudioSource vo;
     GameObject guideGo;
-    public float ClockLeft = 300f;
+    public float ClockLeft = Duration;
     public readonly List<Unit> Robbers = new List<Unit>();
     float saveT = 8f;
 
@@ -147,7 +147,7 @@ public class M01Letter : MonoBehaviour
     /// <summary>
     /// This point lies 12 units west of the river line at z 90, 5 beyond the bank offset of 7.
     /// </summary>
-    public static Vector3 RoadExitPoint => new Vector3(Roads.RiverX(90f) - 7f - 5f, 0, 90f);
+    public static Vector3 RoadExitPoint => new Vector3(Roads.RiverX(90f) - Roads.RiverHalf - 5f, 0, 90f);
     public static bool HoldsEvents => I != null && State != Phase.None && State != Phase.Done;
     public static bool HidesToasts =>
         I != null && (State == Phase.SuccessCard || State == Phase.Late || State == Phase.Outro);
@@ -741,7 +741,7 @@ public class M01Letter : MonoBehaviour
         float zMid = p.z + 8f;
         // The robbers gather on the west bank 8 units ahead of the boat and walk in from 6 units
         // further west.
-        float bankX = Roads.RiverX(zMid) - 7f - 2.2f;
+        float bankX = Roads.RiverX(zMid) - Roads.RiverHalf - 2.2f;
         var at = new Vector3(bankX, 0, zMid);
         SpawnRobbers(new[] { at, at + new Vector3(-1.5f, 0, 2.5f) },
             at + new Vector3(-6f, 0, 0));
@@ -862,7 +862,7 @@ public class M01Letter : MonoBehaviour
         var pts = new List<Vector3>();
         pts.Add(Roads.Landing + new Vector3(-3.2f, 0, 0.6f));
         for (float z = 50f; z <= 90f; z += 8f)
-            pts.Add(new Vector3(Roads.RiverX(z) - 7f - 3.2f, 0, z));
+            pts.Add(new Vector3(Roads.RiverX(z) - Roads.RiverHalf - 3.2f, 0, z));
         var t = Terrain.activeTerrain;
         var verts = new List<Vector3>();
         var tris = new List<int>();
@@ -1470,7 +1470,7 @@ public class M01Letter : MonoBehaviour
     // or near the road exit.
     public static bool ReachedMainzByLand(Vector3 p) =>
         !Roads.InWater(p)
-        && p.x < Roads.RiverX(p.z) - 7f + 1.8f
+        && p.x < Roads.RiverX(p.z) - Roads.RiverHalf + 1.8f
         && (p.z >= BoatExitZ || Planar(p, RoadExitPoint) < 10f);
 
     // Where the skiff is commanded to steer: the river centre at the given depth, clamped
@@ -1562,7 +1562,7 @@ public class M01Letter : MonoBehaviour
         }
         for (float z = 42f; z <= 92f; z += 10f)
         {
-            Fog.I.KeepRevealed(new Vector3(Roads.RiverX(z) - 7f - 3.2f, 0, z), 14f);
+            Fog.I.KeepRevealed(new Vector3(Roads.RiverX(z) - Roads.RiverHalf - 3.2f, 0, z), 14f);
         }
         Fog.I.KeepRevealed(MainzDock, 18f);
         Fog.I.KeepRevealed(Roads.Landing, 14f);

@@ -27,7 +27,7 @@ public static class SceneBuilder
     public static void Town()
     {
         // Game.Awake settles the layout the same way; the river bed and the ring's gaps need it now.
-        Roads.Worms = SceneManager.GetActiveScene().name.Contains("Worms") || Campaign.PendingChapter == 2 || Campaign.ForceWorms;
+        Roads.Worms = SceneManager.GetActiveScene().name.Contains("Worms") || Campaign.PendingChapter == Campaign.WormsTown || Campaign.ForceWorms;
 
         // Created first so its Awake runs before any other; the harness must sit on the same object.
         var g = new GameObject("Game").AddComponent<Game>();

@@ -84,7 +84,7 @@ public static class Kehillah
     public static bool Unlocked(BuildKind k)
     {
         // Milk and wool never need a shochet.
-        if (k == BuildKind.Farm) return Roads.Worms || Has(BuildKind.House) || Game.I.buildings.Count(b => b && b.team == Team.Player && b.kind == BuildKind.House) >= 2 || (Campaign.Active && Campaign.Chapter == 2);
+        if (k == BuildKind.Farm) return Roads.Worms || Has(BuildKind.House) || Game.I.buildings.Count(b => b && b.team == Team.Player && b.kind == BuildKind.House) >= 2 || (Campaign.Active && Campaign.Chapter == Campaign.WormsTown);
         if (k == BuildKind.ShochetHouse) return Roads.Worms || Has(BuildKind.Synagogue) || Game.I.PopUsed >= 12;
         if (k == BuildKind.Dock) return Roads.Worms || Campaign.LandingFound || Has(BuildKind.Dock);
         // The seeded route opens the beis din with just a rov, skipping tier 2's pop and learning

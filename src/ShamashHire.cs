@@ -33,8 +33,8 @@ public static class ShamashHire {
         // over.
         while (Accrued >= Interval) {
             Accrued -= Interval;
-            if (g.res[Res.Silver] >= 1) { // not enough silver: this payment is skipped
-                g.res[Res.Silver] = Mathf.Max(0, g.res[Res.Silver] - 1);
+            if (g.res[Res.Silver] >= TickGold) { // not enough silver: this payment is skipped
+                g.res[Res.Silver] = Mathf.Max(0, g.res[Res.Silver] - TickGold);
                 UpkeepTaken++;
             }
         }

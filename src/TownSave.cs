@@ -199,7 +199,7 @@ public static class TownSave
         Building.Learning = t.learning;
         g.gameTime = t.time;
         g.ClearMikvehHint(true);
-        UnityEngine.Debug.Log($"[TownSave] ch{ch} restored {placed} buildings ({t.b.Count(r=>r.k==7)} wall, {t.b.Count(r=>r.k==10)} gates, {t.b.Count(r=>!r.done)} unfinished), {t.u.Count} men, {back} animals, tier {t.tier}, {t.n?.Count(r=>r.amt<=0.01f)??0} spent nodes");
+        UnityEngine.Debug.Log($"[TownSave] ch{ch} restored {placed} buildings ({t.b.Count(r=>r.k==(int)BuildKind.Palisade)} wall, {t.b.Count(r=>r.k==(int)BuildKind.Gate)} gates, {t.b.Count(r=>!r.done)} unfinished), {t.u.Count} men, {back} animals, tier {t.tier}, {t.n?.Count(r=>r.amt<=0.01f)??0} spent nodes");
         return true;
     }
 
