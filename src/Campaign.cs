@@ -682,10 +682,9 @@ public class Campaign : MonoBehaviour
 
         // Any task whose text says "being built" shows as half done.
         if (prog.Contains("being built")) return 0.5f;
-        int scoutIdx = ScoutIdx;
         // "found" also appears inside "not found", so both are checked. Training the scout gives
         // half, finding the landing gives the other half.
-        if (i == scoutIdx) return (scouts > 0 ? 0.5f : 0f) + (prog.Contains("found") && !prog.Contains("not found") ? 0.5f : 0f);
+        if (i == ScoutIdx) return (scouts > 0 ? 0.5f : 0f) + (prog.Contains("found") && !prog.Contains("not found") ? 0.5f : 0f);
         // The alarm gives 0.4, and the rest scales with robbers gone out of the wave of 4. With
         // the alarm rung and 1 left: 0.4 + 0.6 × 0.75 = 0.85. Before the wave arrives the bar is
         // 0.

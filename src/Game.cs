@@ -1036,8 +1036,7 @@ public class Game : MonoBehaviour
         if (b.kind == BuildKind.TownCenter && b.team == Team.Player && !gameOver)
         {
             gameOver = true; won = false;
-            string poed = "The Town Center has fallen.";
-            Toast(poed);
+            Toast("The Town Center has fallen.");
         }
     }
 
@@ -1103,7 +1102,7 @@ public class Game : MonoBehaviour
         var syn = buildings.FirstOrDefault(b => b.team == Team.Player && !b.dead && b.kind == BuildKind.Synagogue);
         var tc = buildings.FirstOrDefault(b => b.team == Team.Player && !b.dead && b.kind == BuildKind.TownCenter);
         // With neither a synagogue nor a town center, the gathering point is the world origin.
-        Vector3 c = syn ? (Vector3)syn.ApproachPoint(from) : (tc ? (Vector3)tc.ApproachPoint(from) : default);
+        Vector3 c = syn ? syn.ApproachPoint(from) : (tc ? tc.ApproachPoint(from) : default);
         // Scattered within 2.5m on the ground plane.
         return c + UnityEngine.Random.insideUnitSphere.WithY(0) * 2.5f;
     }

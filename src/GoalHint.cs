@@ -122,9 +122,9 @@ public class GoalHint : MonoBehaviour
         }
         else
         {
-            Vector3? wp = (t as Unit) is Unit u && u ? u.transform.position + Vector3.up * u.height * .5f
-                        : (t as Building) is Building b && b ? b.transform.position + Vector3.up * 3f
-                        : (t as ResourceNode) is ResourceNode rn && rn ? rn.transform.position + Vector3.up * 1.5f
+            Vector3? wp = t is Unit u && u ? u.transform.position + Vector3.up * u.height * .5f
+                        : t is Building b && b ? b.transform.position + Vector3.up * 3f
+                        : t is ResourceNode rn && rn ? rn.transform.position + Vector3.up * 1.5f
                         : (Vector3?)null;
             if (wp == null || !Camera.main) return false;
             var sp = Camera.main.WorldToScreenPoint(wp.Value);

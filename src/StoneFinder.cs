@@ -76,8 +76,7 @@ public static class StoneFinder
         {
             var copy = Object.Instantiate(template.gameObject, p, rot);
             copy.name = "Stone";
-            var n = copy.GetComponent<ResourceNode>();
-            n.depleted = false;
+            copy.GetComponent<ResourceNode>().depleted = false;
             return;
         }
         var go = new GameObject("Stone");

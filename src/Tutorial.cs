@@ -69,7 +69,7 @@ public class Tutorial : MonoBehaviour
     /// <summary>
     /// The pointer stays on a villager until one is selected, then moves to t.
     /// </summary>
-    object SelVillagerOr(object t) => VillagerSelected ? t : (object)FirstVillager();
+    object SelVillagerOr(object t) => VillagerSelected ? t : FirstVillager();
 
     void Start()
     {
@@ -98,7 +98,7 @@ public class Tutorial : MonoBehaviour
             new Step { text = "Tap open ground to place it.\nGreen fits, red is blocked.",
                 target = () => G.placing == BuildKind.House ? (object)HousePoint()
                     : (VillagerSelected ? (HUD.I.BuildMenuOpen ? HUD.I.FindButton("House")
-                        : (object)HUD.I.FindButton("Build")) : (object)FirstVillager()),
+                        : HUD.I.FindButton("Build")) : (object)FirstVillager()),
                 enter = () => housesAtStart = CountHouses(),
                 done = () => CountHouses() > housesAtStart },
             new Step { text = "Now tap your scout on horseback.",
@@ -106,7 +106,7 @@ public class Tutorial : MonoBehaviour
                 done = () => G.selection.Any(u => u.kind == UnitKind.Scout) },
             new Step { text = "Tap Explore.\nHe rides out and lifts the fog.",
                 target = () => G.selection.Any(u => u.kind == UnitKind.Scout) ? HUD.I.FindButton("Explore") : (object)Scout(),
-                done = () => (bool)Scout() && Scout().state == Unit.State.Explore },
+                done = () => Scout() && Scout().state == Unit.State.Explore },
             new Step { text = "Tap the Town Center.",
                 target = () => TC(),
                 done = () => G.selectedBuilding && G.selectedBuilding.kind == BuildKind.TownCenter },
