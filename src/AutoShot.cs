@@ -1002,7 +1002,7 @@ public class AutoShot : MonoBehaviour
         var cam = CameraRig.I;
         // A clean chapter-2 start: the town save and chapter-2 keys are cleared and chapter 1 is
         // marked done.
-        Campaign.UnlockCh2();
+        Campaign.UnlockSpeyer();
         TownSave.Clear(2);
         PlayerPrefs.DeleteKey("shum_ch2_task");
         PlayerPrefs.DeleteKey("shum_ch2_done");
@@ -1126,7 +1126,7 @@ public class AutoShot : MonoBehaviour
 
     IEnumerator EscortShots()
     {
-        Campaign.UnlockCh2();
+        Campaign.UnlockSpeyer();
         TownSave.Clear(2);
         float wait = 0f;
         while ((Game.I == null || !Roads.Worms) && wait < 25f)
@@ -1151,7 +1151,7 @@ public class AutoShot : MonoBehaviour
 
     IEnumerator Ch2OpenShots()
     {
-        Campaign.UnlockCh2();
+        Campaign.UnlockSpeyer();
         TownSave.Clear(2);
         float wait = 0f;
         while ((Game.I == null || !Roads.Worms) && wait < 25f)
@@ -2266,7 +2266,7 @@ public class AutoShot : MonoBehaviour
 
     IEnumerator V050WormsShots()
     {
-        Campaign.UnlockCh2();
+        Campaign.UnlockSpeyer();
         TownSave.Clear(2);
         float wait = 0f;
         while ((Game.I == null || !Roads.Worms) && wait < 25f)

@@ -75,7 +75,6 @@ public class Campaign : MonoBehaviour
             || PlayerPrefs.GetInt(KUnlock2, 0) == 1 || Array.IndexOf(Environment.GetCommandLineArgs(), "-unlockch2") >= 0; }
     }
     public static void UnlockSpeyer() { PlayerPrefs.SetInt(KUnlockSpeyer, 1); PlayerPrefs.Save(); }
-    public static void UnlockCh2() { UnlockSpeyer(); }
     static readonly Color Cream = HUD.Cream, Gold = HUD.Gold;
     public static readonly Vector3 BeisMedrashSite = new Vector3(18f, 0f, 26f);
     public static readonly Vector3 RobberSide = new Vector3(46f, 0f, 34f);
@@ -982,9 +981,6 @@ public class Campaign : MonoBehaviour
 
     public bool Done { get { return done; } }
     public bool Started { get { return started; } }
-
-    public bool IsDone { get { return done; } }
-    public bool IsStarted { get { return started; } }
 
     /// <summary>Flush the live card numbers and the town file, so "Continue"
     /// resumes the same goal.</summary>

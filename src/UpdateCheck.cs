@@ -26,7 +26,6 @@ public class UpdateCheck : MonoBehaviour {
   /// 41 against 40. An equal code is up to date.
   /// </summary>
   const int BuildNumber = GameVersion.Build;
-  public const int BUILD = GameVersion.Build;
 
   public const string DefaultUrl = "https://updates.example/version.json";
   public const string PlayUrl = "https://play.google.com/store/apps/details?id=com.example.game";

@@ -51,9 +51,9 @@ public static class V064Capture
         bool landscape = Screen.width > Screen.height;
         Debug.Log("[V064] start screen=" + Screen.width + "x" + Screen.height + " land=" + landscape);
 
-        string expect = "Version " + Application.version + " (build " + UpdateCheck.BUILD + ")";
+        string expect = "Version " + Application.version + " (build " + GameVersion.Build + ")";
         // Version and build are hard-coded here and must change together with each release.
-        Check("version strings agree (" + expect + ")", Application.version == "0.6.4" && UpdateCheck.BUILD == 28);
+        Check("version strings agree (" + expect + ")", Application.version == "0.6.4" && GameVersion.Build == 28);
 
         // --- 1. main menu carries a version label, visible and on screen ---
         yield return Real(() => MainMenu.I && MainMenu.I.verText, 10f);
@@ -84,7 +84,7 @@ public static class V064Capture
         // --- 3. the check states ---
         string cache = Application.temporaryCachePath;
         string newer = Path.Combine(cache, "v064_newer.json"), same = Path.Combine(cache, "v064_same.json"), junk = Path.Combine(cache, "v064_junk.json");
-        // versionCode 99 is above BUILD 28. same repeats 0.6.4 / 28 so it compares as equal.
+        // versionCode 99 is above build 28. same repeats 0.6.4 / 28 so it compares as equal.
         File.WriteAllText(newer, "{\"version\":\"0.7.0\",\"versionCode\":99}");
         File.WriteAllText(same, "{\"version\":\"0.6.4\",\"versionCode\":28}");
         File.WriteAllText(junk, "<html>not json</html>");

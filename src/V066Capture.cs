@@ -158,7 +158,7 @@ public static class V066Capture
         bool clean = true;
         string bad = "";
         // Bounded by TaskCount, and stops early once the chapter is done or gone.
-        for (int i = 0; i < Campaign.TaskCount && ch && !ch.IsDone; i++)
+        for (int i = 0; i < Campaign.TaskCount && ch && !ch.Done; i++)
         {
             yield return Frames(4);
             string t2 = OnScreenText();
