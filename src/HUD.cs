@@ -611,8 +611,8 @@ public class HUD : MonoBehaviour
         return s;
     }
 
-    /// <summary>Men go in to sit and learn: idle ones first, then the nearest, four a tap (the
-    /// task's number), never more than the seats left.</summary>
+    /// <summary>Men go in to sit and learn: idle ones first, then the nearest, four a tap, never
+    /// more than the seats left.</summary>
     static void Learn(Building hall)
     {
         var g = Game.I;
