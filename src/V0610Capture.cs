@@ -141,7 +141,7 @@ public static class V0610Capture
         Debug.Log("[V0610] start screen=" + Screen.width + "x" + Screen.height + " land=" + land);
 
         string Got = Application.version;
-        Check("version label matches the build (" + Got + ", " + 40 + ")", UpdateCheck.Label == "Version " + Got + " (build 40)");
+        Check("version label matches the build (" + Got + ", " + GameVersion.Build + ")", UpdateCheck.Label == "Version " + Got + " (build " + GameVersion.Build + ")");
         string bad;
         Check("every scripted M01 line is 60 characters or fewer", M01Letter.AllSubtitlesShort(out bad) && bad == null);
         Check("none of the four proposed new toasts is in the build",
@@ -470,11 +470,11 @@ public static class V0610Capture
         }
         Check("auto-board still works when he waits at the skiff (boarded=" + m.Boarded + ")", m.Boarded);
         // Right up against the west bank so the channel check fails.
-        Vector3 bank0 = new Vector3(Roads.RiverX(44) - 7f + 1.4f, 0, 44);
+        Vector3 bank0 = new Vector3(Roads.RiverX(44) - Roads.RiverHalf + 1.4f, 0, 44);
         m.Boat.CmdMove(bank0);
         yield return Real(() => Planar(m.Boat.transform.position, bank0) < 2.5f, 120);
         if (Planar(m.Boat.transform.position, bank0) >= 2.5f) { m.Boat.transform.position = bank0; yield return Frames(2); }
-        m.Boat.CmdMove(new Vector3(Roads.RiverX(60) - 7f + 1.4f, 0, 60));
+        m.Boat.CmdMove(new Vector3(Roads.RiverX(60) - Roads.RiverHalf + 1.4f, 0, 60));
         yield return Real(() => m.BoatRobbers, 120);
         Check("hugging the bank: an encounter starts (encounter=" + m.BoatEncounter + ", slipped=" + m.Slipped + ")",
               m.BoatEncounter && !m.Slipped);

@@ -226,8 +226,7 @@ public static class V0611Capture
         bool land = Screen.width > Screen.height;
         Debug.Log($"[V0611] start screen={Screen.width}x{Screen.height} land={land}");
 
-        string want = $"version label matches the build ({Application.version}, {40})";
-        Check(want, UpdateCheck.Label == $"Version {Application.version} (build {40})");
+        Check($"version label matches the build ({Application.version}, {GameVersion.Build})", UpdateCheck.Label == $"Version {Application.version} (build {GameVersion.Build})");
 
         Check("Beis Medrash cap is 10 at level 1 and rises by 5 each upgrade",
             Building.BeisMedrashCap(1) == 10 && Building.BeisMedrashCap(2) == 15 &&
@@ -296,7 +295,7 @@ public static class V0611Capture
         // samples measure real frames, and the saved value is restored after both samples.
         int cap0 = Time.captureFramerate; Time.captureFramerate = 0;
         // Both framings at the low tier.
-        QualityTier.Apply(0);
+        QualityTier.Apply(QualityTier.Low);
         yield return Frames(8);
         Look(Campaign.BeisMedrashSite, 28);
         yield return Frames(10);
@@ -305,13 +304,13 @@ public static class V0611Capture
         Look(Campaign.BeisMedrashSite, 95);
         yield return Frames(8);
         yield return SampleFps("town_zoom_low", 6);
-        QualityTier.Apply(2);
+        QualityTier.Apply(QualityTier.High);
         Time.captureFramerate = cap0;
         yield return Frames(4);
 
         // ---- The Shamash mission: start, robbers, success ----
         PlayerPrefs.SetInt("shum_ch2_done", 1);
-        PlayerPrefs.SetInt($"shum_ch{2}_done", 1);
+        PlayerPrefs.SetInt($"shum_ch{Campaign.WormsTown}_done", 1);
         PlayerPrefs.Save();
         yield return FreshAttempt("0611");
         var m = M01Letter.I;

@@ -314,7 +314,7 @@ public static class V0612Capture
         yield return Frames(8);
         if (Game.I) Game.I.onToast += s => toasts.Add(s);
 
-        Check(string.Format("version label matches the build ({0}, {1})", Application.version, 40),
+        Check(string.Format("version label matches the build ({0}, {1})", Application.version, GameVersion.Build),
               Application.version == "0.6.12");
 
         // 2) The skiff's water reaches the Mainz exit at z 84.
@@ -340,7 +340,7 @@ public static class V0612Capture
         int qWas = QualitySettings.GetQualityLevel();
         // Tier 0 is Low. The prior level is restored after the check so later sections run at the
         // usual quality.
-        QualityTier.Apply(0);
+        QualityTier.Apply(QualityTier.Low);
         yield return Frames(2);
         var urpAssetSettings = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
         Camera cam = Camera.main;
@@ -575,11 +575,11 @@ public static class V0612Capture
             Game.I.Select(new List<Unit> { walker }, false);
             // The walker starts 10.2 units west of the river line, the same offset as the z 72
             // waypoint, so the walk keeps to the bank.
-            Vector3 bankStart = new Vector3(Roads.RiverX(50f) - 7f - 3.2f, 0, 50f);
+            Vector3 bankStart = new Vector3(Roads.RiverX(50f) - Roads.RiverHalf - 3.2f, 0, 50f);
             walker.WarpTo(bankStart);
             walker.CmdStop();
             yield return Frames(3);
-            yield return ClickWalk(walker, new Vector3(Roads.RiverX(72f) - 7f - 3.2f, 0, 72f), 300f);
+            yield return ClickWalk(walker, new Vector3(Roads.RiverX(72f) - Roads.RiverHalf - 3.2f, 0, 72f), 300f);
             yield return ClickWalk(walker, M01Letter.RoadExitPoint, 600f);
             yield return Real(() => Won, 30f);
             Check(string.Format("clicking north along the bank reaches Mainz by land (state {0}, z={1:0.0})",

@@ -329,8 +329,8 @@ public static class V0613Capture
         // Every toast from here on lands in toasts, which the last check scans.
         if (Game.I) Game.I.onToast += s => toasts.Add(s);
 
-        string ver = string.Format("version label matches the build ({0}, {1})", UnityEngine.Application.version, 40);
-        Check(ver, UpdateCheck.Label == string.Format("Version {0} (build {1})", UnityEngine.Application.version, 40));
+        Check(string.Format("version label matches the build ({0}, {1})", UnityEngine.Application.version, GameVersion.Build),
+            UpdateCheck.Label == string.Format("Version {0} (build {1})", UnityEngine.Application.version, GameVersion.Build));
 
         // Gate 2a: Worms has a Shul, no Shamash.
         Building shul = FindShul();

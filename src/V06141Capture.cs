@@ -218,9 +218,9 @@ public static class V06141Capture
         // An empty prefix falls back to "v6141".
         dir = d; prefix = string.IsNullOrEmpty(pfx) ? "v6141" : pfx;
         pass = fail = 0;
-        Debug.Log($"[V06141] start {prefix} {Screen.width}x{Screen.height} ver={Application.version} vc=40");
-        // Only the version string is checked; 40 appears in the log and label only.
-        Check($"version label matches the build ({Application.version}, 40)",
+        Debug.Log($"[V06141] start {prefix} {Screen.width}x{Screen.height} ver={Application.version} vc={GameVersion.Build}");
+        // Only the version string is checked; the build number appears in the log and label only.
+        Check($"version label matches the build ({Application.version}, {GameVersion.Build})",
               Application.version == "0.6.14.1");
 
         ClearStory();
@@ -492,7 +492,7 @@ public static class V06141Capture
         float afterQ = Rig.yaw;
         for (int s = 0; s < 5; s++) TC.KeyYaw(-1, 0.1f);     // back 0.5 s
         yield return Settle();
-        Check($"Q / E yaw the camera at {90f:0}°/s (Q 1 s -> {afterQ:0.0}, then E 0.5 s -> {Rig.yaw:0.0})",
+        Check($"Q / E yaw the camera at {TouchController.KeyYawSpeed:0}°/s (Q 1 s -> {afterQ:0.0}, then E 0.5 s -> {Rig.yaw:0.0})",
               Mathf.Abs(afterQ - 90f) < 1f && Mathf.Abs(Rig.yaw - 45f) < 1f);
 
         // Right-drag without Alt still pans and never yaws.
@@ -875,18 +875,18 @@ public static class V06141Capture
         wt.End();
 
         // --- 10. side views: authored shaders + no black void ---
-        foreach (float yaw2 in new[] { 90f, 180f, 270f })
+        foreach (float yaw in new[] { 90f, 180f, 270f })
         {
-            yield return LookAt(start + new Vector3(-30, 0, -30), shortDist * 0.7f, yaw2);
+            yield return LookAt(start + new Vector3(-30, 0, -30), shortDist * 0.7f, yaw);
             hud.ClearToast();
             yield return Frames(4);
-            // The global holds radians; 57.29578 converts it to degrees for comparison with
+            // The global holds radians; Mathf.Rad2Deg converts it to degrees for comparison with
             // Rig.yaw.
             float camYaw = Shader.GetGlobalFloat("_ShumCamYaw");
             yield return MeasureBlack();
-            Check($"side view at yaw {yaw2:0}: grass tufts turn with the camera (_ShumCamYaw {camYaw * 57.29578f:0.0}°) and no black void ({lastBlack * 100:0.0}% near-black)",
-                  Mathf.Abs(Mathf.DeltaAngle(camYaw * 57.29578f, Rig.yaw)) < 0.5f && lastBlack < 0.03f);
-            Shot($"side{yaw2:0}");
+            Check($"side view at yaw {yaw:0}: grass tufts turn with the camera (_ShumCamYaw {camYaw * Mathf.Rad2Deg:0.0}°) and no black void ({lastBlack * 100:0.0}% near-black)",
+                  Mathf.Abs(Mathf.DeltaAngle(camYaw * Mathf.Rad2Deg, Rig.yaw)) < 0.5f && lastBlack < 0.03f);
+            Shot($"side{yaw:0}");
             yield return Frames(2);
         }
 

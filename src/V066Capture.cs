@@ -93,8 +93,8 @@ public static class V066Capture
         Check($"version 0.6.6 build 30 ({Application.version}, {GameVersion.Build})", Application.version == "0.6.6" && GameVersion.Build == 30);
         // StoryNo maps a town index to its story chapter: town 2 (Worms) is Chapter 1, town 1
         // (Speyer) is Chapter 2.
-        Check($"story numbers: Worms = Chapter {Campaign.StoryNo(2)}, Speyer = Chapter {Campaign.StoryNo(1)}",
-            Campaign.StoryNo(2) == 1 && Campaign.StoryNo(1) == 2);
+        Check($"story numbers: Worms = Chapter {Campaign.StoryNo(Campaign.WormsTown)}, Speyer = Chapter {Campaign.StoryNo(Campaign.SpeyerTown)}",
+            Campaign.StoryNo(Campaign.WormsTown) == 1 && Campaign.StoryNo(Campaign.SpeyerTown) == 2);
 
         // --- 1: fresh menu, nothing unlocked ---
         ClearStory();
@@ -127,13 +127,13 @@ public static class V066Capture
         yield return Frames(3);
 
         // --- 2b: continue that save; the card names the legacy chapter ---
-        MainMenu.I.PickForShot(Campaign.StartMode.Continue, 1);
+        MainMenu.I.PickForShot(Campaign.StartMode.Continue, Campaign.SpeyerTown);
         yield return Real(() => Campaign.I && Campaign.I.Started, 30);
         yield return Frames(10);
         var ch = Campaign.I;
         string onScreen = OnScreenText();
         Check($"legacy Speyer continues at task 5 (town {Campaign.Chapter}, index {(ch ? ch.Index : -1)})",
-            ch && Campaign.Chapter == 1 && ch.Index == 4 && !Roads.Worms);
+            ch && Campaign.Chapter == Campaign.SpeyerTown && ch.Index == 4 && !Roads.Worms);
         // The card puts two spaces on each side of the dot.
         Check("Speyer card reads CHAPTER 2 · TASK 5 OF 9", onScreen.Contains("CHAPTER 2  ·  TASK 5 OF 9"));
         Shot("speyer_continue_ch2");
@@ -141,12 +141,12 @@ public static class V066Capture
 
         // --- 3: Worms (-worms / New Story) loads Chapter 1 ---
         ClearStory();
-        Campaign.Launch(2, Campaign.StartMode.New);
+        Campaign.Launch(Campaign.WormsTown, Campaign.StartMode.New);
         yield return Real(() => Roads.Worms && Campaign.I && Campaign.I.Started, 60);
         yield return Frames(20);
         ch = Campaign.I;
         onScreen = OnScreenText();
-        Check($"Worms loads as Chapter 1 (worms={Roads.Worms}, town {Campaign.Chapter})", ch && Roads.Worms && Campaign.Chapter == 2);
+        Check($"Worms loads as Chapter 1 (worms={Roads.Worms}, town {Campaign.Chapter})", ch && Roads.Worms && Campaign.Chapter == Campaign.WormsTown);
         Check("Worms card reads CHAPTER 1 · TASK 1 OF 9", onScreen.Contains("CHAPTER 1  ·  TASK 1 OF 9"));
         Check("no on-screen Speyer / 1084 in Worms at the start", !onScreen.Contains("Speyer") && !onScreen.Contains("1084"));
         Shot("worms_ch1");
@@ -177,7 +177,7 @@ public static class V066Capture
         var card = OnScreenText();
         Check("Worms complete card: CHAPTER 1 COMPLETE + Next: Chapter 2 · The Bishop's Charter",
             card.Contains("CHAPTER 1 COMPLETE") && card.Contains("Next: Chapter 2 · The Bishop's Charter"));
-        Check("finishing Worms unlocks Speyer", Campaign.SpeyerUnlocked && Campaign.SavedDoneOf(2));
+        Check("finishing Worms unlocks Speyer", Campaign.SpeyerUnlocked && Campaign.SavedDoneOf(Campaign.WormsTown));
         Shot("worms_complete");
         yield return Frames(3);
 

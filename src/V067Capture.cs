@@ -119,8 +119,8 @@
             bool land = Screen.width > Screen.height;
             Debug.Log($"[V067] start screen={Screen.width}x{Screen.height} land={land}");
 
-            Check($"version label matches the build ({Application.version}, {40})",
-                UpdateCheck.Label == $"Version {Application.version} (build {40})");
+            Check($"version label matches the build ({Application.version}, {GameVersion.Build})",
+                UpdateCheck.Label == $"Version {Application.version} (build {GameVersion.Build})");
 
             // Title screen first, before anything else starts.
             yield return Real(() => MainMenu.I != null && MainMenu.Showing, 60);

@@ -80,8 +80,8 @@ public static class V068Capture
         pass = fail = 0;
         UnityEngine.Debug.Log($"[V068] start screen={Screen.width}x{Screen.height} land={Screen.width > Screen.height}");
 
-        Check($"version label matches the build ({Application.version}, 40)",
-            UpdateCheck.Label == $"Version {Application.version} (build 40)");
+        Check($"version label matches the build ({Application.version}, {GameVersion.Build})",
+            UpdateCheck.Label == $"Version {Application.version} (build {GameVersion.Build})");
         Check("Intel HD 3000 is detected as a weak GPU (auto-Low)",
             QualityTier.IsWeakIntelGpu("Intel(R) HD Graphics 3000") && QualityTier.IsWeakIntelGpu("Intel HD Graphics 2000")
             && !QualityTier.IsWeakIntelGpu("Intel(R) UHD Graphics 630"));

@@ -110,7 +110,7 @@ public static class V069Capture {
         bool land = Screen.width > Screen.height;
         Debug.Log(string.Format("[V069] start screen={0}x{1} land={2}", Screen.width, Screen.height, land));
         Check("version label matches the build (" + Application.version + ", " +
-              40 + ")", UpdateCheck.Label == "Version " + Application.version + " (build 40)");
+              GameVersion.Build + ")", UpdateCheck.Label == "Version " + Application.version + " (build " + GameVersion.Build + ")");
         // static copy guard: every scripted M01 line stays readable on a phone
         string longLine;
         // Passes only if the helper reports success and names no offending line.
