@@ -325,7 +325,7 @@ public static class V0610Capture
 
         // The rescuer must be a live player unit that is not the Shamash, a scholar, a boat, the
         // Rov or inside a building.
-        var rescuer = Game.I.units.FirstOrDefault(u => u && !u.dead && (int)u.team == (int)Team.Player
+        var rescuer = Game.I.units.FirstOrDefault(u => u && !u.dead && u.team == Team.Player
                       && !u.shamash && !u.scholar && u.kind != UnitKind.FishingBoat && u.kind != UnitKind.Rov && !u.inside);
         int fled0 = Unit.FledCount;
         if (rescuer)
@@ -340,8 +340,8 @@ public static class V0610Capture
             foreach (var rb in m.Robbers.Where(r => r && !r.dead && !r.fleeing).ToList())
             {
                 // This fallback is looser and only excludes the Shamash.
-                var r1 = Game.I.units.FirstOrDefault(u => u && !u.dead && (int)u.team == (int)Team.Player && !u.shamash);
-                if (r1) { r1.WarpTo(rb.transform.position + new Vector3(-2f, 0, -2f)); r1.CmdAttack(rb); }
+                var backup = Game.I.units.FirstOrDefault(u => u && !u.dead && u.team == Team.Player && !u.shamash);
+                if (backup) { backup.WarpTo(rb.transform.position + new Vector3(-2f, 0, -2f)); backup.CmdAttack(rb); }
             }
             yield return Real(() => m.Robbers.All(r => !r || r.dead || r.fleeing), 40);
         }
@@ -494,8 +494,7 @@ public static class V0610Capture
             HUD.I.OpenSettingsOrToggle();
             yield return Frames(4);
             // Measure the settings grid's cell size, since the buttons are its children.
-            var grids = HUD.I.GetComponentsInChildren<GridLayoutGroup>(true);
-            var grid = grids.FirstOrDefault(g => g.name == "Grid");
+            var grid = HUD.I.GetComponentsInChildren<GridLayoutGroup>(true).FirstOrDefault(g => g.name == "Grid");
             Check("settings cells are at least 132 tall on the board (" + (grid ? grid.cellSize.y : 0).ToString("0") + ")",
                   grid && grid.cellSize.y >= 132);
             Shot("settings");

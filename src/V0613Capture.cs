@@ -620,8 +620,7 @@ public static class V0613Capture
         }
         else Check("land smoke has a Shamash to walk to Mainz", false);
 
-        string ts = string.Join(" | ", toasts.Distinct());
-        Debug.Log("[V0613] toasts: " + ts);
+        Debug.Log("[V0613] toasts: " + string.Join(" | ", toasts.Distinct()));
         // A toast fails the check only if it contains both "Hire a Shamash" and "appointed",
         // ignoring case.
         Check("no new hire/story sentence was toasted",

@@ -256,7 +256,7 @@ public static class V06141Capture
         float pitch0 = Cam.transform.eulerAngles.x;
         // Ground point 25 % of the short side right of centre. A 90° counter-clockwise twist
         // should bring it to screen angle 90°, above centre.
-        var pivot = (Vector3)Rig.GroundAtScreen(Center + new Vector2(Short * 0.25f, 0)).Value;
+        var pivot = Rig.GroundAtScreen(Center + new Vector2(Short * 0.25f, 0)).Value;
         yield return TwoFinger(Center, Short * 0.22f, 90f, 1.0f, 18);
         yield return Settle();
         var scr = Scr(pivot) - Center;

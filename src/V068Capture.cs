@@ -149,9 +149,9 @@ public static class V068Capture
         TouchController.SetTouchOnly(false);
 
         // ================= the HUD fits the safe area ==========================================
-        Button menuBtn = ((RectTransform)HUD.I.SafeRoot.transform).GetComponentsInChildren<Button>(true)
+        Button menuBtn = HUD.I.SafeRoot.transform.GetComponentsInChildren<Button>(true)
             .FirstOrDefault(x => x.name.Contains("Round_menu") || (x.GetComponentInChildren<TMP_Text>() && x.GetComponentInChildren<TMP_Text>().text == "Menu"));
-        Button pauseBtn = ((RectTransform)HUD.I.SafeRoot.transform).GetComponentsInChildren<Button>(true)
+        Button pauseBtn = HUD.I.SafeRoot.transform.GetComponentsInChildren<Button>(true)
             .FirstOrDefault(y => y.GetComponentInChildren<TMP_Text>() && (y.GetComponentInChildren<TMP_Text>().text == "Pause" || y.name.ToLower().Contains("pause")));
         Check("Menu button is on screen", menuBtn && OnScreen((RectTransform)menuBtn.transform));
         Check($"HUD buttons are large enough for the board ({(menuBtn ? ((RectTransform)menuBtn.transform).rect.height : 0f):F0} ref px >= 96)",
