@@ -89,10 +89,10 @@ public static class DiagCapture {
         // Height is ignored. Only the XZ direction to the target counts.
         var to = target - u.transform.position; to.y = 0f;
         if (an && an.isHuman) {
-            var hip = an.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
-            var ch = an.GetBoneTransform(HumanBodyBones.RightUpperLeg);
-            if (hip && ch) {
-                var fwd = ch.position - hip.position; fwd.y = 0f;
+            var leftHip = an.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
+            var rightHip = an.GetBoneTransform(HumanBodyBones.RightUpperLeg);
+            if (leftHip && rightHip) {
+                var fwd = rightHip.position - leftHip.position; fwd.y = 0f;
                 return Vector3.SignedAngle(Vector3.Cross(fwd, Vector3.up), to, Vector3.up);
             }
         }
@@ -164,10 +164,10 @@ public static class DiagCapture {
         var men = g.units.Where(u => u && !u.dead && u.team == Team.Player && u.kind == UnitKind.Villager).ToList();
         // If fewer than six villagers exist, spawns are added at x = Count*1.5 - 4, z = -9 from
         // this town center. Starting from none, that gives x -4, -2.5, -1, 0.5, 2, 3.5.
-        var tcA = g.buildings.FirstOrDefault(b => b && b.team == Team.Player && b.kind == BuildKind.TownCenter);
-        while (men.Count < 6) men.Add(g.SpawnUnit(UnitKind.Villager, (tcA ? tcA.transform.position : Vector3.zero) + new Vector3(men.Count * 1.5f - 4f, 0f, -9f), Team.Player));
-        var tc = tcA ? tcA.transform.position : Vector3.zero;
-        var hs = g.FindBuildSpot(BuildKind.House, tc + new Vector3(-6f, 0f, -16f));
+        var tc = g.buildings.FirstOrDefault(b => b && b.team == Team.Player && b.kind == BuildKind.TownCenter);
+        while (men.Count < 6) men.Add(g.SpawnUnit(UnitKind.Villager, (tc ? tc.transform.position : Vector3.zero) + new Vector3(men.Count * 1.5f - 4f, 0f, -9f), Team.Player));
+        var tcPos = tc ? tc.transform.position : Vector3.zero;
+        var hs = g.FindBuildSpot(BuildKind.House, tcPos + new Vector3(-6f, 0f, -16f));
         var house = g.PlaceBuilding(BuildKind.House, hs, 180f, false, Team.Player);
         // The two builders start on different sides of the house, south and east, so two approach
         // directions are checked.

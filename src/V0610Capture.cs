@@ -65,11 +65,11 @@ public static class V0610Capture
 
     static void ClearStory()
     {
-        foreach (int c2 in new[] { 1, 2 })
+        foreach (int c in new[] { 1, 2 })
         {
             // Clears keys such as "shum_ch1_task" and "shum_ch2_raid1" for both chapters.
-            foreach (var f in new[] { "task", "done", "prog", "raid1" }) PlayerPrefs.DeleteKey("shum_ch" + c2 + "_" + f);
-            TownSave.Clear(c2);
+            foreach (var f in new[] { "task", "done", "prog", "raid1" }) PlayerPrefs.DeleteKey("shum_ch" + c + "_" + f);
+            TownSave.Clear(c);
         }
         PlayerPrefs.DeleteKey("shum_ch2_unlocked");
         PlayerPrefs.DeleteKey("shum_speyer_unlocked");
@@ -392,9 +392,9 @@ public static class V0610Capture
         // Calls Persist on the mission object so the saved state exists before PeekM01 reads it.
         // With no receiver, Unity's default SendMessage logs an error.
         m.SendMessage("Persist");
-        var acc = TownSave.PeekM01();
-        Check("a road run saves route 2 with its time left (route " + acc.m01Route + ", left " + acc.m01Left.ToString("0") + ")",
-              acc.m01 == 2 && acc.m01Route == 2 && acc.m01Left > 0);
+        var saved = TownSave.PeekM01();
+        Check("a road run saves route 2 with its time left (route " + saved.m01Route + ", left " + saved.m01Left.ToString("0") + ")",
+              saved.m01 == 2 && saved.m01Route == 2 && saved.m01Left > 0);
 
         // ---- pausing mid-road holds the clock too
         float beforePause = m.ClockLeft;

@@ -387,11 +387,11 @@ public static class V0611Capture
         if (M01Letter.I) M01Letter.I.DebugExpire();
         yield return Real(() => M01Letter.State == M01Letter.Phase.Late, 60);
         yield return Frames(6);
-        var late = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
+        var eventCardUp = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
             .Any(x => x && x.name == "KehillahEvent" && x.gameObject.activeInHierarchy);
         Check("late card is showing", OnScreenText().Contains("The letter is late. The Shamash returns. Send him again?") &&
             HasButton("Retry"));
-        Check("no kehillah card is stacked on the late or fail card", !late);
+        Check("no kehillah card is stacked on the late or fail card", !eventCardUp);
         Check("no toast is showing under the late card", !ToastUp);
         Shot("late_no_stack");
 

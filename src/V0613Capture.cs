@@ -474,10 +474,10 @@ public static class V0613Capture
         shul = FindShul();
         if (!shul)
         {
-            Building any = Game.I.buildings.FirstOrDefault(b => b && b.kind == BuildKind.TownCenter && !b.dead);
+            Building hall = Game.I.buildings.FirstOrDefault(b => b && b.kind == BuildKind.TownCenter && !b.dead);
             // A Shul is placed 14 right and 10 ahead of the town hall, or at (8,0,8) when there is
             // no hall.
-            Vector3 site = any ? any.transform.position + new Vector3(14f, 0f, 10f) : new Vector3(8f, 0f, 8f);
+            Vector3 site = hall ? hall.transform.position + new Vector3(14f, 0f, 10f) : new Vector3(8f, 0f, 8f);
             shul = Game.I.PlaceBuilding(BuildKind.Synagogue, site, 0f, complete: true, Team.Player);
             yield return Frames(4);
         }

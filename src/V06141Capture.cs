@@ -477,10 +477,10 @@ public static class V06141Capture
         Rig.SnapNorth(); yield return null;
         yield return null;
         Rig.TwistBy(10f);
-        bool spinStopped = !Rig.SnappingNorth;
+        bool snapStopped = !Rig.SnappingNorth;
         yield return WaitReal(.5f);
-        Check($"a new twist interrupts the snap (snapping stopped={spinStopped}, yaw stays off north {Rig.yaw:0})",
-              spinStopped && Rig.OffNorth);
+        Check($"a new twist interrupts the snap (snapping stopped={snapStopped}, yaw stays off north {Rig.yaw:0})",
+              snapStopped && Rig.OffNorth);
         Rig.SetYawNow(0f);
         yield return Frames(2);
 
@@ -581,10 +581,10 @@ public static class V06141Capture
             // An unjoined end must sit on whole world units to within 1 cm.
             bool snapped = joined || (Mathf.Abs(lineB.x - Mathf.Round(lineB.x)) < 0.01f && Mathf.Abs(lineB.z - Mathf.Round(lineB.z)) < 0.01f);
             if (joined) Note($"yaw {yaw:0}: far end joined an existing wall end (WallTool.Snap, 3.5 m)");
-            string day = $"wall at camera yaw {yaw:0}: handle drag (grab={grabbed}) puts the end under the finger ({err:0.0} m, handle {handlePx:0} px off), snapped={snapped} joined={joined}, placed {added.Count} on the world line (worst {worst:0.00} m, yaw err {yawErr:0.0}°, planOk={planOk})";
+            string label = $"wall at camera yaw {yaw:0}: handle drag (grab={grabbed}) puts the end under the finger ({err:0.0} m, handle {handlePx:0} px off), snapped={snapped} joined={joined}, placed {added.Count} on the world line (worst {worst:0.00} m, yaw err {yawErr:0.0}°, planOk={planOk})";
             // A joined end may sit up to 3.6 m from the finger because the join snap reaches 3.5
             // m. An unjoined end must be within 1.2 m and within half the grab radius on screen.
-            Check(day, grabbed && snapped && (joined ? err < 3.6f : err < 1.2f && handlePx < WallTool.GrabPx * 0.5f)
+            Check(label, grabbed && snapped && (joined ? err < 3.6f : err < 1.2f && handlePx < WallTool.GrabPx * 0.5f)
                        && added.Count > 0 && worst < 0.6f && yawErr < 2f && !WallTool.Active);
             if (WallTool.Active) wt.End();
             yield return null;
@@ -680,12 +680,12 @@ public static class V06141Capture
         yield return Frames(2);
         // If the ghost is gone, the far fallback makes the position check fail.
         var gpAfter = g.GhostPosition ?? Vector3.one * 999;
-        var cFlui = Counters();
+        var cAfter = Counters();
         Check($"with a ghost up, a two-finger twist yaws the camera ({yawStart:0}->{Rig.yaw:0}) and not the ghost (placeYaw {yawOnGhost:0}->{g.placeYaw:0})",
               Mathf.Abs(Rig.yaw - yawStart) > 25 && Mathf.Abs(Mathf.DeltaAngle(yawOnGhost, g.placeYaw)) < 0.01f);
-        Check($"the ghost stays on its world cell ({worldSpot.x:0.0},{worldSpot.z:0.0} -> {gpAfter.x:0.0},{gpAfter.z:0.0}) and finger-up did not confirm ({CStr(c6)} -> {CStr(cFlui)}, placing={g.placing})",
+        Check($"the ghost stays on its world cell ({worldSpot.x:0.0},{worldSpot.z:0.0} -> {gpAfter.x:0.0},{gpAfter.z:0.0}) and finger-up did not confirm ({CStr(c6)} -> {CStr(cAfter)}, placing={g.placing})",
               Vector2.Distance(new Vector2(worldSpot.x, worldSpot.z), new Vector2(gpAfter.x, gpAfter.z)) < 0.01f
-              && cFlui.tap == c6.tap && cFlui.conf == c6.conf && cFlui.box == c6.box && cFlui.wallUp == c6.wallUp && cFlui.lp == c6.lp
+              && cAfter.tap == c6.tap && cAfter.conf == c6.conf && cAfter.box == c6.box && cAfter.wallUp == c6.wallUp && cAfter.lp == c6.lp
               && g.placing == BuildKind.House);
 
         // Rotate (90°) and Turn (15°) still turn the ghost.
@@ -769,19 +769,19 @@ public static class V06141Capture
 
         // Box selection after a rotate. Make sure there are a few villagers in frame to box.
         g.ClearSelection();
-        Unit box = FreeVillager(start);
-        var near = g.units.Where(u => u && u.team == Team.Player && !u.dead && !u.inside && box
-            && (u.transform.position - box.transform.position).sqrMagnitude < 20 * 20).ToList();
+        Unit boxVill = FreeVillager(start);
+        var near = g.units.Where(u => u && u.team == Team.Player && !u.dead && !u.inside && boxVill
+            && (u.transform.position - boxVill.transform.position).sqrMagnitude < 20 * 20).ToList();
         // Spawns villagers 2 m apart until at least four are near. CmdStop keeps them in place,
         // and a failed spawn ends the loop.
-        while (near.Count < 4 && box)
+        while (near.Count < 4 && boxVill)
         {
-            var probe = g.SpawnUnit(UnitKind.Villager, box.transform.position + new Vector3(near.Count * 2f, 0, 3f), Team.Player);
+            var probe = g.SpawnUnit(UnitKind.Villager, boxVill.transform.position + new Vector3(near.Count * 2f, 0, 3f), Team.Player);
             if (!probe) break;
             probe.CmdStop();
             near.Add(probe);
         }
-        yield return LookAt(box ? box.transform.position : start, 34f, 200f);
+        yield return LookAt(boxVill ? boxVill.transform.position : start, 34f, 200f);
         hud.ClearToast();
         yield return Frames(4);
 

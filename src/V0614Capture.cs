@@ -136,10 +136,10 @@ public static class V0614Capture
         var game = Game.I;
         var shul = Minyan.Shul;
         if (shul && shul.complete) return shul;
-        var homes = game.buildings.FirstOrDefault(b => b && b.kind == BuildKind.House && b.team == Team.Player);
+        var home = game.buildings.FirstOrDefault(b => b && b.kind == BuildKind.House && b.team == Team.Player);
         // Places the shul 14 along x and 8 along z from the first player home. With no home it
         // uses the fixed point (8, 0, 8).
-        var pos = homes ? homes.transform.position + new Vector3(14, 0, 8) : new Vector3(8, 0, 8);
+        var pos = home ? home.transform.position + new Vector3(14, 0, 8) : new Vector3(8, 0, 8);
         shul = game.PlaceBuilding(BuildKind.Synagogue, pos, 0, true, Team.Player);
         return shul;
     }
@@ -436,7 +436,7 @@ public static class V0614Capture
 
         // ---- hand men in: the count met is +2 Trust exactly once ------------
         if (ShamashHire.HasLiving)
-            foreach (var cat in Game.I.units.Where(u => u && u.shamash).ToList()) cat.hp = 0f;
+            foreach (var shamash in Game.I.units.Where(u => u && u.shamash).ToList()) shamash.hp = 0f;
         Minyan.ResetForTest();
         ScatterMen();
         yield return Frames(2);
@@ -493,12 +493,12 @@ public static class V0614Capture
             // villager is dressed as the Shamash.
             Game.I.res[Res.Grain] += 40f;
             Game.I.res[Res.Silver] += 60f;
-            var cat = ShamashHire.TryHire(shul);
-            if (!cat)
+            var shamash = ShamashHire.TryHire(shul);
+            if (!shamash)
             {
                 var p = shul.ApproachPoint(shul.transform.position + shul.transform.forward * 4f);
-                cat = Game.I.SpawnUnit(UnitKind.Villager, p, Team.Player);
-                if (cat) ShamashHire.Dress(cat);
+                shamash = Game.I.SpawnUnit(UnitKind.Villager, p, Team.Player);
+                if (shamash) ShamashHire.Dress(shamash);
             }
         }
         yield return Frames(3);

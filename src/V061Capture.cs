@@ -223,11 +223,11 @@ public static class V061Capture
         yield return Game(3f);
 
         int men1 = g.units.Count(u => u.team == Team.Player && !u.dead && u.kind == UnitKind.Villager);
-        int hurt2 = g.units.Count(u => u && u.hurt);
+        int stillHurt = g.units.Count(u => u && u.hurt);
         Check("0 men died (deaths " + Unit.PlayerDeaths + ", men " + men0 + " -> " + men1 + ", hurt " + Unit.HurtCount + ")",
             Unit.PlayerDeaths == 0 && men1 >= men0);
         Check("0 buildings lost (" + Building.Destroyed + "; " + bld0 + " -> " + g.buildings.Count(b => b.team == Team.Player && !b.dead) + ")", Building.Destroyed == 0);
-        Check("hurt men are back on their feet (" + hurt2 + " still down)", hurt2 == 0);
+        Check("hurt men are back on their feet (" + stillHurt + " still down)", stillHurt == 0);
         Check("buildings mended free (none below their pre-raid hp)", Building.RaidHp.Count == 0);
         Check("wall card is back on the wall task", !c.RaidCardShowing && c.CardTitle.StartsWith("Finish the wall"));
 

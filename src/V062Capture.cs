@@ -81,10 +81,10 @@ public static class V062Capture
     {
         // This takes the first active "Choices" panel. With none showing, the list is empty, the
         // same as a card with no buttons.
-        var raw = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == "Choices" && t.gameObject.activeInHierarchy);
+        var panel = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == "Choices" && t.gameObject.activeInHierarchy);
         var list = new List<string>();
-        if (!raw) return list;
-        foreach (Transform ch in raw)
+        if (!panel) return list;
+        foreach (Transform ch in panel)
         {
             // Hidden buttons are skipped. A button without text is listed as "?" so the count
             // stays right.
@@ -324,9 +324,9 @@ public static class V062Capture
 
         Check(string.Format("0 buildings lost ({0})", Building.Destroyed), Building.Destroyed == 0);
         // This counts buildings still more than 0.5 hp under their snapshot. It must be zero.
-        int mended = pre.Count(kv => kv.Key && !kv.Key.dead && kv.Key.hp < kv.Value - 0.5f);
+        int unmended = pre.Count(kv => kv.Key && !kv.Key.dead && kv.Key.hp < kv.Value - 0.5f);
         Check(string.Format("buildings mended to their pre-raid hp after the all clear ({0} below; {1} {2:F0}/{3:F0})",
-              mended, house.def.name, house.hp, hp0), mended == 0 && Building.RaidHp.Count == 0);
+              unmended, house.def.name, house.hp, hp0), unmended == 0 && Building.RaidHp.Count == 0);
         Check("GentleRaid is off after the first raid", !Unit.GentleRaid);
         cam.SnapTo(ctr, 30f);
         yield return Frames(20);

@@ -161,10 +161,10 @@ public static class V066Capture
         for (int i = 0; i < Campaign.TaskCount && ch && !ch.Done; i++)
         {
             yield return Frames(4);
-            string t2 = OnScreenText();
+            string text = OnScreenText();
             // The text is checked before each task is completed, so every task's screen is
             // covered.
-            if (t2.Contains("Speyer") || t2.Contains("1084"))
+            if (text.Contains("Speyer") || text.Contains("1084"))
             { clean = false; bad += $" task{ch.Index + 1}"; }
             if (ch.Index == 6) { Shot("worms_river_road"); yield return Frames(3); }
             ch.DebugComplete();
@@ -195,10 +195,10 @@ public static class V066Capture
         // --- 6: after Worms completes, the menu offers Begin Chapter 2 ---
         if (GameObject.Find("ChapterCard")) Object.Destroy(GameObject.Find("ChapterCard"));
         yield return FreshMenu();
-        var mine = Labels();
-        Debug.Log("[V066] after-worms menu: " + string.Join(" / ", mine));
+        var afterWorms = Labels();
+        Debug.Log("[V066] after-worms menu: " + string.Join(" / ", afterWorms));
         Check("after Worms: Begin Chapter 2 · The Bishop's Charter · Speyer 1084",
-            mine.Length > 0 && mine[0].Contains("Begin Chapter 2") && mine[0].Contains("Speyer 1084"));
+            afterWorms.Length > 0 && afterWorms[0].Contains("Begin Chapter 2") && afterWorms[0].Contains("Speyer 1084"));
         Shot("menu_after_worms");
         yield return Frames(3);
         // Story keys and saves are cleared again so later runs start fresh.

@@ -240,10 +240,10 @@ public static class V069Capture {
         var sw = Stopwatch.StartNew();
         while (sw.Elapsed.TotalSeconds < 1.6f) yield return null;
         float clock1 = m01 ? m01.ClockLeft : -1f;
-        string onc = OnScreenText();
+        string shabbosText = OnScreenText();
         Check("Shabbos freezes the clock (" + clock0.ToString("0.00") + " -> " + clock1.ToString("0.00") + ")",
             m01 && Mathf.Abs(clock1 - clock0) < 0.05f);
-        Check("Shabbos plate says the town is at rest", onc.Contains("The town is at rest"));
+        Check("Shabbos plate says the town is at rest", shabbosText.Contains("The town is at rest"));
         Shabbos.SetDebug(false);
         yield return Frames(4);
         // The resume window starts only after time runs again, so a slow unpause is not read as a
@@ -330,12 +330,12 @@ public static class V069Capture {
         // The clock is 300 s. Above 290 allows for the frames that have passed since Retry.
         Check("retry restores the 5-minute clock (" + (M01Letter.I ? M01Letter.I.ClockLeft : 0f).ToString("0") + ")",
             M01Letter.I && M01Letter.I.ClockLeft > 290f);
-        var m2 = M01Letter.I;
+        var retryLetter = M01Letter.I;
         // Repeats the walk and boarding from the same start point for the retry run.
-        if (m2 && m2.Shamash) { m2.Shamash.WarpTo(new Vector3(44f, 0, 48f)); m2.Shamash.CmdMove(Roads.Landing); }
-        yield return Real(() => m2 && m2.Boarded, 600f);
-        if (m2 && m2.Boat) m2.Boat.CmdMove(BoatMotor.SnapWater(new Vector3(Roads.RiverX(94f), 0, 94f)));
-        yield return SteerOn(m2);
+        if (retryLetter && retryLetter.Shamash) { retryLetter.Shamash.WarpTo(new Vector3(44f, 0, 48f)); retryLetter.Shamash.CmdMove(Roads.Landing); }
+        yield return Real(() => retryLetter && retryLetter.Boarded, 600f);
+        if (retryLetter && retryLetter.Boat) retryLetter.Boat.CmdMove(BoatMotor.SnapWater(new Vector3(Roads.RiverX(94f), 0, 94f)));
+        yield return SteerOn(retryLetter);
         yield return Real(() => M01Letter.State == M01Letter.Phase.SuccessHold
                                 || M01Letter.State == M01Letter.Phase.SuccessCard
                                 || M01Letter.State == M01Letter.Phase.Outro
