@@ -92,9 +92,10 @@ public class Building : MonoBehaviour
         if (progress >= 1)
         {
             progress = 1; complete = true;
-            if (team == Team.Player) { Game.I.Toast(def.name + " complete"); Game.I.onBuilt?.Invoke(this); }
             if (team == Team.Player)
             {
+                Game.I.Toast(def.name + " complete");
+                Game.I.onBuilt?.Invoke(this);
                 Sfx.Play("sfx_complete", 0.6f, 0.5f, 0.06f);
                 AudioManager.BarkPrefix("bark_builder_complete_");
             }
